@@ -1,0 +1,11 @@
+using ToolKit.OAMessage;
+
+namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.AdHocQuery
+{
+    public enum QeuryMode
+    {
+        Synchorized,
+
+        Asynchronized
+    }
+}

@@ -1,0 +1,55 @@
+namespace LogForwarder.Network
+{
+    #region Syslog Template
+
+    /// <summary>
+    /// Members keep default numbering, so the values follow the standard syslog facility codes 0 to
+    /// 11 and 16 to 23, with a gap the enum does not leave.
+    /// </summary>
+    public enum Facility : int
+    {
+        Kernel,
+        User,
+        Mail,
+        Daemon,
+        Auth,
+        Syslog,
+        Lpr,
+        News,
+        UUCP,
+        Cron,
+        Local0,
+        Local1,
+        Local2,
+        Local3,
+        Local4,
+        Local5,
+        Local6,
+        Local7
+    };
+
+    /// <summary>
+    /// Values 0 to 7 match syslog severities, where a lower number means more severe.
+    /// </summary>
+    public enum Level : int
+    {
+        Emergency,
+        Alert,
+        Critical,
+        Error,
+        Warning,
+        Notice,
+        Information,
+        Debug
+    };
+
+    #endregion
+
+
+    #region Log Formater
+    internal interface ILogFormat
+    {
+        string GetFormatted();
+    }
+    #endregion
+}
