@@ -221,6 +221,10 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities {
 		CanNotFindADAccountByUserNameAndDomainName = 1009,
 		
 		AccountTypeIsNotExist = 1010,
+		
+		Success = AccountOperationSuccessfully,
+		
+		ModifiedFail = EditAccountUnsuccessfully,
 	}
 }
 
