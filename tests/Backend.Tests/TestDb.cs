@@ -1,0 +1,111 @@
+using System;
+using System.Data;
+using System.Data.SqlClient;
+using System.IO;
+
+namespace Backend.Tests
+{
+    /// <summary>
+    /// Reaches the database the jobs use (db_ControlManager) through the SQL Server stand-in that
+    /// scripts/start-db.sh starts (see db/README.md). Port from SQLSTANDIN_PORT, default 14330.
+    /// </summary>
+    public static class TestDb
+    {
+        public const string DatabaseName = "db_ControlManager";
+        public const string Dsn = "db_ControlManager";
+
+        public static string Port
+        {
+            get { return Env("SQLSTANDIN_PORT", "14330"); }
+        }
+
+        public static string Password
+        {
+            get { return Env("SQLSTANDIN_PASSWORD", "CmSa_2026"); }
+        }
+
+        /// <summary>The SqlClient connection string programs use, pointed at the stand-in.</summary>
+        public static string ConnectionString
+        {
+            get
+            {
+                return string.Format("Server=127.0.0.1,{0};Database={1};User ID=sa;Password={2};Pooling=false",
+                    Port, DatabaseName, Password);
+            }
+        }
+
+        /// <summary>ODBC connection string by DSN; points unixODBC at run/odbc unless already set.</summary>
+        public static string OdbcConnectionString
+        {
+            get
+            {
+                string odbcDir = Path.Combine(RepoRoot, "run", "odbc");
+                if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("ODBCSYSINI")))
+                    Environment.SetEnvironmentVariable("ODBCSYSINI", odbcDir);
+                if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("ODBCINI")))
+                    Environment.SetEnvironmentVariable("ODBCINI", Path.Combine(odbcDir, "odbc.ini"));
+                return string.Format("DSN={0};UID=sa;PWD={1}", Dsn, Password);
+            }
+        }
+
+        /// <summary>The worktree root (the folder holding db/), found upwards from the test assembly.</summary>
+        public static string RepoRoot
+        {
+            get
+            {
+                DirectoryInfo dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+                while (dir != null && !Directory.Exists(Path.Combine(dir.FullName, "db", "schema")))
+                    dir = dir.Parent;
+                return dir == null ? Directory.GetCurrentDirectory() : dir.FullName;
+            }
+        }
+
+        /// <summary>Runs SQL (T-SQL as the code writes it); parameters as "@name", value pairs.</summary>
+        public static int Execute(string sql, params object[] nameValuePairs)
+        {
+            using (SqlConnection conn = Open())
+            using (SqlCommand cmd = Command(conn, sql, nameValuePairs))
+                return cmd.ExecuteNonQuery();
+        }
+
+        public static object Scalar(string sql, params object[] nameValuePairs)
+        {
+            using (SqlConnection conn = Open())
+            using (SqlCommand cmd = Command(conn, sql, nameValuePairs))
+                return cmd.ExecuteScalar();
+        }
+
+        public static DataTable Table(string sql, params object[] nameValuePairs)
+        {
+            using (SqlConnection conn = Open())
+            using (SqlCommand cmd = Command(conn, sql, nameValuePairs))
+            using (SqlDataAdapter adapter = new SqlDataAdapter(cmd))
+            {
+                DataTable table = new DataTable();
+                adapter.Fill(table);
+                return table;
+            }
+        }
+
+        public static SqlConnection Open()
+        {
+            SqlConnection conn = new SqlConnection(ConnectionString);
+            conn.Open();
+            return conn;
+        }
+
+        static SqlCommand Command(SqlConnection conn, string sql, object[] nameValuePairs)
+        {
+            SqlCommand cmd = new SqlCommand(sql, conn);
+            for (int i = 0; i + 1 < nameValuePairs.Length; i += 2)
+                cmd.Parameters.AddWithValue((string)nameValuePairs[i], nameValuePairs[i + 1] ?? DBNull.Value);
+            return cmd;
+        }
+
+        static string Env(string name, string fallback)
+        {
+            string value = Environment.GetEnvironmentVariable(name);
+            return string.IsNullOrEmpty(value) ? fallback : value;
+        }
+    }
+}
