@@ -9,13 +9,11 @@ using System.Xml.XPath;
 using System.IO;
 using System.Security.Cryptography;
 using System.Security.AccessControl;
-using AlmeZo.CALLEDOR.Utilities.WebUtilities.Localization;
 using Microsoft.Win32;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities.Confirguration.Membership;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities;
 using System.Data.SQLite;
 using System.Security.Principal;
-using ACL;
 using System.ServiceProcess;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -827,13 +825,13 @@ namespace WidgetSettingReplicator
                     }
                     // GetAccountGUID replaces strTargetAccount with its UserGuid when SQL has a
                     // matching row. Otherwise the name is left as is. The tree-node input pairs
-                    // the typed name with that value.
-                    string strTargetAccount = strTarget_Accounts[j];
+                    // the resolved name with that value.
+                    string strTargetAccount = realName;
                     SqlConnectionStringBuilder builder = null;
                     PrepareConnection(ref builder);
                     GetAccountGUID(builder, ref strTargetAccount);
                     
-                        WidgetSelectedTreeNodes.ComposeTbSelectedTreeNodesInput(strTarget_Accounts[j], strTargetAccount);
+                        WidgetSelectedTreeNodes.ComposeTbSelectedTreeNodesInput(realName, strTargetAccount);
                         
                 }
                 else

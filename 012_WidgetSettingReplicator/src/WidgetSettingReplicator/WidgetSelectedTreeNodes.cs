@@ -131,11 +131,11 @@ namespace WidgetSettingReplicator
                                             index = strValue.IndexOf("}");
                                             strValue = strValue.Substring(0, index);
 
-                                            // The pattern expects 12 hex digits, then 8, then
-                                            // three groups of 4, all dash-separated. The ids in
-                                            // the sample data above are undashed 32-character
-                                            // strings and would not match it.
-                                            Regex regexGuid = new Regex(@"[a-fA-F0-9]{12}(\-[a-fA-F0-9]{8})(\-[a-fA-F0-9]{4}){3}", RegexOptions.IgnoreCase);
+                                            // The pattern expects a dashed GUID: 8 hex digits,
+                                            // three groups of 4, then 12. The ids in the sample
+                                            // data above are undashed 32-character strings and
+                                            // would not match it.
+                                            Regex regexGuid = new Regex(@"[a-fA-F0-9]{8}(\-[a-fA-F0-9]{4}){3}(\-[a-fA-F0-9]{12})", RegexOptions.IgnoreCase);
                                             Match match = regexGuid.Match(strValue);
                                             if (match.Success)
                                             {
