@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
-using AlmeZo.CALLEDOR.Utilities.Common;
 using AlmeZo.CALLEDOR.Utilities.Configuration;
 
 namespace AlmeZo.CALLEDOR.Utilities.DB

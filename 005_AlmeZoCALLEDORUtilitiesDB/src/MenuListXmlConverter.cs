@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Xml;
 using System.Web;
 
-using AlmeZo.CALLEDOR.Utilities.Logger.DebugLog;
 
 using log4net;
 

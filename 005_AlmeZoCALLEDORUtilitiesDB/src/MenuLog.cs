@@ -4,7 +4,6 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Reflection;
 using AlmeZo.CALLEDOR.Utilities.Configuration;
-using AlmeZo.CALLEDOR.Utilities.Logger.DebugLog;
 using log4net;
 
 namespace AlmeZo.CALLEDOR.Utilities.DB

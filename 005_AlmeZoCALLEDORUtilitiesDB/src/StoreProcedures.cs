@@ -33,7 +33,7 @@ namespace AlmeZo.CALLEDOR.Utilities.DB
         public static string sp_ACL_DM_QueryNodeGuidByNodeType(SystemNodeType type, IConnectionString connStrReader)
         {
             string provider = "";
-            string connectionString = connStrReader.GetConnectionString(connStrReader.ConnStrKey, ref provider);
+            string connectionString = connStrReader.GetConnectionString(connStrReader.ConnStrKey, out provider);
             DbProviderFactory factory = DbProviderFactories.GetFactory(provider);
             string targetGuid = string.Empty;
             using (DbConnection conn = factory.CreateConnection())
@@ -52,7 +52,7 @@ namespace AlmeZo.CALLEDOR.Utilities.DB
         public static string sp_getUILangCodeBySrvCode(string srvCodeName, IConnectionString connStrReader)
         {
             string provider = "";
-            string connectionString = connStrReader.GetConnectionString(connStrReader.ConnStrKey, ref provider);
+            string connectionString = connStrReader.GetConnectionString(connStrReader.ConnStrKey, out provider);
             DbProviderFactory factory = DbProviderFactories.GetFactory(provider);
             string LangCode = string.Empty;
             using (DbConnection conn = factory.CreateConnection())
@@ -72,7 +72,7 @@ namespace AlmeZo.CALLEDOR.Utilities.DB
         public static void sp_InsertSelectedTreeNodes(string nodeGuid, string referenceKey, IConnectionString connStrReader)
         {
             string provider = "";
-            string connectionString = connStrReader.GetConnectionString(connStrReader.ConnStrKey, ref provider);
+            string connectionString = connStrReader.GetConnectionString(connStrReader.ConnStrKey, out provider);
             DbProviderFactory factory = DbProviderFactories.GetFactory(provider);
             using (DbConnection conn = factory.CreateConnection())
             {
@@ -90,7 +90,7 @@ namespace AlmeZo.CALLEDOR.Utilities.DB
         public static void sp_DeleteSelectedTreeNodesByRefKey(string refKey, IConnectionString connStrReader)
         {
             string provider = "";
-            string connectionString = connStrReader.GetConnectionString(connStrReader.ConnStrKey, ref provider);
+            string connectionString = connStrReader.GetConnectionString(connStrReader.ConnStrKey, out provider);
             DbProviderFactory factory = DbProviderFactories.GetFactory(provider);
             using (DbConnection conn = factory.CreateConnection())
             {
@@ -108,7 +108,7 @@ namespace AlmeZo.CALLEDOR.Utilities.DB
         public static string sp_getSelectTreeNodeGuidListByReferenceKey(string refKey, IConnectionString connStrReader)
         {
             string provider = "";
-            string connectionString = connStrReader.GetConnectionString(connStrReader.ConnStrKey, ref provider);
+            string connectionString = connStrReader.GetConnectionString(connStrReader.ConnStrKey, out provider);
             DbProviderFactory factory = DbProviderFactories.GetFactory(provider);
             string targetGuid = string.Empty;
             using (DbConnection conn = factory.CreateConnection())
@@ -126,7 +126,7 @@ namespace AlmeZo.CALLEDOR.Utilities.DB
         public static string sp_GetSuperUserGuid(IConnectionString connStrReader)
         {
             string provider = "";
-            string connectionString = connStrReader.GetConnectionString(connStrReader.ConnStrKey, ref provider);
+            string connectionString = connStrReader.GetConnectionString(connStrReader.ConnStrKey, out provider);
             DbProviderFactory factory = DbProviderFactories.GetFactory(provider);
             string targetGuid = string.Empty;
             using (DbConnection conn = factory.CreateConnection())
@@ -160,7 +160,7 @@ namespace AlmeZo.CALLEDOR.Utilities.DB
         public static string[] sp_ACL_GetProductAccessScope(string strUserGuid, int iPermission,  IConnectionString connStrReader)
         {
             string provider = "";
-            string connectionString = connStrReader.GetConnectionString(connStrReader.ConnStrKey, ref provider);
+            string connectionString = connStrReader.GetConnectionString(connStrReader.ConnStrKey, out provider);
             DbProviderFactory factory = DbProviderFactories.GetFactory(provider);
             ArrayList arrayNodeCode = new ArrayList();
             using (DbConnection conn = factory.CreateConnection())
@@ -192,7 +192,7 @@ namespace AlmeZo.CALLEDOR.Utilities.DB
         public static string[] sp_ACL_GetAccessibleNodesByReferenceKey(string strUserGuid, string ReferenceKey, IConnectionString connStrReader)
         {
             string provider = "";
-            string connectionString = connStrReader.GetConnectionString(connStrReader.ConnStrKey, ref provider);
+            string connectionString = connStrReader.GetConnectionString(connStrReader.ConnStrKey, out provider);
             DbProviderFactory factory = DbProviderFactories.GetFactory(provider);
             ArrayList arrayNodeCode = new ArrayList();
             using (DbConnection conn = factory.CreateConnection())
@@ -223,7 +223,7 @@ namespace AlmeZo.CALLEDOR.Utilities.DB
         public static string sp_DDI_GetInterestedIPByJobID2(string strJobID2, IConnectionString connStrReader)
         {
             string provider = "";
-            string connectionString = connStrReader.GetConnectionString(connStrReader.ConnStrKey, ref provider);
+            string connectionString = connStrReader.GetConnectionString(connStrReader.ConnStrKey, out provider);
             DbProviderFactory factory = DbProviderFactories.GetFactory(provider);
             string strServerCode = string.Empty;
             using (DbConnection conn = factory.CreateConnection())
