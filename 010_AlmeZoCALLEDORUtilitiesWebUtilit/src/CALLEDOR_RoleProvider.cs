@@ -194,6 +194,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.Confirguration.RoleManager
                         }
                     }
                 }
+                batchTransaction.Commit();
             }
             catch (SqlException e)
             {
@@ -212,8 +213,6 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.Confirguration.RoleManager
             }
             finally
             {
-                // No Commit appears before Close. Closing a connection with a pending transaction
-                // rolls that transaction back in ADO.NET.
                 conn.Close();
             }
         }
@@ -443,6 +442,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.Confirguration.RoleManager
                     }
 
                 }
+                batchTransaction.Commit();
             }
             catch (SqlException e)
             {
@@ -461,8 +461,6 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.Confirguration.RoleManager
             }
             finally
             {
-                // No Commit appears before Close, so the same ADO.NET rollback-on-close rule
-                // applies as in AddUsersToRoles.
                 conn.Close();
             }
         }
