@@ -1,0 +1,41 @@
+using System.Data;
+using Xunit;
+
+namespace Backend.Tests.WidgetSettingReplicator
+{
+    /// <summary>J5: the source's widget scope read from its widget data and written to SQL Server for each target.</summary>
+    public class TreeScopeTests
+    {
+        const string Node1 = "5D1E4F1A-2B3C-4D5E-8F90-A1B2C3D4E5F6";
+        const string Node2 = "0A1B2C3D-4E5F-6071-8293-A4B5C6D7E8F9";
+
+        [Fact]
+        public void ReplicateToUsers_ThenUpdateTbSelectedTreeNodes_WritesSourceScopeForTarget()
+        {
+            ReplicatorSite site = new ReplicatorSite();
+            string src = site.Name("src"), tgt = site.Name("tgt");
+            string role = ReplicatorSite.Account(site.Name("R"), 2);
+            ReplicatorSite.InRole(ReplicatorSite.Account(src, 1), role);
+            string tgtGuid = ReplicatorSite.Account(tgt, 1);
+            ReplicatorSite.InRole(tgtGuid, role);
+            TestDb.Execute("INSERT INTO tb_SelectedTreeNodes (STN_ReferenceKey, STN_AccountGuid, STN_SelectedNodes) VALUES (@Key, '', '')", "@Key", src + "!!w1");
+            site.CreateWidgetDb(site.BackupDb);
+            // The widget data as the widget framework stores it: a quoted JSON text whose scope holds
+            // escaped node ids (written here with ' for " and ~ for \).
+            string data = ("'{~'lang~':~'en~',~'scope~':{~'scopes~':~'[~~~'" + Node1 + "~~~',~~~'" + Node2 + "~~~']~'}}'").Replace("~", "\\").Replace("'", "\"");
+            ReplicatorSite.Sqlite(site.BackupDb,
+                "INSERT INTO users (id, email) VALUES (1, '" + src + "'), (2, '" + tgt + "');" +
+                "INSERT INTO userdata (uid, wid, modname, data) VALUES (1, 'w1', 'summary', '" + data + "');");
+
+            string output;
+            int exit = site.Run(out output, "GetDataSourceInfo", "GetUserAccountDict", "GetSqliteUserAccountDict", "ReplicateToUsers|" + src + "|" + tgt, "UpdateTbSelectedTreeNodes");
+
+            Assert.True(exit == 0, output);
+            DataTable rows = TestDb.Table("SELECT STN_AccountGuid, STN_SelectedNodes FROM tb_SelectedTreeNodes WHERE STN_ReferenceKey = @Key", "@Key", tgt + "!!w1");
+            Assert.Equal(1, rows.Rows.Count);
+            Assert.Equal(tgtGuid, rows.Rows[0]["STN_AccountGuid"]);
+            Assert.Equal(Node1 + "," + Node2, rows.Rows[0]["STN_SelectedNodes"]);
+            Assert.Equal(new[] { "w1" }, ReplicatorSite.Sqlite(site.BackupDb, "SELECT wid FROM userdata WHERE uid = (SELECT id FROM users WHERE email = '" + tgt + "');"));
+        }
+    }
+}
