@@ -1,5 +1,3 @@
-using ToolKit.OAMessage;
-
 namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.AdHocQuery
 {
     public enum QeuryMode

@@ -9,12 +9,18 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.AdHocQuery
         public const string VARIABLE_OPERAND = "@1...";
         public const string CAST_VALUE = "@VALUE";
 
+        /// <summary>
+        /// The escape character an AutoQuote operator names in its LIKE ... ESCAPE '!' clause.
+        /// </summary>
+        public const char LIKE_ESCAPE = '!';
+
         public string OperatorID = string.Empty;
 
         public string OperatorString = string.Empty;
 
         /// <summary>
-        /// The operand is matched with LIKE: the wildcards a user types in it are quoted so they match literally.
+        /// The operand is matched with LIKE ... ESCAPE '!': the wildcards a user types in it are
+        /// quoted (QuoteLikeWildcards) so they match literally.
         /// </summary>
         public bool AutoQuote = false;
 
@@ -31,6 +37,23 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.AdHocQuery
         public string CastValueString = string.Empty;
 
         public string Delimiter = ", ";
+
+        /// <summary>
+        /// a%b_[c!d becomes a!%b!_![c!!d.
+        /// </summary>
+        public static string QuoteLikeWildcards( string value )
+        {
+            System.Text.StringBuilder quoted = new System.Text.StringBuilder( value.Length );
+            foreach( char c in value )
+            {
+                if( c == LIKE_ESCAPE || c == '%' || c == '_' || c == '[' )
+                {
+                    quoted.Append( LIKE_ESCAPE );
+                }
+                quoted.Append( c );
+            }
+            return quoted.ToString();
+        }
 
         public string GetCastValue( string value )
         {

@@ -10,7 +10,6 @@ using AlmeZo.CALLEDOR.Utilities.WFUtility;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities.AdHocQuery;
 using System.Xml.Serialization;
 using System.Web;
-using ToolKit.OAMessage;
 
 namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.AdHocQuery
 {
@@ -29,6 +28,9 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.AdHocQuery
 
         // query command
         private QueryCommand m_queryCommand = null;
+
+        // position of the view's FROM in the command text (a selected field may contain "from")
+        private int m_fromIndex = -1;
 
         // default constructor
         public TSQLQueryCommandCreator()
@@ -91,6 +93,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.AdHocQuery
             }
 
             sqlCmdText += SelectClauseParser(docWrapper.ViewID, docWrapper.SelectClause);
+            m_fromIndex = sqlCmdText.Length + 1;
             sqlCmdText += " FROM ";
 
             // parse from clause
@@ -206,8 +209,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.AdHocQuery
             }
 
             // get FROM clause
-            sqlUpper = sqlSelectCount.ToUpper();
-            int fromIndex = sqlUpper.IndexOf("FROM");
+            int fromIndex = m_fromIndex;
             string strFrom = sqlSelectCount.Substring(fromIndex);
 
             // parse "GROUP BY" string
@@ -228,8 +230,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.AdHocQuery
             string[] strArray = new string[1];
             string selectCount = "SELECT COUNT(*) ";
 
-            string sqlUpper = sql.ToUpper();
-            int fromIndex = sqlUpper.IndexOf("FROM");
+            int fromIndex = m_fromIndex;
             if (fromIndex == -1)
             {
                 strArray[0] = string.Empty;
@@ -716,11 +717,11 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.AdHocQuery
                             {
                                 if (criteriaString.Length > 0)
                                 {
-                                    strOperator = "AND 1=1"+"@1...";
+                                    strOperator = "AND 1=1";
                                 }
                                 else
                                 {
-                                    strOperator = "1=1" + "@1...";
+                                    strOperator = "1=1";
                                 }
                             }
                             else
@@ -742,11 +743,11 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.AdHocQuery
                         {
                             if (criteriaString.Length > 0)
                             {
-                                strOperator = "AND 1=1" + "@1...";
+                                strOperator = "AND 1=1";
                             }
                             else
                             {
-                                strOperator = "1=1" + "@1...";
+                                strOperator = "1=1";
                             }
                         }
                         else
@@ -806,7 +807,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.AdHocQuery
                                 }
 
                                 // data type of opInfo must be refer to xsdLoader.GetFieldType
-                                if (doc.ViewID == "SummaryToExport" && doc.ResultType == "WFExport" && strField == "Parameters" && doc.WFQueryCount != "0")
+                                if (doc.ViewID == "SummaryToExport" && doc.ResultType == "WFExport" && strField == "Parameters" && doc.WFQueryCount != "" && doc.WFQueryCount != "0")
                                 {
                                     strValue += ";" + doc.WFQueryCount;
                                 }
@@ -831,6 +832,35 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.AdHocQuery
 
             m_logger.InfoFormat("<== criteriaParser(), criteriaString = {0}.", criteriaString);
             return criteriaString;
+        }
+
+        // criterion values: decoded, dynamic values (e.g. %NOW%) resolved by the field's value set,
+        // and for a LIKE operator (autoQuote) the wildcards the user typed quoted to match literally
+        private string[] getValueStrings(string viewID, Criterion criterion, string connStr, bool autoQuote)
+        {
+            string[] valueArray = criterion.GetValues();
+
+            string strControlType = m_uiMetaQuery.GetControlTypeByParaName(viewID, criterion.FieldId);
+            string strValueSetId = m_uiMetaQuery.GetValueSetIdByControlType(strControlType);
+
+            for (int i = 0; i < valueArray.Length; i++)
+            {
+                string strValue = valueArray[i];
+
+                if (strValue.Contains("%") && strValueSetId != string.Empty)
+                {
+                    strValue = m_uiMetaQuery.GetDynamicValue(strValueSetId, strValue, connStr);
+                }
+
+                if (autoQuote && strValue == valueArray[i])
+                {
+                    strValue = OperatorInfo.QuoteLikeWildcards(strValue);
+                }
+
+                valueArray[i] = strValue;
+            }
+
+            return valueArray;
         }
 
         // operator operand
