@@ -6,10 +6,7 @@ using System.DirectoryServices;
 using System.Security.Principal;
 using System.Data.SqlClient;
 using Nini.Config;
-using AlmeZo.CALLEDOR.Utilities.Log;
-using AlmeZo.CALLEDOR.Utilities.WebUtilities.DB;
 using AlmeZo.CALLEDOR.Utilities.DB;
-using AlmeZo.CALLEDOR.Utilities.WebUtilities.Platform;
 using log4net;
 
 namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ADServices

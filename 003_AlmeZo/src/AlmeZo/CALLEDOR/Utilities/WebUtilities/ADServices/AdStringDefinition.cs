@@ -1,9 +1,6 @@
 using System;
 using System.Data.SqlClient;
-using AlmeZo.CALLEDOR.Utilities.Platform;
-using AlmeZo.CALLEDOR.Utilities.Log;
 using AlmeZo.CALLEDOR.Utilities.DB;
-using AlmeZo.CALLEDOR.Utilities.WebUtilities.DB;
 namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ADServices
 {
     /// <summary>

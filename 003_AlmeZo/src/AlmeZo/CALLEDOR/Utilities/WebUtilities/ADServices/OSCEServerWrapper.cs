@@ -196,7 +196,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ADServices
                     {
                         if (myResp.StatusCode == HttpStatusCode.OK &&
                             myResp.Cookies["key"] != null &&
-                            myResp.Cookies["key"].ToString() != string.Empty)
+                            myResp.Cookies["key"].Value != string.Empty)
                             loggedIn_ = true;
                         else
                             loggedIn_ = false;
@@ -237,7 +237,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ADServices
                 }
 
                 //Server Type - OSCE 
-                if ( strVersion.CompareTo("10.5") < 0)
+                if (OSCEVersion.Parse(strVersion).CompareTo(10, 5) < 0)
                     return false;
 
                 m_logger.DebugFormat("__OSCE__: Check version over. Version = {0}.", strVersion);
