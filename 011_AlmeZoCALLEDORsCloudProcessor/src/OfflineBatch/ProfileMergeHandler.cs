@@ -93,11 +93,7 @@ namespace AlmeZo.CALLEDOR.sCloudProcessor.OfflineBatch
 
         private static string m_strInstallPath = "";
 
-        /// <summary>
-        /// This starts as "en_US", never as empty, so the registry lookup below never runs unless
-        /// something clears it.
-        /// </summary>
-        private static string m_strCMLanguage = "en_US";
+        private static string m_strCMLanguage = "";
 
         /* The DB Connection Pool */
         private static IConnectionPool m_dbConnPool;
@@ -273,7 +269,7 @@ namespace AlmeZo.CALLEDOR.sCloudProcessor.OfflineBatch
             {
 
 
-                string strExtractDirName = string.Format("{0}TempProfiles\\{1}", m_strInstallPath, strDestFileName);
+                string strExtractDirName = Path.Combine(m_strInstallPath + "TempProfiles", strDestFileName);
                 m_log.DebugFormat("The extract Name is : {0}", strExtractDirName);
 
                 string strFileShortname = Path.GetFileName(entry.Name);
@@ -421,8 +417,8 @@ namespace AlmeZo.CALLEDOR.sCloudProcessor.OfflineBatch
                     strSubFolder = GetProMenLanString(xmlDoc, out tempLang);
 
                     // Set the target directory
-                    strProPath = string.Format("{0}ProductClass\\{1}", m_strInstallPath, strProduct);
-                    strDestFolder = string.Format("{0}ProductClass\\{1}\\{2}", m_strInstallPath, strProduct, strSubFolder);
+                    strProPath = Path.Combine(m_strInstallPath + "ProductClass", strProduct);
+                    strDestFolder = Path.Combine(m_strInstallPath + "ProductClass", strProduct, strSubFolder);
                     m_log.DebugFormat("Product : {0}, SubFolder:{1}", strProduct, strSubFolder);
                     string strProductClassPath = string.Format("{0}ProductClass", m_strInstallPath);
                     // Type and the version attributes come from the uploaded XML, so a value like
@@ -528,7 +524,7 @@ namespace AlmeZo.CALLEDOR.sCloudProcessor.OfflineBatch
                     File.SetAttributes(strDestFile, FileAttributes.Normal);
                     File.Delete(strDestFile);
                 }
-                fileInfo.MoveTo(string.Format("{0}\\{1}", strBackupPath, fileInfo.Name));
+                fileInfo.MoveTo(Path.Combine(strBackupPath, fileInfo.Name));
             }
         }
         /// <summary>

@@ -16,7 +16,6 @@ using log4net;
 using CurlSharp;
 
 using AlmeZo.CALLEDOR.Utilities.DB;
-using AlmeZo.CALLEDOR.Utilities.Logging;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities.SuspiciousObjectsModule;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities.XmlUtility;
 
@@ -890,7 +889,7 @@ namespace AlmeZo.CALLEDOR.sCloudProcessor.OfflineBatch
             m_log.DebugFormat("[SyncSo_Pull]: compoased m_strHubRestfulUri = {0}", m_strHubRestfulUri);
             // Each pass reloads the last query ID from the configuration file, which
             // AnalyzeXmlandForwardToCgiDelegate wrote after the previous page. Pages continue for
-            // as long as the MCP parser reports more.
+            // as long as a page succeeds and the MCP parser reports more.
             do
             {
                 // We don't want to reset m_strLastQueryId here, it may cause malicious URL re-deliver to edge and CB-CM
@@ -900,7 +899,7 @@ namespace AlmeZo.CALLEDOR.sCloudProcessor.OfflineBatch
 
                 // 2015.11.21: Be sure that the configuration is updated by UI process.
                 System.Threading.Thread.Sleep(1000);     
-            } while (m_mcpBlackList.HasMoreReport == true);
+            } while (bRet && m_mcpBlackList.HasMoreReport == true);
 
             ///////////////////////////////////////////////////////////////////////////////
             // sync whitelist
@@ -965,7 +964,7 @@ namespace AlmeZo.CALLEDOR.sCloudProcessor.OfflineBatch
                 System.Threading.Thread.Sleep(1000);     
             } while (retVal.bExecuteResult && retVal.bMoreReport);
             
-            if (false == UpdateValueToXml("m_iCalledorSoDist_edgeWhitelistLastReceivedVersion", strWLVersionInHub))
+            if (retVal.bExecuteResult && false == UpdateValueToXml("m_iCalledorSoDist_edgeWhitelistLastReceivedVersion", strWLVersionInHub))
             {
                 m_log.ErrorFormat("[SyncSo_Pull]: Failed to update m_iCalledorSoDist_edgeWhitelistLastReceivedVersion !!");
                 return false;

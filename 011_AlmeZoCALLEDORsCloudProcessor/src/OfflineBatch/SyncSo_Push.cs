@@ -34,7 +34,7 @@ namespace AlmeZo.CALLEDOR.sCloudProcessor.OfflineBatch
         /// Starts as a relative suffix. GetATSEPath prepends the working directory, so calling it
         /// twice would double the prefix.
         /// </summary>
-        private static string strPath = "\\ATSE";
+        private static string strPath = Path.DirectorySeparatorChar + "ATSE";
         private static string m_strIsATSEEnable = string.Empty;
 
         ///Obtain SystemConfig.xml value
@@ -617,11 +617,11 @@ namespace AlmeZo.CALLEDOR.sCloudProcessor.OfflineBatch
                         {
                             m_log.DebugFormat("__StartToImportATSEFile__: File name:{0}", file.ToString());
 
+                            strSHA1 = strFilterCRC = String.Empty;
                             if (File.Exists(file) && ATSEWrapper.ScanFile(engineHandle, file) >= 0)
                             {
-                                // The values come from the callback during ScanFile. If no SHA1
-                                // fragment was seen, the previous file's values are still in
-                                // place.
+                                // The values come from the callback during ScanFile; they stay
+                                // empty if no SHA1 fragment was seen.
                                 m_log.DebugFormat("__StartToImportATSEFile__: SHA1 for upload SO = {0}, filterCRC = {1}",strSHA1.ToUpper(),strFilterCRC);
                                 using (IAutoConn dbAutoConn = m_dbConnPool.GetConnection())
                                 {
