@@ -3,7 +3,6 @@ using System.Reflection;
 using System.Threading;
 using AlmeZo.CALLEDOR.JobEngine;
 using AlmeZo.CALLEDOR.Utilities;
-using AlmeZo.CALLEDOR.Transaction;
 using System.IO;
 using AlmeZo.CALLEDOR.sCloudProcessor.OfflineBatch;
 

@@ -89,11 +89,9 @@ namespace AlmeZo.CALLEDOR.sCloudProcessor
                                 "DbPoolMax",
                                 200);
 
-            // This reads the same "DbPoolMax" value as pool_max, so the default of 50 applies only
-            // when that value is absent.
             int pool_critical_min = (int)CALLEDORRegistry.GetValue(
                                 @"\Package\CALLEDOR\LogProcessor",
-                                "DbPoolMax",
+                                "DbPoolCriticalMin",
                                 50);
 
             Logger.Instance.Debug(String.Format("WEB_APP_VIRTUAL_PATH : [{0}], SYSTEM_DATABASE_CONNECTION_STRING : [{1}]", 

@@ -5,7 +5,6 @@ using System.Threading;
 using log4net;
 
 using AlmeZo.CALLEDOR.Utilities.DB;
-using AlmeZo.CALLEDOR.Utilities.Threading;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities.XmlUtility;
 
 namespace AlmeZo.CALLEDOR.sCloudProcessor
@@ -20,8 +19,6 @@ namespace AlmeZo.CALLEDOR.sCloudProcessor
     using AlmeZo.CALLEDOR.Utilities.PolicyDatabaseCommonUtility;
     using AlmeZo.CALLEDOR.Utilities.PolicyDatabaseWrapper;
     using AlmeZo.CALLEDOR.Utilities.WebUtilities;
-    using AlmeZo.CALLEDOR.Utilities.WebUtilities.JsonObject;
-    using AlmeZo.CALLEDOR.Utilities.WebUtilities.JsonObject.PolicyLogJsonObject;
     using AlmeZo.CALLEDOR.Utilities.WebUtilities.XmlUtility;
     using AlmeZo.CALLEDOR.sCloudProcessor.CommandTask;
     using AlmeZo.CALLEDOR.sCloudProcessor.CommonSender;

@@ -8,14 +8,9 @@ using System.Security.Cryptography;
 
 using log4net;
 
-using AlmeZo.CALLEDOR.Utilities.Wrapper.MCPWrapper;
-
 using AlmeZo.CALLEDOR.Utilities.DB;
 using AlmeZo.CALLEDOR.Utilities.PolicyDatabaseCommonUtility;
-using AlmeZo.CALLEDOR.Utilities.PolicyDatabaseUtility;
-using AlmeZo.CALLEDOR.Utilities.WebUtilities.Conversion;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities.XmlUtility;
-using AlmeZo.CALLEDOR.Utilities.WebUtilities.Utility;
 
 namespace AlmeZo.CALLEDOR.sCloudProcessor.CommandTask
 {

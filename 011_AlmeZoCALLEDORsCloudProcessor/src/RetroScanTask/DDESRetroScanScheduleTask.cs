@@ -81,9 +81,8 @@ namespace AlmeZo.CALLEDOR.sCloudProcessor.RetroScanTask
 					//  Generate retrospection request JSON
 					GenerateRetroScanRequestJSON(connectionStr, dtTask, ref requestJSON, ref trigger_source, ref batch_id);
 
-					// GenerateRetroScanRequestJSON sets batch_id to zero on failure, or lowers it
-					// to a row index when the size limit truncates the list, so it is checked
-					// again here.
+					// GenerateRetroScanRequestJSON sets batch_id to zero on failure, so it is
+					// checked again here.
 					if (batch_id > 0 && !string.IsNullOrEmpty(requestJSON))
                     {
 						//  Add the scan task to the database.
@@ -231,12 +230,7 @@ namespace AlmeZo.CALLEDOR.sCloudProcessor.RetroScanTask
 					// 10 and lengths 4, 4 and 4, the third row brings the total to 12, so the loop
 					// stops with only rows 0 and 1 included.
 					if (nCnt > m_max_scancriteria)
-					{
-						// The row index replaces the batch id that was returned by the queue
-						// query, and that index is later passed to the delete procedure.
-						batchID = el;
 						break;
-					}
 
 					// Single quotes are doubled so that criteria containing apostrophes do not
 					// break the DataTable.Select expression.
