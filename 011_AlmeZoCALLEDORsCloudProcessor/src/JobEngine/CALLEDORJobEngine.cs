@@ -51,7 +51,16 @@ namespace AlmeZo.CALLEDOR.JobEngine
         /// <summary>
         /// The fixed jobs of sCloudProcessor; the offline-batch jobs are registered here.
         /// </summary>
-        public static readonly ScheduleJobSetting sCloudScheduleJobSetting = new ScheduleJobSetting("sCloudProcessor");
+        public static readonly ScheduleJobSetting sCloudScheduleJobSetting = new ScheduleJobSetting("sCloudProcessor",
+            // Offline batch: suspicious-object sync with the hub, scan-engine import and profile
+            // merge every minute; the global retro scan every 10 minutes, well inside the daily
+            // resync its task forces.
+            new ScheduleJobEntry("SyncSo_Pull", "AlmeZo.CALLEDOR.sCloudProcessor.OfflineBatch::SyncSo_Pull.StartToPull", 60),
+            new ScheduleJobEntry("SyncSo_Push", "AlmeZo.CALLEDOR.sCloudProcessor.OfflineBatch::SyncSo_Push.StartToPush", 60),
+            new ScheduleJobEntry("SyncSo_ImportATSEFile", "AlmeZo.CALLEDOR.sCloudProcessor.OfflineBatch::SyncSo_Push.StartToImportATSEFile", 60),
+            new ScheduleJobEntry("ProfileMerge", "AlmeZo.CALLEDOR.sCloudProcessor.OfflineBatch::ProfileMergeHandler.ProfileMergeTaskMonitor", 60),
+            new ScheduleJobEntry("GlobalRetroScanRequest", "AlmeZo.CALLEDOR.sCloudProcessor.RetroScanTask::GlobalRetroScanScheduleTask.SyncUserInfoAndAddGlobalScanRequest", 600),
+            new ScheduleJobEntry("GlobalRetroScanReport", "AlmeZo.CALLEDOR.sCloudProcessor.RetroScanTask::GlobalRetroScanScheduleTask.RetrieveGlobalScanReport", 600));
 
         private const int TickMs = 200;
 

@@ -20,8 +20,8 @@ namespace AlmeZo.CALLEDOR.sCloudProcessor.RetroScanTask
         /// </summary>
         private static string m_strConntion = null;
         /// <summary>
-        /// Set when the class loads, so the first forced daily sync happens about 24 hours after
-        /// process start, not at the first run.
+        /// Set when the class loads and at each sync, so a forced sync happens about 24 hours after
+        /// process start or the last sync, not at the first run.
         /// </summary>
         private static DateTime m_lastSyncDate = DateTime.Now;
         #endregion
@@ -87,6 +87,7 @@ namespace AlmeZo.CALLEDOR.sCloudProcessor.RetroScanTask
                 //the interval is bigger than one day or any server is not aggregated yet
                 if (0 == grsc.SyncAggregatedGUID())
                 {
+                    m_lastSyncDate = DateTime.Now;
                     m_log.Info("Sync global retro scan aggregated GUID successfully.");
                 }
                 else
