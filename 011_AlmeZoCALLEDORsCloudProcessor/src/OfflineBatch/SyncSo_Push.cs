@@ -11,6 +11,7 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using AlmeZo.CALLEDOR.Utilities.CommonUtility;
 using AlmeZo.CALLEDOR.Utilities.DB;
+using AlmeZo.CALLEDOR.Utilities;
 using static AlmeZo.CALLEDOR.Utilities.ATSEWrapper;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities.XmlUtility;
 using CurlSharp;
