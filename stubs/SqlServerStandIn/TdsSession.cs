@@ -352,6 +352,12 @@ namespace SqlServerStandIn
             {
                 names[i] = reader.GetName(i);
                 types[i] = MapType(reader.GetFieldType(i), schema[i], rows, i);
+                // T-SQL's COUNT is int (COUNT_BIG is bigint); MariaDB's COUNT is bigint.
+                if (types[i].Kind == Kind.Int && types[i].Size == 8 && names[i].StartsWith("COUNT(", StringComparison.OrdinalIgnoreCase))
+                {
+                    types[i] = new TdsType(Kind.Int, 4);
+                    for (int r = 0; r < rows.Count; r++) if (rows[r][i] != null) rows[r][i] = Convert.ToInt32(rows[r][i]);
+                }
                 flags[i] = (ushort)(1 | (2 << 2) | (schema[i].IsAutoIncrement == true ? 0x10 : 0));
                 if (types[i].Kind == Kind.NVarChar && !(reader.GetFieldType(i) == typeof(string)))
                     for (int r = 0; r < rows.Count; r++) if (rows[r][i] != null) rows[r][i] = TdsWriter.ToText(rows[r][i]);

@@ -3,7 +3,7 @@
 // the program's abort path (Program.Rollback) ends the process with Environment.Exit(-1).
 // Arguments: <working folder> <step>... where a step is "Method|arg|..." of Program,
 // "Class.Method|arg|..." of another class, or "dump|Field" to print a static field of Program.
-// An argument "[a,b]" is a List<string>.
+// An argument "[a,b]" is a List<string>. RUNNER_LOG=1 sends the program's log to the console.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -20,6 +20,10 @@ static class ProgramRunner
         Assembly asm = Assembly.LoadFrom(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WidgetSettingReplicator.exe"));
         Type program = asm.GetType("WidgetSettingReplicator.Program");
         Type logManager = Type.GetType("log4net.LogManager, log4net");
+        if (Environment.GetEnvironmentVariable("RUNNER_LOG") == "1")
+        {
+            Type.GetType("log4net.Config.BasicConfigurator, log4net").GetMethod("Configure", Type.EmptyTypes).Invoke(null, null);
+        }
         program.GetField("logger").SetValue(null, logManager.GetMethod("GetLogger", new Type[] { typeof(Type) }).Invoke(null, new object[] { program }));
 
         for (int i = 1; i < args.Length; i++)
