@@ -31,6 +31,7 @@ namespace SqlServerStandIn
         string _loginDatabase;
         long _tranId;
         readonly TsqlRewriter _rewriter;
+        bool _browseTable;      // SET NO_BROWSETABLE ON: result sets carry TABNAME/COLINFO
         readonly Dictionary<string, ProcInfo> _procs = new Dictionary<string, ProcInfo>(StringComparer.OrdinalIgnoreCase);
 
         public TdsSession(TcpClient client, Settings settings)
@@ -257,6 +258,8 @@ namespace SqlServerStandIn
         bool ExecuteText(string tsql, TdsWriter w, byte doneToken)
         {
             List<string> statements;
+            System.Text.RegularExpressions.Match browse = System.Text.RegularExpressions.Regex.Match(tsql, @"\bSET\s+NO_BROWSETABLE\s+(ON|OFF)\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            if (browse.Success) _browseTable = browse.Groups[1].Value.Equals("ON", StringComparison.OrdinalIgnoreCase);
             try { statements = _rewriter.Rewrite(tsql); }
             catch (Exception ex)
             {
@@ -363,6 +366,22 @@ namespace SqlServerStandIn
                     for (int r = 0; r < rows.Count; r++) if (rows[r][i] != null) rows[r][i] = TdsWriter.ToText(rows[r][i]);
             }
             w.ColMetadata(names, types, flags);
+            if (_browseTable)
+            {
+                List<string> tables = new List<string>();
+                byte[] tableNums = new byte[n];
+                bool[] keys = new bool[n];
+                string[] baseNames = new string[n];
+                for (int i = 0; i < n; i++)
+                {
+                    string table = schema[i].BaseTableName;
+                    if (!string.IsNullOrEmpty(table) && !tables.Contains(table)) tables.Add(table);
+                    tableNums[i] = (byte)(string.IsNullOrEmpty(table) ? 0 : tables.IndexOf(table) + 1);
+                    keys[i] = schema[i].IsKey == true;
+                    baseNames[i] = string.IsNullOrEmpty(schema[i].BaseColumnName) ? names[i] : schema[i].BaseColumnName;
+                }
+                w.BrowseInfo(tables, tableNums, keys, names, baseNames);
+            }
             foreach (object[] row in rows) w.Row(types, row);
             return rows.Count;
         }

@@ -2,7 +2,9 @@
 // RETURNSTATUS, RETURNVALUE, LOGINACK) that SqlClient and FreeTDS read.
 using System;
 using System.Data.SqlTypes;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 
 namespace SqlServerStandIn
@@ -133,6 +135,27 @@ namespace SqlServerStandIn
                 string name = names[i] ?? "";
                 if (name.Length > 128) name = name.Substring(0, 128);
                 BVarChar(name);
+            }
+        }
+
+        /// <summary>
+        /// Browse-mode info after COLMETADATA (SET NO_BROWSETABLE ON, as SqlClient sends for
+        /// CommandBehavior.KeyInfo and SqlCommandBuilder): TABNAME, then COLINFO with each column's
+        /// table (1-based, 0 = expression), key flag and base name.
+        /// </summary>
+        public void BrowseInfo(List<string> tables, byte[] tableNums, bool[] keys, string[] names, string[] baseNames)
+        {
+            Byte(0xA4); UShort(tables.Sum(t => 3 + 2 * t.Length));
+            foreach (string t in tables) { Byte(1); UsVarChar(t); }
+            int length = 0;
+            for (int i = 0; i < names.Length; i++) length += 3 + (baseNames[i] != names[i] ? 1 + 2 * baseNames[i].Length : 0);
+            Byte(0xA5); UShort(length);
+            for (int i = 0; i < names.Length; i++)
+            {
+                bool different = baseNames[i] != names[i];
+                Byte((byte)(i + 1)); Byte(tableNums[i]);
+                Byte((byte)((tableNums[i] == 0 ? 0x04 : 0) | (keys[i] ? 0x08 : 0) | (different ? 0x20 : 0)));
+                if (different) BVarChar(baseNames[i]);
             }
         }
 
