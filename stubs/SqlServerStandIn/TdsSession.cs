@@ -459,6 +459,7 @@ namespace SqlServerStandIn
                     cmd.Parameters.AddWithValue("@__p" + i, value ?? DBNull.Value);
                 }
                 cmd.CommandText = sb.ToString();
+                Log("set: " + string.Join(", ", list.Select(v => v.Key + "=" + (v.Value.Value == null ? "NULL" : TdsWriter.ToText(v.Value.Value)))));
                 try { cmd.ExecuteNonQuery(); return true; }
                 catch (MySqlException ex) { WriteError(ex, w, TdsWriter.DONEINPROC); return false; }
             }
@@ -479,13 +480,42 @@ namespace SqlServerStandIn
             }
             string stmt = (string)ps[0].Value;
             List<KeyValuePair<int, RpcParam>> values = new List<KeyValuePair<int, RpcParam>>();
-            for (int i = 2; i < ps.Count; i++) values.Add(new KeyValuePair<int, RpcParam>(i, ps[i]));
+            List<string> declared = ps.Count > 1 ? DeclaredNames(ps[1].Value as string) : new List<string>();
+            for (int i = 2; i < ps.Count; i++)
+            {
+                // values may come unnamed (FreeTDS): they take the declared names in order
+                if (string.IsNullOrEmpty(ps[i].Name) && i - 2 < declared.Count) ps[i].Name = declared[i - 2];
+                values.Add(new KeyValuePair<int, RpcParam>(i, ps[i]));
+            }
             if (!SetVariables(values.Where(p => !string.IsNullOrEmpty(p.Value.Name)).Select(p => new KeyValuePair<string, RpcParam>(VarName(p.Value.Name), p.Value)), w))
                 return false;
             if (!ExecuteText(stmt, w, TdsWriter.DONEINPROC)) return false;
             w.ReturnStatus(0);
             return ReturnOutputs(values.Where(p => p.Value.IsOutput && !string.IsNullOrEmpty(p.Value.Name))
                 .Select(p => new KeyValuePair<int, RpcParam>(p.Key, p.Value)).ToList(), null, w);
+        }
+
+        /// <summary>The parameter names of an sp_executesql declaration ("@a int, @b nvarchar(10) OUTPUT").</summary>
+        static List<string> DeclaredNames(string declaration)
+        {
+            List<string> names = new List<string>();
+            if (string.IsNullOrEmpty(declaration)) return names;
+            int depth = 0, start = 0;
+            for (int i = 0; i <= declaration.Length; i++)
+            {
+                char c = i < declaration.Length ? declaration[i] : ',';
+                if (c == '(') depth++;
+                else if (c == ')') depth--;
+                else if (c == ',' && depth == 0)
+                {
+                    string part = declaration.Substring(start, i - start).Trim();
+                    int end = 0;
+                    while (end < part.Length && !char.IsWhiteSpace(part[end])) end++;
+                    if (part.StartsWith("@")) names.Add(part.Substring(0, end));
+                    start = i + 1;
+                }
+            }
+            return names;
         }
 
         /// <summary>Reads the output parameters' user variables and sends them as RETURNVALUE tokens.</summary>

@@ -2,6 +2,8 @@ using System;
 using System.Data;
 using System.Data.SqlClient;
 using System.IO;
+using AlmeZo.CALLEDOR.Utilities.Configuration;
+using AlmeZo.CALLEDOR.Utilities.WebUtilities;
 
 namespace Backend.Tests
 {
@@ -45,6 +47,37 @@ namespace Backend.Tests
                 if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("ODBCINI")))
                     Environment.SetEnvironmentVariable("ODBCINI", Path.Combine(odbcDir, "odbc.ini"));
                 return string.Format("DSN={0};UID=sa;PWD={1}", Dsn, Password);
+            }
+        }
+
+        static readonly object s_webConfigLock = new object();
+
+        /// <summary>
+        /// The web application's connection string reader the programs use (db_CMConnectionString of
+        /// &lt;product home&gt;/WebUI/WebApp/Web.Config, encrypted), pointed at the stand-in. With no
+        /// HomeDirectory in the registry the product home is the test folder; the file is written there.
+        /// </summary>
+        public static IConnectionString WebApp
+        {
+            get
+            {
+                SystemConnectionStrings reader = new SystemConnectionStrings("/WebApp", "db_CMConnectionString");
+                lock (s_webConfigLock)
+                {
+                    string file = reader.ConfigFile;
+                    string provider;
+                    bool current = false;
+                    try { current = File.Exists(file) && reader.GetConnectionString(out provider) == ConnectionString; }
+                    catch (Exception) { }
+                    if (!current)
+                    {
+                        Directory.CreateDirectory(Path.GetDirectoryName(file));
+                        File.WriteAllText(file, string.Format(
+                            "<configuration><connectionStrings><add name=\"db_CMConnectionString\" connectionString=\"{0}\" providerName=\"System.Data.SqlClient\" /></connectionStrings></configuration>",
+                            new EncryptDecrypt().NewEncryptStr(ConnectionString)));
+                    }
+                }
+                return reader;
             }
         }
 
