@@ -59,137 +59,197 @@ namespace SqlServerStandIn
             p.Name = BVarChar();
             byte status = Byte();
             p.IsOutput = (status & 1) != 0;
-            byte type = Byte();
-            switch (type)
+            WireType t = TypeInfo();
+            p.Type = t.Type;
+            try
             {
-                case 0x1F: p.Type = new TdsType(Kind.Int, 4); break; // NULLTYPE
-                case 0x30: p.Type = new TdsType(Kind.Int, 1); p.Value = Byte(); break;
-                case 0x32: p.Type = new TdsType(Kind.Bit); p.Value = Byte() != 0; break;
-                case 0x34: p.Type = new TdsType(Kind.Int, 2); p.Value = (short)UShort(); break;
-                case 0x38: p.Type = new TdsType(Kind.Int, 4); p.Value = Int(); break;
-                case 0x7F: p.Type = new TdsType(Kind.Int, 8); p.Value = Long(); break;
-                case 0x3B: p.Type = new TdsType(Kind.Float, 4); p.Value = BitConverter.ToSingle(Bytes(4), 0); break;
-                case 0x3E: p.Type = new TdsType(Kind.Float, 8); p.Value = BitConverter.ToDouble(Bytes(8), 0); break;
-                case 0x3D: p.Type = new TdsType(Kind.DateTime); p.Value = DateTime8(); break;
-                case 0x3A: p.Type = new TdsType(Kind.DateTime); p.Value = DateTime4(); break;
-                case 0x3C: p.Type = new TdsType(Kind.Decimal, 0, 19, 4); p.Value = Money8(); break;
-                case 0x7A: p.Type = new TdsType(Kind.Decimal, 0, 10, 4); p.Value = Int() / 10000m; break;
-                case 0x26: // INTN
-                    {
-                        int max = Byte(); int n = Byte();
-                        p.Type = new TdsType(Kind.Int, max);
-                        if (n == 1) p.Value = Byte(); else if (n == 2) p.Value = (short)UShort(); else if (n == 4) p.Value = Int(); else if (n == 8) p.Value = Long();
-                        break;
-                    }
-                case 0x68: Byte(); p.Type = new TdsType(Kind.Bit); if (Byte() != 0) p.Value = Byte() != 0; break;
-                case 0x6D: // FLTN
-                    {
-                        int max = Byte(); int n = Byte();
-                        p.Type = new TdsType(Kind.Float, max);
-                        if (n == 4) p.Value = (double)BitConverter.ToSingle(Bytes(4), 0); else if (n == 8) p.Value = BitConverter.ToDouble(Bytes(8), 0);
-                        break;
-                    }
-                case 0x6E: // MONEYN
-                    {
-                        Byte(); int n = Byte();
-                        p.Type = new TdsType(Kind.Decimal, 0, 19, 4);
-                        if (n == 4) p.Value = Int() / 10000m; else if (n == 8) p.Value = Money8();
-                        break;
-                    }
-                case 0x6F: // DATETIMN
-                    {
-                        Byte(); int n = Byte();
-                        p.Type = new TdsType(Kind.DateTime);
-                        if (n == 4) p.Value = DateTime4(); else if (n == 8) p.Value = DateTime8();
-                        break;
-                    }
-                case 0x24: // GUID
-                    {
-                        Byte(); int n = Byte();
-                        p.Type = new TdsType(Kind.Guid);
-                        if (n == 16) p.Value = new Guid(Bytes(16));
-                        break;
-                    }
-                case 0x37: case 0x3F: case 0x6A: case 0x6C: // DECIMAL/NUMERIC(N)
-                    {
-                        Byte(); byte prec = Byte(); byte scale = Byte(); int n = Byte();
-                        p.Type = new TdsType(Kind.Decimal, 0, prec, scale);
-                        if (n > 0)
-                        {
-                            bool positive = Byte() == 1;
-                            int[] data = new int[4];
-                            for (int i = 0; i < (n - 1) / 4; i++) data[i] = Int();
-                            p.Value = new SqlDecimal(prec, scale, positive, data).Value;
-                        }
-                        break;
-                    }
-                case 0x28: // DATEN
-                    {
-                        p.Type = new TdsType(Kind.DateTime);
-                        if (Byte() == 3) p.Value = new DateTime(1, 1, 1).AddDays(Days3());
-                        break;
-                    }
-                case 0x29: case 0x2A: case 0x2B: // TIMEN, DATETIME2N, DATETIMEOFFSETN
-                    {
-                        byte scale = Byte(); int n = Byte();
-                        p.Type = type == 0x29 ? new TdsType(Kind.NVarChar, 32) : new TdsType(Kind.DateTime);
-                        if (n == 0) break;
-                        int timeLen = scale <= 2 ? 3 : scale <= 4 ? 4 : 5;
-                        long t = 0;
-                        for (int i = 0; i < timeLen; i++) t |= (long)Byte() << (8 * i);
-                        for (int i = scale; i < 7; i++) t *= 10;
-                        TimeSpan time = new TimeSpan(t);
-                        if (type == 0x29) { p.Value = time.ToString(); break; }
-                        DateTime dt = new DateTime(1, 1, 1).AddDays(Days3()).Add(time);
-                        if (type == 0x2B) { short offset = (short)UShort(); dt = dt.AddMinutes(offset); }
-                        p.Value = dt;
-                        break;
-                    }
-                case 0x27: case 0x2F: case 0x25: case 0x2D: // short VARCHAR/CHAR/VARBINARY/BINARY
-                    {
-                        int max = Byte(); int n = Byte();
-                        bool text = type == 0x27 || type == 0x2F;
-                        p.Type = new TdsType(text ? Kind.NVarChar : Kind.VarBinary, text ? max * 2 : max);
-                        if (n != 0xFF) { byte[] d = Bytes(n); p.Value = text ? (object)Encoding.Latin1.GetString(d) : d; }
-                        break;
-                    }
-                case 0xA7: case 0xAF: case 0xE7: case 0xEF: case 0xA5: case 0xAD: // BIG(VAR)CHAR, N(VAR)CHAR, BIG(VAR)BINARY
-                    {
-                        int max = UShort();
-                        bool text = type != 0xA5 && type != 0xAD;
-                        bool unicode = type == 0xE7 || type == 0xEF;
-                        if (text) Bytes(5);
-                        int size = max == 0xFFFF ? -1 : (unicode || !text ? max : Math.Min(max * 2, 8000));
-                        p.Type = new TdsType(text ? Kind.NVarChar : Kind.VarBinary, size);
-                        byte[] d = max == 0xFFFF ? Plp() : ShortData();
-                        if (d != null) p.Value = !text ? d : unicode ? Encoding.Unicode.GetString(d) : (object)Encoding.Latin1.GetString(d);
-                        break;
-                    }
-                case 0x23: case 0x63: case 0x22: // TEXT, NTEXT, IMAGE
-                    {
-                        Int();
-                        if (type != 0x22) Bytes(5);
-                        p.Type = new TdsType(type == 0x22 ? Kind.VarBinary : Kind.NVarChar, -1);
-                        int n = Int();
-                        if (n >= 0)
-                        {
-                            byte[] d = Bytes(n);
-                            p.Value = type == 0x22 ? d : type == 0x63 ? Encoding.Unicode.GetString(d) : (object)Encoding.Latin1.GetString(d);
-                        }
-                        break;
-                    }
-                case 0xF1: // XML
-                    {
-                        if (Byte() != 0) { BVarChar(); BVarChar(); UsVarChar(); }
-                        p.Type = new TdsType(Kind.NVarChar, -1);
-                        byte[] d = Plp();
-                        if (d != null) p.Value = Encoding.Unicode.GetString(d);
-                        break;
-                    }
-                default:
-                    throw new NotSupportedException(string.Format("parameter {0}: TDS type 0x{1:X2} is not handled by the stand-in", p.Name, type));
+                if (t.Tds == 0x23 || t.Tds == 0x63 || t.Tds == 0x22)
+                {
+                    // in RPC parameters a text/ntext/image value has no text pointer
+                    int n = Int();
+                    byte[] d = n < 0 ? null : Bytes(n);
+                    p.Value = d == null || t.Tds == 0x22 ? (object)d : t.Tds == 0x63 ? Encoding.Unicode.GetString(d) : Encoding.Latin1.GetString(d);
+                }
+                else p.Value = Value(t);
             }
+            catch (NotSupportedException ex) { throw new NotSupportedException("parameter " + p.Name + ": " + ex.Message); }
             return p;
+        }
+
+        /// <summary>A TYPE_INFO as sent: the TDS type byte and its length, precision, scale.</summary>
+        public sealed class WireType
+        {
+            public byte Tds;
+            public int MaxLength;
+            public byte Precision, Scale;
+            public TdsType Type; // the type the stand-in answers in
+        }
+
+        public WireType TypeInfo()
+        {
+            WireType t = new WireType { Tds = Byte() };
+            switch (t.Tds)
+            {
+                case 0x1F: t.Type = new TdsType(Kind.Int, 4); break; // NULLTYPE
+                case 0x30: t.Type = new TdsType(Kind.Int, 1); break;
+                case 0x32: t.Type = new TdsType(Kind.Bit); break;
+                case 0x34: t.Type = new TdsType(Kind.Int, 2); break;
+                case 0x38: t.Type = new TdsType(Kind.Int, 4); break;
+                case 0x7F: t.Type = new TdsType(Kind.Int, 8); break;
+                case 0x3B: t.Type = new TdsType(Kind.Float, 4); break;
+                case 0x3E: t.Type = new TdsType(Kind.Float, 8); break;
+                case 0x3D: case 0x3A: t.Type = new TdsType(Kind.DateTime); break;
+                case 0x3C: t.Type = new TdsType(Kind.Decimal, 0, 19, 4); break;
+                case 0x7A: t.Type = new TdsType(Kind.Decimal, 0, 10, 4); break;
+                case 0x26: t.MaxLength = Byte(); t.Type = new TdsType(Kind.Int, t.MaxLength); break;
+                case 0x68: t.MaxLength = Byte(); t.Type = new TdsType(Kind.Bit); break;
+                case 0x6D: t.MaxLength = Byte(); t.Type = new TdsType(Kind.Float, t.MaxLength); break;
+                case 0x6E: t.MaxLength = Byte(); t.Type = new TdsType(Kind.Decimal, 0, 19, 4); break;
+                case 0x6F: t.MaxLength = Byte(); t.Type = new TdsType(Kind.DateTime); break;
+                case 0x24: t.MaxLength = Byte(); t.Type = new TdsType(Kind.Guid); break;
+                case 0x37: case 0x3F: case 0x6A: case 0x6C:
+                    t.MaxLength = Byte(); t.Precision = Byte(); t.Scale = Byte();
+                    t.Type = new TdsType(Kind.Decimal, 0, t.Precision, t.Scale);
+                    break;
+                case 0x28: t.Type = new TdsType(Kind.DateTime); break;
+                case 0x29: t.Scale = Byte(); t.Type = new TdsType(Kind.NVarChar, 32); break;
+                case 0x2A: case 0x2B: t.Scale = Byte(); t.Type = new TdsType(Kind.DateTime); break;
+                case 0x27: case 0x2F: case 0x25: case 0x2D:
+                    {
+                        t.MaxLength = Byte();
+                        bool text = t.Tds == 0x27 || t.Tds == 0x2F;
+                        t.Type = new TdsType(text ? Kind.NVarChar : Kind.VarBinary, text ? t.MaxLength * 2 : t.MaxLength);
+                        break;
+                    }
+                case 0xA7: case 0xAF: case 0xE7: case 0xEF: case 0xA5: case 0xAD:
+                    {
+                        t.MaxLength = UShort();
+                        bool text = t.Tds != 0xA5 && t.Tds != 0xAD;
+                        bool unicode = t.Tds == 0xE7 || t.Tds == 0xEF;
+                        if (text) Bytes(5);
+                        int size = t.MaxLength == 0xFFFF ? -1 : (unicode || !text ? t.MaxLength : Math.Min(t.MaxLength * 2, 8000));
+                        t.Type = new TdsType(text ? Kind.NVarChar : Kind.VarBinary, size);
+                        break;
+                    }
+                case 0x23: case 0x63: case 0x22:
+                    t.MaxLength = Int();
+                    if (t.Tds != 0x22) Bytes(5);
+                    t.Type = new TdsType(t.Tds == 0x22 ? Kind.VarBinary : Kind.NVarChar, -1);
+                    break;
+                case 0xF1:
+                    if (Byte() != 0) { BVarChar(); BVarChar(); UsVarChar(); }
+                    t.Type = new TdsType(Kind.NVarChar, -1);
+                    break;
+                default:
+                    throw new NotSupportedException(string.Format("TDS type 0x{0:X2} is not handled by the stand-in", t.Tds));
+            }
+            return t;
+        }
+
+        /// <summary>Reads a value of the given type (null for NULL).</summary>
+        public object Value(WireType t)
+        {
+            switch (t.Tds)
+            {
+                case 0x1F: return null;
+                case 0x30: return Byte();
+                case 0x32: return Byte() != 0;
+                case 0x34: return (short)UShort();
+                case 0x38: return Int();
+                case 0x7F: return Long();
+                case 0x3B: return (double)BitConverter.ToSingle(Bytes(4), 0);
+                case 0x3E: return BitConverter.ToDouble(Bytes(8), 0);
+                case 0x3D: return DateTime8();
+                case 0x3A: return DateTime4();
+                case 0x3C: return Money8();
+                case 0x7A: return Int() / 10000m;
+                case 0x26:
+                    {
+                        int n = Byte();
+                        if (n == 1) return Byte();
+                        if (n == 2) return (short)UShort();
+                        if (n == 4) return Int();
+                        if (n == 8) return Long();
+                        return null;
+                    }
+                case 0x68: return Byte() != 0 ? (object)(Byte() != 0) : null;
+                case 0x6D:
+                    {
+                        int n = Byte();
+                        if (n == 4) return (double)BitConverter.ToSingle(Bytes(4), 0);
+                        if (n == 8) return BitConverter.ToDouble(Bytes(8), 0);
+                        return null;
+                    }
+                case 0x6E:
+                    {
+                        int n = Byte();
+                        if (n == 4) return Int() / 10000m;
+                        if (n == 8) return Money8();
+                        return null;
+                    }
+                case 0x6F:
+                    {
+                        int n = Byte();
+                        if (n == 4) return DateTime4();
+                        if (n == 8) return DateTime8();
+                        return null;
+                    }
+                case 0x24: return Byte() == 16 ? (object)new Guid(Bytes(16)) : null;
+                case 0x37: case 0x3F: case 0x6A: case 0x6C:
+                    {
+                        int n = Byte();
+                        if (n == 0) return null;
+                        bool positive = Byte() == 1;
+                        byte[] mag = Bytes(n - 1);
+                        int[] data = new int[4];
+                        for (int i = 0; i < mag.Length / 4 && i < 4; i++) data[i] = BitConverter.ToInt32(mag, i * 4);
+                        return new SqlDecimal(t.Precision, t.Scale, positive, data).Value;
+                    }
+                case 0x28: return Byte() == 3 ? (object)new DateTime(1, 1, 1).AddDays(Days3()) : null;
+                case 0x29: case 0x2A: case 0x2B:
+                    {
+                        int n = Byte();
+                        if (n == 0) return null;
+                        int timeLen = t.Scale <= 2 ? 3 : t.Scale <= 4 ? 4 : 5;
+                        long ticks = 0;
+                        for (int i = 0; i < timeLen; i++) ticks |= (long)Byte() << (8 * i);
+                        for (int i = t.Scale; i < 7; i++) ticks *= 10;
+                        TimeSpan time = new TimeSpan(ticks);
+                        if (t.Tds == 0x29) return time.ToString();
+                        DateTime dt = new DateTime(1, 1, 1).AddDays(Days3()).Add(time);
+                        if (t.Tds == 0x2B) { short offset = (short)UShort(); dt = dt.AddMinutes(offset); }
+                        return dt;
+                    }
+                case 0x27: case 0x2F: case 0x25: case 0x2D:
+                    {
+                        int n = Byte();
+                        if (n == 0xFF) return null;
+                        byte[] d = Bytes(n);
+                        return t.Tds == 0x27 || t.Tds == 0x2F ? (object)Encoding.Latin1.GetString(d) : d;
+                    }
+                case 0xA7: case 0xAF: case 0xE7: case 0xEF: case 0xA5: case 0xAD:
+                    {
+                        byte[] d = t.MaxLength == 0xFFFF ? Plp() : ShortData();
+                        if (d == null) return null;
+                        if (t.Tds == 0xA5 || t.Tds == 0xAD) return d;
+                        return t.Tds == 0xE7 || t.Tds == 0xEF ? Encoding.Unicode.GetString(d) : Encoding.Latin1.GetString(d);
+                    }
+                case 0x23: case 0x63: case 0x22:
+                    {
+                        int ptr = Byte();
+                        if (ptr == 0) return null;
+                        Bytes(ptr + 8); // text pointer and timestamp
+                        int n = Int();
+                        byte[] d = Bytes(n);
+                        return t.Tds == 0x22 ? d : t.Tds == 0x63 ? Encoding.Unicode.GetString(d) : (object)Encoding.Latin1.GetString(d);
+                    }
+                case 0xF1:
+                    {
+                        byte[] d = Plp();
+                        return d == null ? null : Encoding.Unicode.GetString(d);
+                    }
+            }
+            throw new NotSupportedException(string.Format("TDS type 0x{0:X2} is not handled by the stand-in", t.Tds));
         }
 
         byte[] ShortData()

@@ -30,6 +30,8 @@ namespace SqlServerStandIn
         MySqlConnection _db;
         string _loginDatabase;
         long _tranId;
+        bool _fmtOnly, _browse;
+        BulkLoad _pendingBulk;
         readonly TsqlRewriter _rewriter;
         readonly Dictionary<string, ProcInfo> _procs = new Dictionary<string, ProcInfo>(StringComparer.OrdinalIgnoreCase);
 
@@ -248,6 +250,16 @@ namespace SqlServerStandIn
             if (_tdsVersion >= 0x72000000 && payload.Length >= 4 && BitConverter.ToInt32(payload, 0) <= payload.Length) r.AllHeaders();
             string text = Encoding.Unicode.GetString(payload, r.Pos, payload.Length - r.Pos);
             TdsWriter w = new TdsWriter();
+            BulkLoad bulk = BulkLoad.Parse(text);
+            if (bulk != null)
+            {
+                // SqlBulkCopy: the rows follow in a BULKLOAD message
+                Log("bulk: " + text);
+                _pendingBulk = bulk;
+                w.Done(TdsWriter.DONE, TdsWriter.DoneFinal, 0, 0);
+                Send(w);
+                return;
+            }
             bool ok = ExecuteText(text, w, TdsWriter.DONE);
             w.Done(TdsWriter.DONE, ok ? TdsWriter.DoneFinal : TdsWriter.DoneError, 0, 0);
             Send(w);
@@ -273,6 +285,17 @@ namespace SqlServerStandIn
         /// <summary>Runs one MariaDB statement (or several, separated by ';') and writes its results.</summary>
         bool Run(string sql, TdsWriter w, byte doneToken)
         {
+            if (sql.StartsWith(TsqlRewriter.Directive))
+            {
+                // SET FMTONLY / NO_BROWSETABLE ON|OFF
+                string[] parts = sql.Substring(TsqlRewriter.Directive.Length).Split(' ');
+                bool on = parts.Length > 1 && parts[1] == "ON";
+                if (parts[0] == "FMTONLY") _fmtOnly = on; else _browse = on;
+                return true;
+            }
+            bool isSelect = sql.TrimStart().StartsWith("SELECT", StringComparison.OrdinalIgnoreCase)
+                || sql.TrimStart().StartsWith("(", StringComparison.Ordinal);
+            if (_fmtOnly && !isSelect) return true; // metadata only: nothing else runs
             Log("sql: " + (sql.Length > 800 ? sql.Substring(0, 800) + "…" : sql));
             try
             {
@@ -284,7 +307,7 @@ namespace SqlServerStandIn
                     {
                         if (reader.FieldCount > 0)
                         {
-                            int rows = WriteResultSet(reader, w);
+                            int rows = WriteResultSet(reader, w, _fmtOnly, _browse);
                             w.Done(doneToken, (ushort)(TdsWriter.DoneMore | TdsWriter.DoneCount), TdsWriter.CmdSelect, rows);
                         }
                         else
@@ -300,6 +323,7 @@ namespace SqlServerStandIn
             }
             catch (MySqlException ex)
             {
+                if (ex.Number == 1065) return true; // only comments: nothing to run
                 WriteError(ex, w, doneToken);
                 return false;
             }
@@ -334,12 +358,12 @@ namespace SqlServerStandIn
             }
         }
 
-        int WriteResultSet(MySqlDataReader reader, TdsWriter w)
+        int WriteResultSet(MySqlDataReader reader, TdsWriter w, bool metadataOnly, bool keyInfo)
         {
             int n = reader.FieldCount;
             var schema = reader.GetColumnSchema();
             List<object[]> rows = new List<object[]>();
-            while (reader.Read())
+            while (!metadataOnly && reader.Read())
             {
                 object[] values = new object[n];
                 for (int i = 0; i < n; i++) values[i] = reader.IsDBNull(i) ? null : reader.GetValue(i);
@@ -357,8 +381,35 @@ namespace SqlServerStandIn
                     for (int r = 0; r < rows.Count; r++) if (rows[r][i] != null) rows[r][i] = TdsWriter.ToText(rows[r][i]);
             }
             w.ColMetadata(names, types, flags);
+            if (keyInfo) WriteKeyInfo(schema, names, w);
             foreach (object[] row in rows) w.Row(types, row);
             return rows.Count;
+        }
+
+        /// <summary>TABNAME and COLINFO: each column's base table, base column and key flag.</summary>
+        static void WriteKeyInfo(System.Collections.ObjectModel.ReadOnlyCollection<System.Data.Common.DbColumn> schema, string[] names, TdsWriter w)
+        {
+            List<string> tables = new List<string>();
+            foreach (var col in schema)
+                if (!string.IsNullOrEmpty(col.BaseTableName) && !tables.Contains(col.BaseTableName)) tables.Add(col.BaseTableName);
+            TdsWriter body = new TdsWriter();
+            foreach (string table in tables) { body.Byte(1); body.UsVarChar(table); }
+            byte[] tab = body.ToArray();
+            w.Byte(0xA4); w.UShort(tab.Length); w.Bytes(tab);
+
+            body = new TdsWriter();
+            for (int i = 0; i < schema.Count; i++)
+            {
+                var col = schema[i];
+                int table = string.IsNullOrEmpty(col.BaseTableName) ? 0 : tables.IndexOf(col.BaseTableName) + 1;
+                string baseName = col.BaseColumnName;
+                bool different = table != 0 && !string.IsNullOrEmpty(baseName) && baseName != names[i];
+                byte status = (byte)((table == 0 ? 0x04 : 0) | (col.IsKey == true ? 0x08 : 0) | (different ? 0x20 : 0));
+                body.Byte((byte)(i + 1)); body.Byte((byte)table); body.Byte(status);
+                if (different) body.BVarChar(baseName);
+            }
+            byte[] info = body.ToArray();
+            w.Byte(0xA5); w.UShort(info.Length); w.Bytes(info);
         }
 
         static TdsType MapType(Type t, System.Data.Common.DbColumn col, List<object[]> rows, int i)
@@ -691,8 +742,25 @@ namespace SqlServerStandIn
         void Bulk(byte[] payload)
         {
             TdsWriter w = new TdsWriter();
-            w.Error(4804, 1, 16, "The stand-in does not take bulk load data yet.");
-            w.Done(TdsWriter.DONE, TdsWriter.DoneError, 0, 0);
+            BulkLoad bulk = _pendingBulk;
+            _pendingBulk = null;
+            try
+            {
+                if (bulk == null) throw new InvalidOperationException("no insert bulk statement came before the bulk load data");
+                int rows = bulk.Load(payload, _db);
+                Log("bulk: " + rows + " rows into " + bulk.Table);
+                w.Done(TdsWriter.DONE, TdsWriter.DoneCount, TdsWriter.CmdInsert, rows);
+            }
+            catch (MySqlException ex)
+            {
+                WriteError(ex, w, TdsWriter.DONE);
+                w.Done(TdsWriter.DONE, TdsWriter.DoneError, 0, 0);
+            }
+            catch (Exception ex) when (ex is InvalidOperationException || ex is NotSupportedException || ex is IndexOutOfRangeException)
+            {
+                w.Error(4804, 1, 16, "Bulk load: " + ex.Message);
+                w.Done(TdsWriter.DONE, TdsWriter.DoneError, 0, 0);
+            }
             Send(w);
         }
 

@@ -69,6 +69,9 @@ namespace SqlServerStandIn
             { "@@VERSION", "VERSION()" }, { "@@TRANCOUNT", "@@in_transaction" }, { "@@ERROR", "0" },
         };
 
+        /// <summary>Statements starting with this are session settings for the stand-in itself.</summary>
+        public const string Directive = "--standin ";
+
         readonly Func<string, ProcInfo> _procLookup;
         int _tempCounter;
 
@@ -194,6 +197,14 @@ namespace SqlServerStandIn
         {
             StringBuilder sb = new StringBuilder();
             List<string> before = new List<string>();
+            // ends the statement so far (statements that T-SQL runs one after another without ';')
+            Action flush = () =>
+            {
+                output.AddRange(before);
+                output.Add(sb.ToString());
+                before.Clear();
+                sb.Clear();
+            };
             // pending LIMITs: (paren depth, limit text)
             List<KeyValuePair<int, string>> limits = new List<KeyValuePair<int, string>>();
             int depth = 0;
@@ -295,6 +306,11 @@ namespace SqlServerStandIn
                         if (next.Is("IDENTITY_INSERT")) v = Next(toks, v); // SET IDENTITY_INSERT table ON
                         if (next.Is("IMPLICIT_TRANSACTIONS"))
                             sb.Append(At(toks, v).Is("ON") ? "SET autocommit=0;" : "SET autocommit=1;");
+                        if (next.Is("FMTONLY") || next.Is("NO_BROWSETABLE"))
+                        {
+                            flush();
+                            output.Add(Directive + next.Text.ToUpperInvariant() + " " + At(toks, v).Text.ToUpperInvariant());
+                        }
                         i = v;
                         continue;
                     }
@@ -302,7 +318,9 @@ namespace SqlServerStandIn
                     // EXEC proc args -> CALL proc(args)
                     if ((t.Is("EXEC") || t.Is("EXECUTE")) && depth == 0 && !next.IsP("("))
                     {
+                        flush();
                         i = RewriteExec(toks, i, sb);
+                        flush();
                         continue;
                     }
 
@@ -400,7 +418,8 @@ namespace SqlServerStandIn
                 resultVar = At(toks, k).Text;
                 k = Next(toks, Next(toks, k));
             }
-            // procedure name: a.b.c, keep the last part
+            // procedure name: a.b.c or ..c, keep the last part
+            while (At(toks, k).IsP(".")) k = Next(toks, k);
             string procName = At(toks, k).Text;
             Tok procTok = At(toks, k);
             while (At(toks, Next(toks, k)).IsP("."))
@@ -474,7 +493,6 @@ namespace SqlServerStandIn
             foreach (string s in pre) sb.Append(s).Append("; ");
             sb.Append("CALL ").Append(Render(procTok)).Append('(').Append(string.Join(", ", callArgs)).Append(')');
             foreach (string s in post) sb.Append("; ").Append(s);
-            if (Next(toks, last) < toks.Count) sb.Append(';');
             return last;
         }
 
