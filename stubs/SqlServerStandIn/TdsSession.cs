@@ -56,14 +56,30 @@ namespace SqlServerStandIn
                     byte[] payload = ReadMessage(out type, out status);
                     if (payload == null) break;
                     if ((status & 0x08) != 0 || (status & 0x10) != 0) ResetConnection((status & 0x10) != 0);
+                    try
+                    {
+                        switch (type)
+                        {
+                            case PRELOGIN: PreLogin(); continue;
+                            case LOGIN7: if (!Login(payload)) return; continue;
+                            case SQLBATCH: Batch(payload); continue;
+                            case RPC: Rpc(payload); continue;
+                            case TRANSMGR: TransactionManager(payload); continue;
+                            case BULKLOAD: Bulk(payload); continue;
+                        }
+                    }
+                    catch (Exception ex) when (!(ex is IOException) && _db != null)
+                    {
+                        // a request the stand-in could not carry out: an error for this request only
+                        Log("request failed: " + ex);
+                        TdsWriter err = new TdsWriter();
+                        err.Error(50000, 1, 16, "SQL Server stand-in: " + ex.Message);
+                        err.Done(TdsWriter.DONE, TdsWriter.DoneError, 0, 0);
+                        Send(err);
+                        continue;
+                    }
                     switch (type)
                     {
-                        case PRELOGIN: PreLogin(); break;
-                        case LOGIN7: if (!Login(payload)) return; break;
-                        case SQLBATCH: Batch(payload); break;
-                        case RPC: Rpc(payload); break;
-                        case TRANSMGR: TransactionManager(payload); break;
-                        case BULKLOAD: Bulk(payload); break;
                         case ATTENTION:
                             {
                                 TdsWriter w = new TdsWriter();
@@ -296,6 +312,12 @@ namespace SqlServerStandIn
             bool isSelect = sql.TrimStart().StartsWith("SELECT", StringComparison.OrdinalIgnoreCase)
                 || sql.TrimStart().StartsWith("(", StringComparison.Ordinal);
             if (_fmtOnly && !isSelect) return true; // metadata only: nothing else runs
+            // TOP (@n): MariaDB takes no variable in LIMIT, so the variable's value goes in
+            sql = System.Text.RegularExpressions.Regex.Replace(sql, @"\bLIMIT\s+(@\w+)", m =>
+            {
+                object v = Scalar("SELECT " + m.Groups[1].Value);
+                return "LIMIT " + (v == null || v is DBNull ? "18446744073709551615" : Convert.ToInt64(v).ToString());
+            });
             Log("sql: " + (sql.Length > 800 ? sql.Substring(0, 800) + "…" : sql));
             try
             {
@@ -305,7 +327,11 @@ namespace SqlServerStandIn
                     int affectedBefore = 0;
                     do
                     {
-                        if (reader.FieldCount > 0)
+                        if (reader.FieldCount > 0 && sql.StartsWith(TsqlRewriter.NoResult))
+                        {
+                            while (reader.Read()) { }
+                        }
+                        else if (reader.FieldCount > 0)
                         {
                             int rows = WriteResultSet(reader, w, _fmtOnly, _browse);
                             w.Done(doneToken, (ushort)(TdsWriter.DoneMore | TdsWriter.DoneCount), TdsWriter.CmdSelect, rows);

@@ -72,6 +72,9 @@ namespace SqlServerStandIn
         /// <summary>Statements starting with this are session settings for the stand-in itself.</summary>
         public const string Directive = "--standin ";
 
+        /// <summary>Marks a statement whose rows the client must not see (T-SQL's SELECT @x = ...).</summary>
+        public const string NoResult = "/*standin:noresult*/ ";
+
         readonly Func<string, ProcInfo> _procLookup;
         int _tempCounter;
 
@@ -183,7 +186,7 @@ namespace SqlServerStandIn
             return toks.Count;
         }
 
-        Tok At(List<Tok> toks, int i) { return i < toks.Count ? toks[i] : new Tok(T.Space, ""); }
+        Tok At(List<Tok> toks, int i) { return i >= 0 && i < toks.Count ? toks[i] : new Tok(T.Space, ""); }
 
         int Prev(List<Tok> toks, int i)
         {
@@ -197,18 +200,25 @@ namespace SqlServerStandIn
         {
             StringBuilder sb = new StringBuilder();
             List<string> before = new List<string>();
+            string stmtKind = null; // first word of the statement being built
+            bool stmtHasRows = false; // an INSERT has its SELECT or VALUES already
+            bool assigns = false; // SELECT @x = ...: T-SQL returns no rows for it
             // ends the statement so far (statements that T-SQL runs one after another without ';')
             Action flush = () =>
             {
                 output.AddRange(before);
-                output.Add(sb.ToString());
+                output.Add((assigns ? NoResult : "") + sb.ToString());
                 before.Clear();
                 sb.Clear();
+                stmtKind = null;
+                stmtHasRows = false;
+                assigns = false;
             };
             // pending LIMITs: (paren depth, limit text)
             List<KeyValuePair<int, string>> limits = new List<KeyValuePair<int, string>>();
             int depth = 0;
             bool pendingIsSelect = false;
+            HashSet<int> selectList = new HashSet<int>(); // depths at which a SELECT list is open
 
             for (int i = 0; i <= toks.Count; i++)
             {
@@ -227,7 +237,7 @@ namespace SqlServerStandIn
                 if (end) break;
 
                 if (t.IsP("(")) { depth++; sb.Append('('); continue; }
-                if (t.IsP(")")) { depth--; sb.Append(')'); continue; }
+                if (t.IsP(")")) { selectList.Remove(depth); depth--; sb.Append(')'); continue; }
 
                 // dbo. / db.dbo. / db..table
                 if (IsName(t) && t.Text.Equals("dbo", StringComparison.OrdinalIgnoreCase) && At(toks, i + 1).IsP("."))
@@ -241,6 +251,39 @@ namespace SqlServerStandIn
                 {
                     int n = Next(toks, i);
                     Tok next = At(toks, n);
+
+                    // T-SQL runs statements one after another without ';': end the one before
+                    if (depth == 0 && StartsNewStatement(t, stmtKind, stmtHasRows, At(toks, Prev(toks, i))) && sb.ToString().Trim().Length > 0)
+                    {
+                        flush();
+                    }
+                    if (stmtKind == null && sb.ToString().Trim().Length == 0) stmtKind = t.Text.ToUpperInvariant();
+
+                    if (depth == 0 && (t.Is("SELECT") || t.Is("VALUES"))) stmtHasRows = true;
+                    if (t.Is("SELECT")) selectList.Add(depth);
+                    else if (t.Is("FROM") || t.Is("WHERE") || t.Is("INTO") || t.Is("GROUP") || t.Is("ORDER") || t.Is("HAVING") || t.Is("UNION"))
+                        selectList.Remove(depth);
+
+                    // SELECT @x = expr -> SELECT @x := expr
+                    if (t.Text.StartsWith("@") && !t.Text.StartsWith("@@") && next.IsP("=") && selectList.Contains(depth))
+                    {
+                        Tok prev = At(toks, Prev(toks, i));
+                        if (prev.Is("SELECT") || prev.IsP(","))
+                        {
+                            sb.Append(t.Text).Append(" :=");
+                            if (depth == 0) assigns = true;
+                            i = n;
+                            continue;
+                        }
+                    }
+
+                    // DECLARE @a type [= value], ... -> SET @a = value (user variables need no declaration)
+                    if (t.Is("DECLARE") && depth == 0 && next.Text.StartsWith("@"))
+                    {
+                        flush();
+                        i = RewriteDeclare(toks, i, output);
+                        continue;
+                    }
 
                     // SELECT/UPDATE/DELETE [DISTINCT] TOP n
                     if (t.Is("SELECT") || t.Is("UPDATE") || t.Is("DELETE"))
@@ -361,8 +404,18 @@ namespace SqlServerStandIn
                 sb.Append(Render(t));
             }
 
-            output.AddRange(before);
-            output.Add(sb.ToString());
+            flush();
+        }
+
+        /// <summary>Whether this keyword (at depth 0) begins a new statement rather than continuing one.</summary>
+        static bool StartsNewStatement(Tok t, string stmtKind, bool stmtHasRows, Tok prev)
+        {
+            if (stmtKind == "CREATE" || stmtKind == "ALTER" || stmtKind == "WITH") return false;
+            if (t.Is("SELECT")) return !IsSetOperator(prev) && (stmtKind != "INSERT" || stmtHasRows);
+            if (t.Is("SET")) return stmtKind != "UPDATE";
+            if (t.Is("UPDATE")) return !prev.Is("FOR") && !prev.Is("KEY");
+            if (t.Is("INSERT") || t.Is("DELETE")) return !prev.Is("ON");
+            return false;
         }
 
         static bool IsSetOperator(Tok t)
@@ -493,6 +546,45 @@ namespace SqlServerStandIn
             foreach (string s in pre) sb.Append(s).Append("; ");
             sb.Append("CALL ").Append(Render(procTok)).Append('(').Append(string.Join(", ", callArgs)).Append(')');
             foreach (string s in post) sb.Append("; ").Append(s);
+            return last;
+        }
+
+        int RewriteDeclare(List<Tok> toks, int i, List<string> output)
+        {
+            int k = Next(toks, i);
+            int last = i;
+            while (k < toks.Count && At(toks, k).Text.StartsWith("@"))
+            {
+                string name = At(toks, k).Text;
+                last = k;
+                int j = Next(toks, k);
+                // the type: up to '=' or ',' or the next statement
+                int d = 0;
+                while (j < toks.Count && !(d == 0 && (At(toks, j).IsP("=") || At(toks, j).IsP(",") || (At(toks, j).Type == T.Word && StatementStarts.Contains(At(toks, j).Text)))))
+                {
+                    if (At(toks, j).IsP("(")) d++; else if (At(toks, j).IsP(")")) d--;
+                    last = j;
+                    j = Next(toks, j);
+                }
+                string value = "NULL";
+                if (At(toks, j).IsP("="))
+                {
+                    int from = j + 1, e = Next(toks, j);
+                    d = 0;
+                    while (e < toks.Count && !(d == 0 && (At(toks, e).IsP(",") || (At(toks, e).Type == T.Word && StatementStarts.Contains(At(toks, e).Text) && !At(toks, Prev(toks, e)).IsP("(")))))
+                    {
+                        if (At(toks, e).IsP("(")) d++; else if (At(toks, e).IsP(")")) d--;
+                        last = e;
+                        e = Next(toks, e);
+                    }
+                    value = RenderRange(toks, from, last + 1);
+                    j = e;
+                }
+                output.Add("SET " + name + " = " + value);
+                if (!At(toks, j).IsP(",")) break;
+                last = j;
+                k = Next(toks, j);
+            }
             return last;
         }
 
