@@ -307,6 +307,7 @@ namespace SqlServerStandIn
                 string[] parts = sql.Substring(TsqlRewriter.Directive.Length).Split(' ');
                 bool on = parts.Length > 1 && parts[1] == "ON";
                 if (parts[0] == "FMTONLY") _fmtOnly = on; else _browse = on;
+                Log("set " + parts[0] + (on ? " ON" : " OFF"));
                 return true;
             }
             bool isSelect = sql.TrimStart().StartsWith("SELECT", StringComparison.OrdinalIgnoreCase)
@@ -402,8 +403,11 @@ namespace SqlServerStandIn
             {
                 names[i] = reader.GetName(i);
                 types[i] = MapType(reader.GetFieldType(i), schema[i], rows, i);
-                // T-SQL's COUNT is int (COUNT_BIG is bigint); MariaDB's COUNT is bigint.
-                if (types[i].Kind == Kind.Int && types[i].Size == 8 && names[i].StartsWith("COUNT(", StringComparison.OrdinalIgnoreCase))
+                // T-SQL's COUNT (and int arithmetic, @@TRANCOUNT...) is int; MariaDB's is bigint. An
+                // expression column (no base table) whose values fit goes as int.
+                if (types[i].Kind == Kind.Int && types[i].Size == 8
+                    && (names[i].StartsWith("COUNT(", StringComparison.OrdinalIgnoreCase) || string.IsNullOrEmpty(schema[i].BaseTableName))
+                    && rows.All(r => r[i] == null || (Convert.ToDecimal(r[i]) >= int.MinValue && Convert.ToDecimal(r[i]) <= int.MaxValue)))
                 {
                     types[i] = new TdsType(Kind.Int, 4);
                     for (int r = 0; r < rows.Count; r++) if (rows[r][i] != null) rows[r][i] = Convert.ToInt32(rows[r][i]);
@@ -572,7 +576,11 @@ namespace SqlServerStandIn
             }
             if (!SetVariables(values.Where(p => !string.IsNullOrEmpty(p.Value.Name)).Select(p => new KeyValuePair<string, RpcParam>(VarName(p.Value.Name), p.Value)), w))
                 return false;
-            if (!ExecuteText(stmt, w, TdsWriter.DONEINPROC)) return false;
+            // SET options inside sp_executesql last until it ends, as in SQL Server
+            bool fmtOnly = _fmtOnly, browse = _browse;
+            bool ok = ExecuteText(stmt, w, TdsWriter.DONEINPROC);
+            _fmtOnly = fmtOnly; _browse = browse;
+            if (!ok) return false;
             w.ReturnStatus(0);
             return ReturnOutputs(values.Where(p => p.Value.IsOutput && !string.IsNullOrEmpty(p.Value.Name))
                 .Select(p => new KeyValuePair<int, RpcParam>(p.Key, p.Value)).ToList(), null, w);
