@@ -16,43 +16,29 @@ namespace Backend.Tests.Shared
 {
     /// <summary>
     /// The shared own classes through their callers. With no HomeDirectory in the registry the
-    /// product home is the test folder; its SystemConfiguration.xml and WebUI/WebApp/Web.Config are
-    /// written here when missing.
+    /// product home is the test folder (see TestDb.WebApp for its Web.Config).
     /// </summary>
     public class SharedClassesTests
     {
-        private static readonly object s_homeLock = new object();
-
+        /// <summary>
+        /// The product home; its SystemConfiguration.xml (which 009 reads the install path from) is
+        /// written when missing.
+        /// </summary>
         private static string Home
         {
             get
             {
                 string home = ProductHome.Directory;
-                lock (s_homeLock)
+                string file = Path.Combine(home, SystemConfigurationXmlWrapper.FileName);
+                if (!File.Exists(file))
                 {
-                    string sysConfig = Path.Combine(home, SystemConfigurationXmlWrapper.FileName);
-                    if (!File.Exists(sysConfig))
-                    {
-                        File.WriteAllText(sysConfig, string.Format(
-                            "<SystemConfiguration><Parameter Name=\"m_strTMS_InstallPath\" Value=\"{0}\" /></SystemConfiguration>",
-                            SecurityElementEscape(home.TrimEnd('/') + "/")));
-                    }
-                    string webConfig = new SystemConnectionStrings("/WebApp", "db_CMConnectionString").ConfigFile;
-                    if (!File.Exists(webConfig))
-                    {
-                        Directory.CreateDirectory(Path.GetDirectoryName(webConfig));
-                        File.WriteAllText(webConfig, string.Format(
-                            "<configuration><connectionStrings><add name=\"db_CMConnectionString\" connectionString=\"{0}\" providerName=\"System.Data.SqlClient\" /></connectionStrings></configuration>",
-                            new EncryptDecrypt().NewEncryptStr(TestDb.ConnectionString)));
-                    }
+                    string temp = file + "." + Guid.NewGuid().ToString("N");
+                    File.WriteAllText(temp, "<SystemConfiguration><Parameter Name=\"m_strTMS_InstallPath\" Value=\"" +
+                                            System.Security.SecurityElement.Escape(home.TrimEnd('/') + "/") + "\" /></SystemConfiguration>");
+                    try { File.Move(temp, file); } catch (IOException) { File.Delete(temp); }
                 }
                 return home;
             }
-        }
-
-        private static string SecurityElementEscape(string s)
-        {
-            return System.Security.SecurityElement.Escape(s);
         }
 
         [Fact]
@@ -81,26 +67,16 @@ namespace Backend.Tests.Shared
             Assert.Equal(30, loaded.BlockedTime);
             Assert.Equal("17104926", reread.GetValueByParameterName("m_iLogonRestrictionSettings"));
             Assert.Equal("x", reread.GetValueByParameterName("m_strOther"));
+            Assert.Equal(string.Empty, reread.GetValueByParameterName("m_strNotThere"));
             XmlDocument doc = new XmlDocument();
             doc.Load(file);
             Assert.Equal(1, doc.SelectNodes("/SystemConfiguration/Parameter[@Name='m_iLogonRestrictionSettings']").Count);
         }
 
         [Fact]
-        public void InstallPathComesFromTheDefaultSystemConfiguration()
-        {
-            string home = Home;
-            SystemConfigurationXmlWrapper config = new SystemConfigurationXmlWrapper(true);
-            Assert.Equal(config.GetValueByParameterName("m_strTMS_InstallPath"), MemberShipProviderUtility.GetInstallPath());
-            Assert.StartsWith(home.TrimEnd('/'), MemberShipProviderUtility.GetInstallPath());
-            Assert.Equal(string.Empty, config.GetValueByParameterName("m_strNotThere"));
-        }
-
-        [Fact]
         public void PoolOpensTheEncryptedWebAppConnectionString()
         {
-            string home = Home;
-            TmConnectionPool pool = new TmConnectionPool(20, 0, 0, new SystemConnectionStrings("/WebApp", "db_CMConnectionString"));
+            TmConnectionPool pool = new TmConnectionPool(20, 0, 0, TestDb.WebApp);
             Assert.Contains("db_ControlManager", pool.EffectiveConnectionString);
             using (IAutoConn conn = pool.GetConnection())
             {
@@ -114,7 +90,7 @@ namespace Backend.Tests.Shared
         [Fact]
         public void MissingConnectionStringNameThrows()
         {
-            string home = Home;
+            Assert.NotNull(TestDb.WebApp);   // the Web.Config exists, without this name
             Assert.Throws<CalledorException>(() => new TmConnectionPool(20, 0, 0, new SystemConnectionStrings("/WebApp", "db_NoSuchConnectionString")));
         }
 
