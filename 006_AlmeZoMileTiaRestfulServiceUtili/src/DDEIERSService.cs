@@ -7,7 +7,7 @@ namespace AlmeZo.MileTia.RestfulServiceUtility
     public class DDEIERSService : ERSService<DDEILog>
     {
         #region members
-        private static readonly ILog m_log = LogManager.GetLogger(typeof(DDIWhoisService));
+        private static readonly ILog m_log = LogManager.GetLogger(typeof(DDEIERSService));
         #endregion
 
         #region constructor

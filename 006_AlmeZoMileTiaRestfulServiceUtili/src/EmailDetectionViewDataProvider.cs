@@ -167,7 +167,7 @@ namespace AlmeZo.MileTia.RestfulServiceUtility
                     info["serverLocalTime"] = serverLocalTime.ToString();
                     info["maxID"] = maxID.ToString();
                     
-                    Helper.generateData(rootTable, info, customizedData, customizedUpdateTime, granularity, ref jsonResult);
+                    Helper.generateCustomizedData(rootTable, info, customizedData, customizedUpdateTime, granularity, ref jsonResult);
 
                 }
                 catch (SqlException se)
@@ -545,7 +545,7 @@ namespace AlmeZo.MileTia.RestfulServiceUtility
                     endDate = (string)endDateParam.Value;
 
                     m_log.DebugFormat("totalCount({0}), startDate({1}), endDate({2}), pageIndex({3}), pageSize({4}), serverLocalTime({5})", totalCount.ToString(),startDate.ToString(), endDate.ToString(), pageIndex.ToString(), pageSize.ToString(), serverLocalTime.ToString());
-                    Helper.generateData(datatable, totalCount, startDate, endDate, pageIndex, pageSize, serverLocalTime, customizedData, customizedUpdateTime, ref jsonResult);
+                    Helper.generateCustomizedData(datatable, totalCount, startDate, endDate, pageIndex, pageSize, serverLocalTime, customizedData, customizedUpdateTime, ref jsonResult);
 
                 }
                 catch (SqlException se)

@@ -397,6 +397,43 @@ namespace AlmeZo.MileTia.RestfulServiceUtility
                 throw ex;
             }
         }
+
+        /// <summary>
+        /// Chunk reply of the mail view: "data" and the output values as in the overload with
+        /// outputValues, plus the per-user customised columns as arrays of row objects under
+        /// "customizedData", "customizedUpdateTime" and "granularity".
+        /// </summary>
+        public static void generateCustomizedData(System.Data.DataTable dbResult, System.Collections.Generic.Dictionary<string, string> outputValues,
+                                        System.Data.DataTable customizedData, System.Data.DataTable customizedUpdateTime, System.Data.DataTable granularity, ref Newtonsoft.Json.Linq.JObject jsonResult)
+        {
+            m_log.DebugFormat("{0}", MethodInfo.GetCurrentMethod().Name);
+
+            generateData(dbResult, outputValues, ref jsonResult);
+            addRows(customizedData, "customizedData", jsonResult);
+            addRows(customizedUpdateTime, "customizedUpdateTime", jsonResult);
+            addRows(granularity, "granularity", jsonResult);
+        }
+
+        /// <summary>
+        /// Paged reply of the mail view with the customised columns under "customizedData" and
+        /// "customizedUpdateTime".
+        /// </summary>
+        public static void generateCustomizedData(System.Data.DataTable dbResult, int totalCount, string startDate, string endDate, int pageIndex, int pageSize, string serverLocalTime,
+                                        System.Data.DataTable customizedData, System.Data.DataTable customizedUpdateTime, ref Newtonsoft.Json.Linq.JObject jsonResult)
+        {
+            m_log.DebugFormat("{0}", MethodInfo.GetCurrentMethod().Name);
+
+            generateData(dbResult, totalCount, startDate, endDate, pageIndex, pageSize, serverLocalTime, ref jsonResult);
+            addRows(customizedData, "customizedData", jsonResult);
+            addRows(customizedUpdateTime, "customizedUpdateTime", jsonResult);
+        }
+
+        private static void addRows(System.Data.DataTable table, string key, Newtonsoft.Json.Linq.JObject jsonResult)
+        {
+            JArray rows = new JArray();
+            generateData(table, ref rows);
+            jsonResult[key] = rows;
+        }
         #endregion
     }
 }

@@ -64,7 +64,7 @@ namespace AlmeZo.MileTia.RestfulServiceUtility
 
         /// <summary>
         /// Starts one asynchronous request. The context is { Counter&lt;T&gt;, ip } and comes back
-        /// as UserState in QueryOrangeCompleted. If starting throws, a failure is recorded on
+        /// as UserState in QueryOrangeCompleted. If starting throws, one failure per log of the ip is recorded on
         /// context[0] and null is returned, so the caller keeps no client.
         /// </summary>
         private OrangeWebClient InternalQuery(string data, object context)
@@ -85,7 +85,8 @@ namespace AlmeZo.MileTia.RestfulServiceUtility
                 try
                 {
                     object[] contextList = (object[])context;
-                    ((Counter<T>)(contextList[0])).IncrementFailure();
+                    for (int cnt = m_queryStore.CountByKey((string)contextList[1]); cnt > 0; --cnt)
+                        ((Counter<T>)(contextList[0])).IncrementFailure();
                     if (conn != null)
                     {
                         conn.Dispose();
@@ -168,7 +169,8 @@ namespace AlmeZo.MileTia.RestfulServiceUtility
                 catch (Exception ex)
                 {
                     m_log.ErrorFormat("{0}: failed to parse query result. Error: ({1})", MethodBase.GetCurrentMethod().Name, ex.Message);
-                    counter.IncrementFailure();
+                    for (int cnt = m_queryStore.CountByKey(ip); cnt > 0; --cnt)
+                        counter.IncrementFailure();
                     return;
                 }
             }

@@ -1550,10 +1550,7 @@ namespace AlmeZo.MileTia.RestfulServiceUtility
                     comm.CommandType = System.Data.CommandType.StoredProcedure;
                     comm.CommandTimeout = SQL_LONG_TIMEOUT;
                     comm.Parameters.Add("@category", SqlDbType.Int).Value = category;
-                    // The long watermark is sent as a 32-bit Int. A value above Int32.MaxValue
-                    // makes SqlClient fail the conversion, and that failure is only logged by the
-                    // catch below.
-                    comm.Parameters.Add("@watermark", SqlDbType.Int).Value = watermark;
+                    comm.Parameters.Add("@watermark", SqlDbType.BigInt).Value = watermark;
 
                     conn.Open();
                     comm.ExecuteNonQuery();
