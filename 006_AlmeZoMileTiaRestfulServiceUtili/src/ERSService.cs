@@ -79,7 +79,7 @@ namespace AlmeZo.MileTia.RestfulServiceUtility
             Object[] context_vars = (Object[])context;
             Counter<T> counter = (Counter<T>)context_vars[0];
             string ip = (string)context_vars[1];
-            Dns.BeginGetHostEntry(GetERSQuery(ip), new AsyncCallback(GetHostEntryCallback), context);
+            ERSDns.BeginGetHostEntry(GetERSQuery(ip), new AsyncCallback(GetHostEntryCallback), context);
         }
 
         public virtual void dispose()
@@ -171,7 +171,7 @@ namespace AlmeZo.MileTia.RestfulServiceUtility
 
             try
             {
-                IPAddress[] result = Dns.EndGetHostEntry(ar).AddressList;
+                IPAddress[] result = ERSDns.EndGetHostEntry(ar).AddressList;
                 m_log.DebugFormat("{0}: IsBad({1})",MethodBase.GetCurrentMethod().Name, IsBad(result));
                 // A reply that contains any known listed address rates 2, and any other reply
                 // rates 1.
