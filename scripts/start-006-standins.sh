@@ -28,12 +28,11 @@ if [ ! -f "$PKI/ca.pem" ]; then
   printf 'extendedKeyUsage=clientAuth\n' > "$PKI/client.ext"
   openssl x509 -req -in "$PKI/client.csr" -CA "$PKI/ca.pem" -CAkey "$PKI/ca.key" -CAcreateserial -days 365 \
     -extfile "$PKI/client.ext" -out "$PKI/client.crt" 2>/dev/null
-  # The password is the one the code passes (DDIServiceManager).
+  # The password is the one the code passes (DDIServiceManager); SHA1/3DES, which Mono reads.
   openssl pkcs12 -export -inkey "$PKI/client.key" -in "$PKI/client.crt" -passout pass:CERTIFICATE_PASSWORD \
-    -out "$DIR/Certificate/zinnia_api_client.p12" 2>/dev/null || \
-  openssl pkcs12 -export -legacy -inkey "$PKI/client.key" -in "$PKI/client.crt" -passout pass:CERTIFICATE_PASSWORD \
-    -out "$DIR/Certificate/zinnia_api_client.p12"
-  XDG_CONFIG_HOME="$DIR/config" cert-sync --quiet --user "$PKI/ca.pem" >/dev/null
+    -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1 -out "$DIR/Certificate/zinnia_api_client.p12"
+  rm -rf "$DIR/config/.mono"
+  XDG_CONFIG_HOME="$DIR/config" cert-sync --user "$PKI/ca.pem" >/dev/null
 fi
 echo "localhost:$ORANGE" > "$DIR/Orange.txt"
 echo "127.0.0.1:$WHOIS" > "$DIR/whoisServer.txt"
