@@ -2,7 +2,7 @@ using System;
 using AlmeZo.MileTia.RestfulServiceUtility;
 using Xunit;
 
-namespace Backend.Tests
+namespace Backend.Tests.LogTagging
 {
     public class MemoryCacheTests
     {
