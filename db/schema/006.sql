@@ -185,7 +185,8 @@ LEFT JOIN tb_DDM_DetectionState s ON s.Category = 1 AND s.LogID = l.ID;
 DELIMITER //
 
 -- Shared by the view procedures: the time window. A positive timeRange (hours) sets it back
--- from now; otherwise the given dates, each defaulting to the last 24 hours.
+-- from now; otherwise the given dates, each defaulting to the last 24 hours. A date that does
+-- not convert raises error 241.
 CREATE PROCEDURE sp_DDM_TimeWindow(IN timeRange INT, INOUT startDate LONGTEXT, INOUT endDate LONGTEXT,
                                    OUT serverLocalTime LONGTEXT)
 BEGIN
@@ -193,6 +194,12 @@ BEGIN
   IF IFNULL(timeRange, 0) > 0 THEN
     SET endDate = serverLocalTime;
     SET startDate = DATE_FORMAT(NOW() - INTERVAL timeRange HOUR, '%Y-%m-%d %H:%i:%s');
+  END IF;
+  -- Like SQL Server's error 241 for a date that does not convert.
+  IF (IFNULL(startDate, '') <> '' AND CAST(startDate AS DATETIME) IS NULL)
+     OR (IFNULL(endDate, '') <> '' AND CAST(endDate AS DATETIME) IS NULL) THEN
+    SIGNAL SQLSTATE '22007' SET MYSQL_ERRNO = 241,
+      MESSAGE_TEXT = 'Conversion failed when converting date and/or time from character string.';
   END IF;
   SET endDate = IFNULL(NULLIF(endDate, ''), serverLocalTime);
   SET startDate = IFNULL(NULLIF(startDate, ''), DATE_FORMAT(CAST(endDate AS DATETIME) - INTERVAL 24 HOUR, '%Y-%m-%d %H:%i:%s'));
