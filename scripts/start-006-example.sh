@@ -10,7 +10,7 @@ export MONO_IOMAP=all
 dotnet build -nologo -v q 006_AlmeZoMileTiaRestfulServiceUtili/example/TaggingExample.csproj >/dev/null
 bash scripts/start-db.sh
 bash scripts/start-006-standins.sh run/006
-trap 'kill "$(cat run/006/standins.pid)" 2>/dev/null || true' EXIT
+trap 'kill "$(cat "$ROOT/run/006/standins.pid")" 2>/dev/null || true' EXIT
 CONN="Server=127.0.0.1,${SQLSTANDIN_PORT:-14330};Database=db_ControlManager;User ID=sa;Password=${SQLSTANDIN_PASSWORD:-CmSa_2026}"
 cd run/006
 XDG_CONFIG_HOME="$PWD/config" mono "$ROOT/006_AlmeZoMileTiaRestfulServiceUtili/example/bin/Debug/TaggingExample.exe" "$CONN"

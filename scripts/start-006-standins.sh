@@ -42,5 +42,5 @@ python3 stubs/LookupStandIns/lookup_standins.py --data "$DATA" --whois-port $WHO
   --dns-port $DNS --orange-port $ORANGE --orange-cert "$PKI/server.pem" --orange-client-ca "$PKI/ca.pem" \
   > "$DIR/standins.log" 2>&1 &
 echo $! > "$DIR/standins.pid"
-for i in $(seq 50); do grep -q ready "$DIR/standins.log" 2>/dev/null && exit 0; sleep 0.1; done
+for i in $(seq 50); do grep -qx ready "$DIR/standins.log" 2>/dev/null && exit 0; sleep 0.1; done
 cat "$DIR/standins.log"; exit 1

@@ -193,7 +193,7 @@ namespace TaggingExample
                 Execute(conn, "INSERT INTO tb_DDM_IPCountry (IPFrom, IPTo, CountryName) VALUES (@a, @b, @c)", 3325256704L, 3325256959L, "Netherlands");
                 Execute(conn, "INSERT INTO tb_DDM_IPCountry (IPFrom, IPTo, CountryName) VALUES (@a, @b, @c)", 3405803776L, 3405804031L, "Japan");
                 Execute(conn, "INSERT INTO tb_DDM_ProductInfo (LoggedBy, ProductName, ProductVersion, ServerAddress) VALUES (@a, @b, @c, @d)",
-                    "ddi-appliance-1", "Deep Discovery Inspector", "5.8", "10.1.0.10");
+                    "ddi-appliance-1", "Web inspection appliance", "5.8", "10.1.0.10");
                 object[][] web = {
                     new object[] { "10.1.2.3", "198.51.100.7", "http://www.example.com/login", "www.example.com", 4 },
                     new object[] { "10.1.2.3", "198.51.100.7", "http://www.example.com/pay", "www.example.com", 3 },
