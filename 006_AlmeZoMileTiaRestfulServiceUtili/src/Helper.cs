@@ -400,7 +400,7 @@ namespace AlmeZo.MileTia.RestfulServiceUtility
 
         /// <summary>
         /// Chunk reply of the mail view: "data" and the output values as in the overload with
-        /// outputValues, plus the per-user customised columns as arrays of row objects under
+        /// outputValues, plus the customised-column tables as arrays of row objects under
         /// "customizedData", "customizedUpdateTime" and "granularity".
         /// </summary>
         public static void generateCustomizedData(System.Data.DataTable dbResult, System.Collections.Generic.Dictionary<string, string> outputValues,
@@ -415,7 +415,7 @@ namespace AlmeZo.MileTia.RestfulServiceUtility
         }
 
         /// <summary>
-        /// Paged reply of the mail view with the customised columns under "customizedData" and
+        /// Paged reply of the mail view with the customised-column tables under "customizedData" and
         /// "customizedUpdateTime".
         /// </summary>
         public static void generateCustomizedData(System.Data.DataTable dbResult, int totalCount, string startDate, string endDate, int pageIndex, int pageSize, string serverLocalTime,

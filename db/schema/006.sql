@@ -318,7 +318,7 @@ BEGIN
        IF(queryMode = 1, IFNULL(`offset`, 0), 0), pageSize, totalCount);
 END //
 
--- The extra result sets of the mail views: the tagging of the page's logs, when tagging last
+-- The extra result sets of the mail views: the tagging of the window's mail logs, when tagging last
 -- ran, and the time granularity of the window.
 CREATE PROCEDURE sp_DDM_MailCustomizedData(IN startDate LONGTEXT, IN endDate LONGTEXT, IN withGranularity INT)
 BEGIN
