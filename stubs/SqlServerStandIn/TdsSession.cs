@@ -572,7 +572,12 @@ namespace SqlServerStandIn
             }
             if (!SetVariables(values.Where(p => !string.IsNullOrEmpty(p.Value.Name)).Select(p => new KeyValuePair<string, RpcParam>(VarName(p.Value.Name), p.Value)), w))
                 return false;
-            if (!ExecuteText(stmt, w, TdsWriter.DONEINPROC)) return false;
+            // SET options made inside sp_executesql end with it, as in SQL Server (SqlClient's
+            // KeyInfo/SchemaOnly readers put SET FMTONLY ON / NO_BROWSETABLE ON in front and reset nothing).
+            bool fmtOnly = _fmtOnly, browse = _browse;
+            bool executed = ExecuteText(stmt, w, TdsWriter.DONEINPROC);
+            _fmtOnly = fmtOnly; _browse = browse;
+            if (!executed) return false;
             w.ReturnStatus(0);
             return ReturnOutputs(values.Where(p => p.Value.IsOutput && !string.IsNullOrEmpty(p.Value.Name))
                 .Select(p => new KeyValuePair<int, RpcParam>(p.Key, p.Value)).ToList(), null, w);
