@@ -17,6 +17,14 @@ namespace LogForwarder
         }
 
         /// <summary>
+        /// The dialog reads and writes the profile named in config.ini itself (DataSrcDialog_Load, btnOK_Click).
+        /// </summary>
+        internal DataSrcDialog(DataSrcProfile profile) : this()
+        {
+            data_src_profile = profile;
+        }
+
+        /// <summary>
         /// Only the SQL source (index 1) is validated here. Index 0 takes its settings from
         /// GetDbConfigInfo, so its empty text boxes are not checked.
         /// </summary>

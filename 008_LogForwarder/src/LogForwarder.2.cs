@@ -1,5 +1,3 @@
-using IPC.MsgHeader;
-
 namespace LogForwarder
 {
     #region Status

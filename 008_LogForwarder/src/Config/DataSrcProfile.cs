@@ -57,6 +57,18 @@ namespace LogForwarder.Config
             return string.Format("{0}\\{1}" , DTAT_SOURCE_PROFILE_FOLDER_NAME , profileName);
         }
 
+        public int SectionCount
+        {
+            get { string[] sections; return GetAllSectionNames(out sections); }
+        }
+
+        /// <summary>
+        /// Every SetValue writes the file at once, so there is nothing left to save.
+        /// </summary>
+        public void SaveValue()
+        {
+        }
+
         /// <summary>
         /// Returns the first section with an exact name match, or null when none matches.
         /// </summary>

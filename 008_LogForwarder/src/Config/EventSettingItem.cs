@@ -1,5 +1,3 @@
-using AlmeZo.CALLEDOR.Utilities.EncryptDecrypRSA.AlmeZo.CALLEDOR.Utilities;
-
 namespace LogForwarder.Config
 {
     class EventSettingItem : EventBase
