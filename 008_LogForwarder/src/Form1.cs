@@ -1205,9 +1205,9 @@ namespace LogForwarder
                   paramTime_str = setting_item.GetCFG(key_param_time);
 
                   DateTime dateparam;
-                  // An unparseable time becomes the current UTC time. A parsable one is
-                  // reformatted, for example "2020/1/2 3:04" becomes "2020-01-02T03:04:00.000Z".
-                  if (!DateTime.TryParse(paramTime_str, out dateparam))
+                  // An unparseable time becomes the current UTC time. A parsable one is read as UTC
+                  // and reformatted, for example "2020/1/2 3:04" becomes "2020-01-02T03:04:00.000Z".
+                  if (!DateTime.TryParse(paramTime_str, null, System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal, out dateparam))
                   {
                     dateparam = DateTime.UtcNow;
                   }

@@ -2,7 +2,7 @@
 // members the programs call. Each service is kept in files under the state folder (environment
 // SERVICE_STATE_DIR, else appSetting "ServiceStateDir", else "services" beside the program):
 //   <name>.state  the service's status (Running, Stopped, ...); a service without it is not installed
-//   <name>.start  optional command line (run by /bin/sh) that Start launches; its pid goes to <name>.pid
+//   <name>.start  optional command line (run by /bin/sh; end it with exec) that Start launches; its pid goes to <name>.pid
 // Stop sends SIGTERM to the started process and waits for it to end.
 using System.Configuration;
 using System.Diagnostics;
@@ -92,7 +92,7 @@ namespace System.ServiceProcess
             string cmd = FilePath(".start");
             if (File.Exists(cmd))
             {
-                ProcessStartInfo psi = new ProcessStartInfo("/bin/sh", "-c \"exec " + File.ReadAllText(cmd).Trim().Replace("\"", "\\\"") + "\"");
+                ProcessStartInfo psi = new ProcessStartInfo("/bin/sh", "-c \"" + File.ReadAllText(cmd).Trim().Replace("\"", "\\\"") + "\"");
                 psi.UseShellExecute = false;
                 Process p = Process.Start(psi);
                 File.WriteAllText(FilePath(".pid"), p.Id.ToString());

@@ -103,17 +103,16 @@ namespace LogForwarder.DataProvider
         }
 
         /// <summary>
-        /// Uses ODBC with the same Conn_Str, so _dbInfo must hold the dsn-form string. The cursor
-        /// is matched against untrimmed names. When its column is absent, cursor._idxField keeps
-        /// its old value.
+        /// The cursor is matched against untrimmed names. When its column is absent,
+        /// cursor._idxField keeps its old value.
         /// </summary>
         public void QueryData(string strScript, ref QueryDataResult result, ref CursorData cursor)
         {
-            using (OdbcConnection conn = new OdbcConnection(_dbInfo.Conn_Str))
+            using (SqlConnection conn = new SqlConnection(_dbInfo.Conn_Str))
             {
                 conn.Open();
-                OdbcCommand cmd = new OdbcCommand(strScript, conn);
-                OdbcDataReader reader = cmd.ExecuteReader();
+                SqlCommand cmd = new SqlCommand(strScript, conn);
+                SqlDataReader reader = cmd.ExecuteReader();
 
                 int nFoundCursorFieldIdx = -1;
 
