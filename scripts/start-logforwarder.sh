@@ -61,7 +61,7 @@ echo Running >"$SERVICE_STATE_DIR/calledor.state"
 # Syslog receiver stand-in.
 if ! [ -e "$RUN/syslog.pid" ] || ! kill -0 "$(cat "$RUN/syslog.pid")" 2>/dev/null; then
   port="$(sed -n 's/^port=//p' "$HOMEDIR/LogForwarder/config.ini" | head -1)"
-  setsid python3 "$ROOT/stubs/SyslogReceiver/syslog_receiver.py" --port "${port:-$SYSLOG_PORT}" --out "$RUN/syslog.log" &
+  setsid python3 "$ROOT/stubs/SyslogReceiver/syslog_receiver.py" --port "${port:-$SYSLOG_PORT}" --out "$RUN/syslog.log" >"$RUN/syslog.err" 2>&1 &
   echo $! >"$RUN/syslog.pid"
 fi
 
