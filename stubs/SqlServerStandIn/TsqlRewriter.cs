@@ -84,16 +84,22 @@ namespace SqlServerStandIn
         /// <summary>Rewrites a T-SQL batch into MariaDB statements, one per top-level ';'. Empty ones are left out.</summary>
         public List<string> Rewrite(string tsql)
         {
-            List<Tok> toks = Tokenize(tsql);
+            return Rewrite(Tokenize(tsql));
+        }
+
+        List<string> Rewrite(List<Tok> toks)
+        {
             List<string> result = new List<string>();
-            int depth = 0, start = 0;
+            int depth = 0, start = 0, blocks = 0;
             for (int i = 0; i <= toks.Count; i++)
             {
                 if (i < toks.Count)
                 {
                     if (toks[i].IsP("(")) depth++;
                     else if (toks[i].IsP(")")) depth--;
-                    if (!(toks[i].IsP(";") && depth == 0)) continue;
+                    else if ((toks[i].Is("BEGIN") && !At(toks, Next(toks, i)).Is("TRAN") && !At(toks, Next(toks, i)).Is("TRANSACTION")) || toks[i].Is("CASE")) blocks++;
+                    else if (toks[i].Is("END") && blocks > 0) blocks--;
+                    if (!(toks[i].IsP(";") && depth == 0 && blocks == 0)) continue;
                 }
                 RewriteStatement(toks.GetRange(start, i - start), result);
                 start = i + 1;
@@ -277,6 +283,14 @@ namespace SqlServerStandIn
                         }
                     }
 
+                    // IF cond stmt [ELSE stmt] -> BEGIN NOT ATOMIC IF cond THEN stmt; [ELSE stmt;] END IF; END
+                    if (t.Is("IF") && depth == 0)
+                    {
+                        flush();
+                        i = RewriteIf(toks, i, output);
+                        continue;
+                    }
+
                     // DECLARE @a type [= value], ... -> SET @a = value (user variables need no declaration)
                     if (t.Is("DECLARE") && depth == 0 && next.Text.StartsWith("@"))
                     {
@@ -453,9 +467,7 @@ namespace SqlServerStandIn
         string RenderRange(List<Tok> toks, int from, int to)
         {
             // re-run the rewrite on the inner tokens so N'..', GETDATE() etc. are handled there too
-            List<string> inner = new List<string>();
-            RewriteStatement(toks.GetRange(from, to - from), inner);
-            return string.Join(";", inner).Trim();
+            return string.Join("; ", Rewrite(toks.GetRange(from, to - from)).Select(x => x.Trim())).Trim();
         }
 
         // ---- EXEC ----------------------------------------------------------------------------------
@@ -547,6 +559,63 @@ namespace SqlServerStandIn
             sb.Append("CALL ").Append(Render(procTok)).Append('(').Append(string.Join(", ", callArgs)).Append(')');
             foreach (string s in post) sb.Append("; ").Append(s);
             return last;
+        }
+
+        int RewriteIf(List<Tok> toks, int i, List<string> output)
+        {
+            int condStart = i + 1;
+            int k = Next(toks, i);
+            int d = 0;
+            while (k < toks.Count && !(d == 0 && toks[k].Type == T.Word && StatementStarts.Contains(toks[k].Text) && !toks[k].Is("SELECT")))
+            {
+                if (toks[k].IsP("(")) d++; else if (toks[k].IsP(")")) d--;
+                k = Next(toks, k);
+            }
+            string cond = RenderRange(toks, condStart, k);
+            int end;
+            string then = Branch(toks, k, out end);
+            StringBuilder sb = new StringBuilder("BEGIN NOT ATOMIC IF ").Append(cond).Append(" THEN ").Append(then).Append("; ");
+            int last = end;
+            int e = Next(toks, end);
+            if (At(toks, e).Is("ELSE"))
+            {
+                string other = Branch(toks, Next(toks, e), out end);
+                sb.Append("ELSE ").Append(other).Append("; ");
+                last = end;
+            }
+            sb.Append("END IF; END");
+            output.Add(sb.ToString());
+            return last;
+        }
+
+        /// <summary>One statement, or a BEGIN ... END block, from index k; end is its last token.</summary>
+        string Branch(List<Tok> toks, int k, out int end)
+        {
+            if (At(toks, k).Is("BEGIN") && !At(toks, Next(toks, k)).Is("TRAN") && !At(toks, Next(toks, k)).Is("TRANSACTION"))
+            {
+                int nest = 0;
+                for (int j = k; j < toks.Count; j++)
+                {
+                    if (toks[j].Is("BEGIN") || toks[j].Is("CASE")) nest++;
+                    else if (toks[j].Is("END") && --nest == 0) { end = j; return RenderRange(toks, k + 1, j); }
+                }
+                end = toks.Count - 1;
+                return RenderRange(toks, k + 1, toks.Count);
+            }
+            string kind = At(toks, k).Text.ToUpperInvariant();
+            bool hasRows = false;
+            int d = 0, last = k;
+            for (int j = Next(toks, k); j < toks.Count; j = Next(toks, j))
+            {
+                Tok t = toks[j];
+                if (d == 0 && (t.Is("ELSE") || (t.Type == T.Word && (StatementStarts.Contains(t.Text) && !t.Is("SELECT") && !t.Is("SET") && !t.Is("UPDATE") && !t.Is("INSERT") && !t.Is("DELETE"))) || (t.Type == T.Word && StartsNewStatement(t, kind, hasRows, At(toks, Prev(toks, j))))))
+                    break;
+                if (d == 0 && (t.Is("SELECT") || t.Is("VALUES"))) hasRows = true;
+                if (t.IsP("(")) d++; else if (t.IsP(")")) d--;
+                last = j;
+            }
+            end = last;
+            return RenderRange(toks, k, last + 1);
         }
 
         int RewriteDeclare(List<Tok> toks, int i, List<string> output)
