@@ -4,7 +4,8 @@
 # SQL Server stand-in already answers, starts the product web stand-in (stubs/ProductWeb: the
 # console's task_controller.php, sco_controller.php and Login.aspx), seeds Mono's registry and the
 # product home (SystemConfiguration.xml, WebUI/WebApp/Web.Config with the encrypted connection
-# string), and runs the program with run/scloud as its working directory (log in run/scloud/Log).
+# string), and runs a copy of the program from run/scloud/bin, its working directory (log in
+# run/scloud/bin/Log, IPC port in run/scloud/bin/sCloudProcessorPort.txt).
 # Stop it with scripts/stop-scloudprocessor.sh (IPC SVR_STOP_NOTIFY).
 # Options: --demo loads db/demo/011.sql (a product server, policies, schedule tasks, a DDES queue).
 # Settings (environment): SQLSTANDIN_PORT (14330), SQLSTANDIN_PASSWORD, MARIADB_DIR (run/mariadb),
@@ -34,7 +35,7 @@ fi
 
 # Product home and registry (HKLM\SOFTWARE\AlmeZo\TVCS...).
 HOME_DIR="$RUN/home"
-mkdir -p "$HOME_DIR/WebUI/WebApp" "$RUN/Log"
+mkdir -p "$HOME_DIR/WebUI/WebApp" "$RUN/bin"
 sed "s|Name=\"m_uiWebServer_Port\" Value=\"[0-9]*\"|Name=\"m_uiWebServer_Port\" Value=\"$PRODUCTWEB_PORT\"|" \
     "$PROJ/SystemConfiguration.xml" >"$HOME_DIR/SystemConfiguration.xml"
 CONN="Server=127.0.0.1,$SQLSTANDIN_PORT;Database=db_ControlManager;User ID=sa;Password=$SQLSTANDIN_PASSWORD"
@@ -68,7 +69,7 @@ python3 "$ROOT/stubs/ProductWeb/product_web.py" --port "$PRODUCTWEB_PORT" --log 
     --data "$RUN/productweb" >"$RUN/productweb.out" 2>&1 &
 echo $! >"$PIDFILE"
 
-cp "$BIN/sCloudProcessor.NET.exe.config" "$RUN/"
-cd "$RUN"
-echo "sCloudProcessor.NET starting in $RUN (log: $RUN/Log/sCloudProcessor.NET.log)"
-exec mono "$BIN/sCloudProcessor.NET.exe"
+cp -r "$BIN/." "$RUN/bin/"
+cd "$RUN/bin"
+echo "sCloudProcessor.NET starting in $RUN/bin (log: $RUN/bin/Log/sCloudProcessor.NET.log)"
+exec mono sCloudProcessor.NET.exe
