@@ -9,6 +9,9 @@
 # Options: --demo loads db/demo/011.sql (a product server, policies, schedule tasks, a DDES queue).
 # Settings (environment): SQLSTANDIN_PORT (14330), SQLSTANDIN_PASSWORD, MARIADB_DIR (run/mariadb),
 # PRODUCTWEB_PORT (18080), SCLOUD_RUN (run/scloud).
+# Offline-batch stand-ins: SOHUB_PORT (25310, the suspicious-object hub over HTTPS, stubs/SoHub),
+# CGIDELEGATE_PORT (25311) and CMDPROCESSOR_PORT (25312) (stubs/CmStandIns); a file dropped into
+# run/scloud/ATSE is imported, a profile zip into run/scloud/home/TempProfiles merged.
 set -euo pipefail
 ROOT="$(cd "$(dirname "$0")/.." && pwd)"
 SQLSTANDIN_PORT="${SQLSTANDIN_PORT:-14330}"
@@ -16,11 +19,16 @@ SQLSTANDIN_PASSWORD="${SQLSTANDIN_PASSWORD:-CmSa_2026}"
 MARIADB_DIR="${MARIADB_DIR:-$ROOT/run/mariadb}"
 PRODUCTWEB_PORT="${PRODUCTWEB_PORT:-18080}"
 RUN="${SCLOUD_RUN:-$ROOT/run/scloud}"
+SOHUB_PORT="${SOHUB_PORT:-25310}"
+CGIDELEGATE_PORT="${CGIDELEGATE_PORT:-25311}"
+CMDPROCESSOR_PORT="${CMDPROCESSOR_PORT:-25312}"
 PROJ="$ROOT/011_AlmeZoCALLEDORsCloudProcessor"
 BIN="$PROJ/bin/Debug"
 export MONO_IOMAP=all MONO_REGISTRY_PATH="$RUN/registry"
 
 bash "$ROOT/stubs/TMUFE/build.sh"
+bash "$ROOT/stubs/atse32/build.sh"
+dotnet build "$ROOT/stubs/CmStandIns/CmStandIns.csproj" -nologo -v q
 dotnet build "$PROJ/sCloudProcessor.csproj" -nologo -v q
 (exec 3<>"/dev/tcp/127.0.0.1/$SQLSTANDIN_PORT") 2>/dev/null || bash "$ROOT/scripts/start-db.sh"
 sql() { mariadb --no-defaults -S "$MARIADB_DIR/mysqld.sock" -uroot db_ControlManager "$@"; }
@@ -37,6 +45,9 @@ HOME_DIR="$RUN/home"
 mkdir -p "$HOME_DIR/WebUI/WebApp" "$RUN/Log"
 sed "s|Name=\"m_uiWebServer_Port\" Value=\"[0-9]*\"|Name=\"m_uiWebServer_Port\" Value=\"$PRODUCTWEB_PORT\"|" \
     "$PROJ/SystemConfiguration.xml" >"$HOME_DIR/SystemConfiguration.xml"
+sed -i "s|Name=\"m_strCalledorSoDist_HubCalledorRestfulUri\" Value=\"[^\"]*\"|Name=\"m_strCalledorSoDist_HubCalledorRestfulUri\" Value=\"localhost:$SOHUB_PORT\"|" "$HOME_DIR/SystemConfiguration.xml"
+mkdir -p "$RUN/ATSE/UnzipFiles" "$HOME_DIR/TempProfiles" "$HOME_DIR/WebUI/WebApp/TreeIcons/Icons" "$RUN/sohub"
+sql -e "UPDATE tb_SystemConfiguration SET Value = '$HOME_DIR/' WHERE Name = 'm_strTMS_InstallPath'"
 CONN="Server=127.0.0.1,$SQLSTANDIN_PORT;Database=db_ControlManager;User ID=sa;Password=$SQLSTANDIN_PASSWORD"
 ENC="$(csharp -r:"$BIN/AlmeZo.CALLEDOR.Utilities.dll" \
     -e "print(new AlmeZo.CALLEDOR.Utilities.WebUtilities.EncryptDecrypt().NewEncryptStr(\"$CONN\"));")"
@@ -55,6 +66,10 @@ regkey() { # path name type value
     sed -i "/<value name=\"$2\"/d; s|</values>|<value name=\"$2\" type=\"$3\">$4</value></values>|" "$dir/values.xml"
 }
 regkey software/almezo/tvcs HomeDirectory string "$HOME_DIR"
+regkey software/almezo/tvcs WebAddress string 127.0.0.1
+regkey software/almezo/tvcs HTTPPort string "$CGIDELEGATE_PORT"
+regkey software/almezo/tvcs Language string en_US
+grep -q 'name="IPCSecret"' "$MONO_REGISTRY_PATH/LocalMachine/software/almezo/tvcs/values.xml" || regkey software/almezo/tvcs IPCSecret string "$(head -c 12 /dev/urandom | base64)"
 regkey software/almezo/tvcs/package/calledor/logprocessor DbPoolMin int 10
 regkey software/almezo/tvcs/package/calledor/logprocessor DbPoolMax int 200
 regkey software/almezo/tvcs/package/calledor/logprocessor DbPoolCriticalMin int 50
@@ -67,6 +82,23 @@ mkdir -p "$RUN/productweb"
 python3 "$ROOT/stubs/ProductWeb/product_web.py" --port "$PRODUCTWEB_PORT" --log "$RUN/productweb.log" \
     --data "$RUN/productweb" >"$RUN/productweb.out" 2>&1 &
 echo $! >"$PIDFILE"
+
+# The offline-batch stand-ins: hub (HTTPS, its certificate trusted through CURL_CA_BUNDLE), CGI
+# delegate and command processor, the latter working on the console's L10n files in run/scloud.
+bash "$ROOT/stubs/SoHub/make-cert.sh" "$RUN/sohub"
+[ -f "$RUN/sohub/hub.xml" ] || cp "$ROOT/stubs/SoHub/hub.xml" "$RUN/sohub/hub.xml"
+for f in IDMapping.xml StringTable.xml; do [ -f "$RUN/$f" ] || cp "$PROJ/$f" "$RUN/$f"; done
+export CURL_CA_BUNDLE="$RUN/sohub/hub-cert.pem"
+for svc in sohub cgidelegate cmdprocessor; do
+    [ -f "$RUN/$svc.pid" ] && kill -0 "$(cat "$RUN/$svc.pid")" 2>/dev/null && kill "$(cat "$RUN/$svc.pid")" && sleep 0.3
+done
+python3 "$ROOT/stubs/SoHub/sohub.py" --port "$SOHUB_PORT" --data "$RUN/sohub/hub.xml" --cert "$RUN/sohub/hub-cert.pem" \
+    --key "$RUN/sohub/hub-key.pem" >"$RUN/sohub.out" 2>&1 &
+echo $! >"$RUN/sohub.pid"
+(cd "$RUN" && exec mono "$ROOT/stubs/CmStandIns/bin/Debug/CmStandIns.exe" cgidelegate "$CGIDELEGATE_PORT" >"$RUN/cgidelegate.out" 2>&1) &
+echo $! >"$RUN/cgidelegate.pid"
+(cd "$RUN" && exec mono "$ROOT/stubs/CmStandIns/bin/Debug/CmStandIns.exe" cmdprocessor "$CMDPROCESSOR_PORT" >"$RUN/cmdprocessor.out" 2>&1) &
+echo $! >"$RUN/cmdprocessor.pid"
 
 cp "$BIN/sCloudProcessor.NET.exe.config" "$RUN/"
 cd "$RUN"

@@ -12,3 +12,7 @@ var reply = new IPCBufferReader(new IPCClient(\"127.0.0.1\", \"ID_SCLOUD_PROCESS
 print((IPCSvrInfoMessage)reply.PopInt16());"
 PIDFILE="$RUN/productweb.pid"
 if [ -f "$PIDFILE" ] && kill -0 "$(cat "$PIDFILE")" 2>/dev/null; then kill "$(cat "$PIDFILE")"; fi
+for svc in sohub cgidelegate cmdprocessor; do
+    [ -f "$RUN/$svc.pid" ] && kill -0 "$(cat "$RUN/$svc.pid")" 2>/dev/null && kill "$(cat "$RUN/$svc.pid")"
+done
+true
