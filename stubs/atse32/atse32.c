@@ -2,7 +2,8 @@
  * Stands in for the native scan engine atse32.dll that 004's ATSEWrapper imports: the functions it
  * calls, no more. A scan reads the file, works out its SHA-1 and CRC-32, and reports them to the
  * advanced-file-information callback as one VSAFI_CDMD_V1 block (block ID 22) when that block was
- * enabled with VSSetConfig(VSCFG_AFI_EVENT_ENABLE, 22).
+ * enabled with VSSetConfig(VSCFG_AFI_EVENT_ENABLE, 22). Windows paths (backslashes) are taken as
+ * this host's paths.
  */
 #include <stdint.h>
 #include <stdio.h>
@@ -187,6 +188,8 @@ int VSVirusScanFile(int vsc, const char *file, void *para)
 {
     Session *s = session(vsc);
     FILE *f;
+    char path[4096];
+    char *c;
     uint8_t buf[8192];
     size_t n;
     Sha1 sha;
@@ -195,9 +198,13 @@ int VSVirusScanFile(int vsc, const char *file, void *para)
 
     if (s == NULL)
         return BAD_HANDLE_ERR;
-    if (file == NULL)
+    if (file == NULL || strlen(file) >= sizeof(path))
         return PARA_ERR;
-    f = fopen(file, "rb");
+    strcpy(path, file);
+    for (c = path; *c; c++)
+        if (*c == '\\')
+            *c = '/';
+    f = fopen(path, "rb");
     if (f == NULL)
         return OPEN_R_ERR;
     sha1_init(&sha);
