@@ -46,8 +46,6 @@ namespace Backend.Tests.sCloudProcessorBatch
         private BatchStandIns(TmConnectionPool pool)
         {
             Pool = pool;
-            var fa = new log4net.Appender.FileAppender { File = "/tmp/batchdebug.log", Layout = new log4net.Layout.PatternLayout("%date %logger %message%newline"), AppendToFile = true };
-            fa.ActivateOptions(); log4net.Config.BasicConfigurator.Configure(log4net.LogManager.GetRepository(typeof(BatchStandIns).Assembly), fa); //DEBUG
             Dir = Path.Combine(Path.GetTempPath(), "scloud-batch-" + Guid.NewGuid().ToString("N"));
             Install = Path.Combine(Dir, "install") + Path.DirectorySeparatorChar;
             Directory.CreateDirectory(Path.Combine(Install, "TempProfiles"));
