@@ -28,7 +28,7 @@ namespace AlmeZo.CALLEDOR.JobEngine
 
     /// <summary>
     /// The fixed jobs a program's engine starts with; the engine adds each one at Start and runs
-    /// it at once and then every RepeatInSecs.
+    /// it every RepeatInSecs from then on.
     /// </summary>
     public class ScheduleJobSetting
     {
@@ -92,8 +92,9 @@ namespace AlmeZo.CALLEDOR.JobEngine
             running_ = true;
             if (setting_ != null)
             {
+                // First runs one cycle after the start, when the program's set-up is done.
                 foreach (ScheduleJobEntry entry in setting_.Jobs)
-                    jobInfo_.AddJob(entry.ID, entry.Method, entry.RepeatInSecs).ScheduleRunAtOnce();
+                    jobInfo_.StartAt(DateTime.Now.AddSeconds(entry.RepeatInSecs), entry.RepeatInSecs, entry.ID, entry.Method);
             }
             thread_ = new Thread(Loop);
             thread_.IsBackground = true;

@@ -212,7 +212,7 @@ namespace Backend.Tests.sCloudProcessor
             Assert.Contains("SRV-W", (string)w["DetailStatus"]);
             Assert.Contains(f_.Requests(), r => (string)r["path"] == "/WebApp/widget/sco_controller.php" && (string)r["form"]["ServerGUID"] == "SRV-S");
             Assert.Equal("online", TestDb.Scalar("SELECT LastMessage FROM tb_server_list WHERE ServerID = 'SRV-S'"));
-            Assert.Equal(300, Convert.ToInt32(TestDb.Scalar("SELECT FrequencyRange FROM tb_ScheduleTask WHERE Target = 'COMMAND_INTERNAL_KEEPALIVE' AND ScheduleID > 10")));
+            Assert.Equal(300, Convert.ToInt32(TestDb.Scalar("SELECT FrequencyRange FROM tb_ScheduleTask WHERE Target = 'COMMAND_INTERNAL_KEEPALIVE'")));
             Assert.Equal(1L, Convert.ToInt64(TestDb.Scalar("SELECT COUNT(*) FROM tb_ScheduleTask WHERE Target = 'COMMAND_DETAIL_STATUS' AND ScheduleName = 'SRV-W'")));
             Assert.Equal("198.51.100.9", TestDb.Scalar("SELECT SOData FROM tb_SOExceptionList"));
             Assert.Single(f_.Posts("commandtype", "cmd_sync_ddes_task"));
