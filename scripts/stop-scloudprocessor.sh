@@ -5,11 +5,11 @@ set -euo pipefail
 ROOT="$(cd "$(dirname "$0")/.." && pwd)"
 RUN="${SCLOUD_RUN:-$ROOT/run/scloud}"
 PORT="$(tr -d '[:space:]' <"$RUN/bin/sCloudProcessorPort.txt")"
+IPC=AlmeZo.CALLEDOR.Utilities.IPC
 csharp -r:"$RUN/bin/AlmeZo.CALLEDOR.Utilities.dll" -e "
-using AlmeZo.CALLEDOR.Utilities.IPC;
-var sb = new StreamBuffer(); sb.AddInt16((short)IPCSvrInfoMessage.SVR_STOP_NOTIFY);
-var reply = new IPCBufferReader(new IPCClient(\"127.0.0.1\", \"ID_SCLOUD_PROCESSOR_NET\", $PORT).Send(sb));
-print((IPCSvrInfoMessage)reply.PopInt16());"
+var sb = new $IPC.StreamBuffer(); sb.AddInt16((short)$IPC.IPCSvrInfoMessage.SVR_STOP_NOTIFY);
+var reply = new $IPC.IPCBufferReader(new $IPC.IPCClient(\"127.0.0.1\", \"ID_SCLOUD_PROCESSOR_NET\", $PORT).Send(sb));
+print(($IPC.IPCSvrInfoMessage)reply.PopInt16());"
 PIDFILE="$RUN/productweb.pid"
 if [ -f "$PIDFILE" ] && kill -0 "$(cat "$PIDFILE")" 2>/dev/null; then kill "$(cat "$PIDFILE")"; fi
 for svc in sohub cgidelegate cmdprocessor; do
