@@ -17,7 +17,7 @@ namespace SqlServerStandIn
         public const string ReturnValue = "RETURN_VALUE";
     }
 
-    public sealed class TsqlRewriter
+    public sealed partial class TsqlRewriter
     {
         enum T { Word, Ident, Str, Num, Punct, Space, Comment }
 
@@ -92,7 +92,7 @@ namespace SqlServerStandIn
                     else if (toks[i].IsP(")")) depth--;
                     if (!(toks[i].IsP(";") && depth == 0)) continue;
                 }
-                RewriteStatement(toks.GetRange(start, i - start), result);
+                RewriteStatementOrIf(toks.GetRange(start, i - start), result);
                 start = i + 1;
             }
             return result.Where(s => s.Trim().Length > 0).ToList();
