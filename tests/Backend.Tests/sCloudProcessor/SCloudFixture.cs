@@ -47,9 +47,14 @@ namespace Backend.Tests.sCloudProcessor
                     WebPort, WebLogFile, Path.Combine(Dir, "data"))) { UseShellExecute = false });
             WaitFor(() => PortOpen(WebPort), 20);
 
+            // The product home is the test folder unless the registry names one; its settings file
+            // is the program's, with the install path, when no other test has written it yet.
             SystemConfigurationXmlWrapper cfg = new SystemConfigurationXmlWrapper();
             if (!File.Exists(cfg.DefaultFilePath))
+            {
                 File.Copy(Path.Combine(TestDb.RepoRoot, "011_AlmeZoCALLEDORsCloudProcessor", "SystemConfiguration.xml"), cfg.DefaultFilePath);
+                cfg.SetValueByName("m_strTMS_InstallPath", ProductHome.Directory.TrimEnd('/') + "/");
+            }
             cfg.LoadFromFile();
             cfg.SetValueByName("m_uiWebServer_Port", WebPort.ToString());
             cfg.SetValueByName("m_strProtocol", "http");
