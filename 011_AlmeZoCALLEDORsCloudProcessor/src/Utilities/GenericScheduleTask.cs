@@ -31,7 +31,6 @@ namespace AlmeZo.CALLEDOR.Utilities.GenericScheduleTask
         private const int ProductStatusCycleInSecs = 300;
         /// <summary>A server without a status reply for this long counts as abnormal.</summary>
         private const int StatusAbnormalAfterMins = 15;
-        private const int StatusNormal = 1;
         private const int StatusAbnormal = 2;
 
         private const string TaskColumns = "ID, ScheduleID, ScheduleName, Parameters, Context, FrequencyType, FrequencyRange, " +
