@@ -346,6 +346,8 @@ namespace SqlServerStandIn
                         }
                     } while (reader.NextResult());
                 }
+                System.Text.RegularExpressions.Match use = System.Text.RegularExpressions.Regex.Match(sql, @"^\s*USE\s+`?([^`;\s]+)`?\s*;?\s*$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                if (use.Success) w.EnvChange(1, use.Groups[1].Value, _loginDatabase);
                 return true;
             }
             catch (MySqlException ex)
