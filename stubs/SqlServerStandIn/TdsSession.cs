@@ -135,7 +135,21 @@ namespace SqlServerStandIn
             return true;
         }
 
-        void Send(TdsWriter w) { SendMessage(REPLY, w.ToArray()); }
+        void Send(TdsWriter w)
+        {
+            // the client gave up (attention, e.g. a command timeout) while the request ran: the
+            // answer is only the acknowledgement
+            byte[] first = new byte[1];
+            if (_client.Available > 0 && _client.Client.Receive(first, 0, 1, SocketFlags.Peek) == 1 && first[0] == ATTENTION)
+            {
+                byte type, status;
+                ReadMessage(out type, out status);
+                Log("attention: answer dropped");
+                w = new TdsWriter();
+                w.Done(TdsWriter.DONE, TdsWriter.DoneAttn, 0, 0);
+            }
+            SendMessage(REPLY, w.ToArray());
+        }
 
         void SendMessage(byte type, byte[] data)
         {
