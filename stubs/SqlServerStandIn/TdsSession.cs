@@ -367,6 +367,7 @@ namespace SqlServerStandIn
             if (t == typeof(byte)) return new TdsType(Kind.Int, 1);
             if (t == typeof(sbyte) || t == typeof(short)) return new TdsType(Kind.Int, 2);
             if (t == typeof(ushort) || t == typeof(int)) return new TdsType(Kind.Int, 4);
+            if (t == typeof(long) && col.ColumnName.StartsWith("COUNT(", StringComparison.OrdinalIgnoreCase)) return new TdsType(Kind.Int, 4); // T-SQL's COUNT is int
             if (t == typeof(uint) || t == typeof(long) || t == typeof(ulong)) return new TdsType(Kind.Int, 8);
             if (t == typeof(float)) return new TdsType(Kind.Float, 4);
             if (t == typeof(double)) return new TdsType(Kind.Float, 8);

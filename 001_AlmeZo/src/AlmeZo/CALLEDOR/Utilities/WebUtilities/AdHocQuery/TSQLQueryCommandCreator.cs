@@ -230,6 +230,12 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.AdHocQuery
             string[] strArray = new string[1];
             string selectCount = "SELECT COUNT(*) ";
 
+            int orderByIndex = sql.ToUpper().LastIndexOf("ORDER BY");
+            if (orderByIndex != -1)
+            {
+                sql = sql.Remove(orderByIndex);
+            }
+
             int fromIndex = m_fromIndex;
             if (fromIndex == -1)
             {
