@@ -63,10 +63,10 @@ namespace Backend.Tests.AdHocQuery
             doc.AddCriterion(wizard);
 
             string guid = CustomViewTable.InsertCustomView(doc, true, AdHoc, Conn);
-            Criterion loaded = CustomViewTable.GetUIUsedCustomViewByID(doc.UserGuid, guid, Conn).WhereClause.CriterionCollection[1];
+            Criterion loaded = CustomViewTable.GetUIUsedCustomViewByID(doc.UserGuid, guid, Conn).WhereClause
+                .Single(c => c.FieldType == FieldType.Machine_Wizard.ToString());
             CustomViewTable.DeleteCustomViewByGuid(doc.UserGuid, guid, AdHoc, Conn);
 
-            Assert.Equal(FieldType.Machine_Wizard.ToString(), loaded.FieldType);
             Assert.Equal(nodes, loaded.GetValues());
             Assert.Equal(0L, Convert.ToInt64(TestDb.Scalar("SELECT COUNT(*) FROM tb_SelectedTreeNodes WHERE STN_NodeGuid = @n", "@n", nodes[0])));
         }
