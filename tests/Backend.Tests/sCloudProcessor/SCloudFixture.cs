@@ -20,7 +20,7 @@ namespace Backend.Tests.sCloudProcessor
     }
 
     /// <summary>
-    /// The product web stand-in on a free port, the console's connection row pointing at it, the
+    /// The product web stand-in (on PRODUCTWEB_PORT, else a free port), the console's connection row pointing at it, the
     /// system settings the jobs read, and a connection pool on the stand-in database.
     /// </summary>
     public class SCloudFixture : IDisposable
@@ -39,7 +39,8 @@ namespace Backend.Tests.sCloudProcessor
 
         public SCloudFixture()
         {
-            WebPort = FreePort();
+            string port = Environment.GetEnvironmentVariable("PRODUCTWEB_PORT");
+            WebPort = string.IsNullOrEmpty(port) ? FreePort() : int.Parse(port);
             Dir = Path.Combine(Path.GetTempPath(), "scloud-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(Dir, "data"));
             web_ = Process.Start(new ProcessStartInfo("python3",
