@@ -81,6 +81,8 @@ namespace EndpointServerStandIn
         private void Handle(HttpListenerContext context)
         {
             HttpListenerRequest request = context.Request;
+            // One request per connection: the caller reads each answer to its end without closing it.
+            context.Response.KeepAlive = false;
             string page = request.Url.AbsolutePath.Substring(request.Url.AbsolutePath.LastIndexOf('/') + 1).ToLowerInvariant();
 
             if (page == "cgirqini.exe")

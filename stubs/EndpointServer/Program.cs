@@ -1,5 +1,5 @@
 // Runs the endpoint-server stand-in: ENDPOINTSERVER_PORT (default 4343), ENDPOINTSERVER_INVENTORY
-// (default inventory.xml beside the program). Stops on Enter or end of input.
+// (default inventory.xml beside the program). Runs until the process is stopped.
 using System;
 using System.IO;
 
@@ -16,8 +16,7 @@ namespace EndpointServerStandIn
                 string.IsNullOrEmpty(inventory) ? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "inventory.xml") : inventory);
             server.Start();
             Console.WriteLine("endpoint server stand-in on http://127.0.0.1:{0}/", server.Port);
-            Console.ReadLine();
-            server.Stop();
+            System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
         }
     }
 }

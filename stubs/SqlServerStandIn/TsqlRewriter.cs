@@ -81,7 +81,7 @@ namespace SqlServerStandIn
         /// <summary>Rewrites a T-SQL batch into MariaDB statements, one per top-level ';'. Empty ones are left out.</summary>
         public List<string> Rewrite(string tsql)
         {
-            List<Tok> toks = Tokenize(tsql);
+            List<Tok> toks = SelectAliases(Tokenize(tsql));
             List<string> result = new List<string>();
             int depth = 0, start = 0;
             for (int i = 0; i <= toks.Count; i++)
@@ -96,6 +96,44 @@ namespace SqlServerStandIn
                 start = i + 1;
             }
             return result.Where(s => s.Trim().Length > 0).ToList();
+        }
+
+        // T-SQL's "alias = expression" select items -> "expression AS alias" (not @variable = ...).
+        static readonly string[] SelectListEnds = { "FROM", "INTO", "WHERE", "UNION", "EXCEPT", "INTERSECT", "ORDER", "GROUP", "HAVING" };
+
+        static List<Tok> SelectAliases(List<Tok> toks)
+        {
+            Stack<int> selects = new Stack<int>(); // paren depths of the open select lists
+            int depth = 0;
+            for (int i = 0; i < toks.Count; i++)
+            {
+                Tok t = toks[i];
+                if (t.IsP("(")) { depth++; continue; }
+                if (t.IsP(")")) { depth--; while (selects.Count > 0 && selects.Peek() > depth) selects.Pop(); continue; }
+                if (t.Is("SELECT")) { selects.Push(depth); continue; }
+                bool inList = selects.Count > 0 && selects.Peek() == depth;
+                if (inList && (t.IsP(";") || SelectListEnds.Any(t.Is))) { selects.Pop(); continue; }
+                if (!inList || !IsName(t) || t.Text.StartsWith("@")) continue;
+                int p = i - 1;
+                while (p >= 0 && !Significant(toks[p])) p--;
+                if (p < 0 || !(toks[p].IsP(",") || toks[p].Is("SELECT") || toks[p].Is("DISTINCT"))) continue;
+                int eq = i + 1;
+                while (eq < toks.Count && !Significant(toks[eq])) eq++;
+                if (eq >= toks.Count || !toks[eq].IsP("=")) continue;
+                int e = eq + 1, d = 0;
+                for (; e < toks.Count; e++)
+                {
+                    if (toks[e].IsP("(")) d++;
+                    else if (toks[e].IsP(")")) { if (d == 0) break; d--; }
+                    else if (d == 0 && (toks[e].IsP(",") || toks[e].IsP(";") || SelectListEnds.Any(toks[e].Is))) break;
+                }
+                List<Tok> item = toks.GetRange(eq + 1, e - eq - 1);
+                item.AddRange(new[] { new Tok(T.Space, " "), new Tok(T.Word, "AS"), new Tok(T.Space, " "), t, new Tok(T.Space, " ") });
+                toks.RemoveRange(i, e - i);
+                toks.InsertRange(i, item);
+                i += item.Count - 1;
+            }
+            return toks;
         }
 
         // ---- tokenizer ------------------------------------------------------------------------------
