@@ -35,7 +35,7 @@ namespace AdHocQueryExample
         {
             string port = Environment.GetEnvironmentVariable("SQLSTANDIN_PORT") ?? "14330";
             string connStr = args.Length > 0 ? args[0] : string.Format(
-                "Server=127.0.0.1,{0};Database=db_ControlManager;User ID=sa;Password={1}", port,
+                "Server=127.0.0.1,{0};Database=db_ControlManager;User ID=sa;Password={1};Persist Security Info=True", port,
                 Environment.GetEnvironmentVariable("SQLSTANDIN_PASSWORD") ?? "CmSa_2026");
             HostConnectionString conn = new HostConnectionString(connStr);
             string dir = AppDomain.CurrentDomain.BaseDirectory;
@@ -79,7 +79,11 @@ namespace AdHocQueryExample
             Console.WriteLine("CSV {0}:\n{1}", csv, File.ReadAllText(csv));
             Console.WriteLine("XML {0}:\n{1}\n", xml, File.ReadAllText(xml));
 
-            // Saved custom views: insert, load, update, share and unshare, delete.
+            // Saved custom views: insert, load, update, share and unshare, delete. The view also keeps two
+            // endpoints picked in the machine wizard (their nodes are bulk-copied under the criterion).
+            Criterion picked = NewCriterion("Entity_EntityID", "OP_IN", "AND", Endpoints[0], Endpoints[2]);
+            picked.FieldType = FieldType.Machine_Wizard.ToString();
+            doc.AddCriterion(picked);
             string viewGuid = CustomViewTable.InsertCustomView(doc, true, ResourceACLType.AdHocQueryResource, conn);
             QueryDocWrapper loaded = CustomViewTable.GetUIUsedCustomViewByID(UserGuid, viewGuid, conn);
             Console.WriteLine("saved view {0} '{1}': {2} fields, {3} criteria", viewGuid, loaded.Name, loaded.SelectClause.Count, loaded.WhereClause.CriterionCollection.Count);
