@@ -128,6 +128,21 @@ namespace Backend.Tests.AdHocQuery
             new QueryCommandExecutor().DoDirectQuery(all, out table);
         }
 
+        [Theory]
+        [InlineData("", "summary")]
+        [InlineData("0", "summary")]
+        [InlineData("25", "summary;25")]
+        public void ExportedSummaryParametersCarryTheQueryCountOnlyWhenOneIsSet(string count, string expected)
+        {
+            QueryDocWrapper doc = AdHocData.Doc("Entity_HostName");
+            doc.ViewID = "SummaryToExport";
+            doc.ResultType = "WFExport";
+            doc.WFQueryCount = count;
+            doc.AddCriterion(AdHocData.Criterion("Parameters", "OP_EQUAL", "AND", "summary"));
+
+            Assert.Equal(expected, AdHocData.Creator().GetQueryCommand(doc, TestDb.ConnectionString).Params[0].ParamValue);
+        }
+
         [Fact]
         public void CriteriaWithTooFewValuesOrNoOperatorAreRejected()
         {
