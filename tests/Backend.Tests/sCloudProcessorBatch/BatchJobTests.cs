@@ -13,17 +13,17 @@ namespace Backend.Tests.sCloudProcessorBatch
 {
     /// <summary>One test per offline-batch job of sCloudProcessor, each run as the job engine runs it.</summary>
     [Collection("sCloudProcessor")]
-    public class BatchJobTests
+    public partial class BatchTests : IClassFixture<BatchStandIns>
     {
         private readonly BatchStandIns s_;
 
-        public BatchJobTests(SCloudFixture fixture)
+        public BatchTests(BatchStandIns standIns)
         {
-            s_ = BatchStandIns.Get(fixture);
+            s_ = standIns;
             s_.ResetSync();
         }
 
-        internal static void Zip(string zipPath, params Tuple<string, byte[]>[] entries)
+        private static void Zip(string zipPath, params Tuple<string, byte[]>[] entries)
         {
             using (ZipOutputStream zip = new ZipOutputStream(File.Create(zipPath)))
             {
@@ -36,7 +36,7 @@ namespace Backend.Tests.sCloudProcessorBatch
             }
         }
 
-        internal static Tuple<string, byte[]> Entry(string name, string text)
+        private static Tuple<string, byte[]> Entry(string name, string text)
         {
             return Tuple.Create(name, Encoding.UTF8.GetBytes(text));
         }
@@ -94,13 +94,13 @@ namespace Backend.Tests.sCloudProcessorBatch
             Assert.Equal(1, Convert.ToInt32(TestDb.Scalar("SELECT COUNT(*) FROM tb_BlacklistRestJournal WHERE SLF_Data = @D AND JR_Pushed = 0", "@D", sha1)));
         }
 
-        internal static string ProductInfo(string type, string target, string menu, string lang)
+        private static string ProductInfo(string type, string target, string menu, string lang)
         {
             return string.Format("<ProductInfos><ProductInfo Type=\"{0}\"><ProductVersionInfo TargetVersion=\"{1}\" MenuVersion=\"{2}\" Language=\"{3}\" /></ProductInfo></ProductInfos>",
                 type, target, menu, lang);
         }
 
-        internal static Tuple<string, byte[]>[] Profile(string type, string target, string menu, string lang, int id, string displayName)
+        private static Tuple<string, byte[]>[] Profile(string type, string target, string menu, string lang, int id, string displayName)
         {
             return new[]
             {

@@ -17,17 +17,8 @@ namespace Backend.Tests.sCloudProcessorBatch
     /// The rules the offline-batch jobs rest on: the hub header checksum, the whitelist sync state
     /// machine and blacklist paging, and how profile folders are named and filed.
     /// </summary>
-    [Collection("sCloudProcessor")]
-    public class BatchRuleTests
+    public partial class BatchTests
     {
-        private readonly BatchStandIns s_;
-
-        public BatchRuleTests(SCloudFixture fixture)
-        {
-            s_ = BatchStandIns.Get(fixture);
-            s_.ResetSync();
-        }
-
         private static string Sha1(string s)
         {
             return BitConverter.ToString(SHA1.Create().ComputeHash(Encoding.UTF8.GetBytes(s))).Replace("-", "").ToLower();
@@ -143,7 +134,7 @@ namespace Backend.Tests.sCloudProcessorBatch
         public void ProfileNamedOutsideProductClassIsDropped()
         {
             string zip = Path.Combine(s_.Install, "TempProfiles", "escape.zip");
-            BatchJobTests.Zip(zip, BatchJobTests.Entry("ProductInfo.xml", BatchJobTests.ProductInfo("../../Escaped", "1.0", "1", "en_US")));
+            Zip(zip, Entry("ProductInfo.xml", ProductInfo("../../Escaped", "1.0", "1", "en_US")));
 
             Assert.Equal(true, s_.RunJob("ProfileMerge"));
 
@@ -157,7 +148,7 @@ namespace Backend.Tests.sCloudProcessorBatch
         public void ProfileInAnotherLanguageIsFiledWithoutNames()
         {
             string type = "LANG" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            BatchJobTests.Zip(Path.Combine(s_.Install, "TempProfiles", type + ".zip"), BatchJobTests.Profile(type, "2.0", "4", "de_DE", 9002, "Produkt"));
+            Zip(Path.Combine(s_.Install, "TempProfiles", type + ".zip"), Profile(type, "2.0", "4", "de_DE", 9002, "Produkt"));
 
             Assert.Equal(true, s_.RunJob("ProfileMerge"));
 

@@ -18,14 +18,12 @@ namespace Backend.Tests.sCloudProcessorBatch
     /// What the offline-batch jobs reach, set up once per test run as the program's start-up does:
     /// the hub stand-in (HTTPS, its certificate trusted through CURL_CA_BUNDLE), the CGI delegate and
     /// command-processor stand-ins, the registry and system settings they read, the console's
-    /// install folder, and the jobs' own static set-up from Program.Main.
+    /// install folder, and the jobs' own static set-up from Program.Main (which runs once per
+    /// process, so one fixture serves all the offline-batch tests).
     /// </summary>
-    public sealed class BatchStandIns
+    public sealed class BatchStandIns : IDisposable
     {
         public const string ApiKey = "test-apikey";
-        private static readonly object s_lock = new object();
-        private static BatchStandIns s_instance;
-
         private readonly List<Process> m_processes = new List<Process>();
         public readonly string Dir;
         public readonly string Install;
@@ -33,25 +31,15 @@ namespace Backend.Tests.sCloudProcessorBatch
         public readonly TmConnectionPool Pool;
         private readonly CALLEDORJobEngine m_engine;
 
-        public static BatchStandIns Get(SCloudFixture fixture)
+        public BatchStandIns(SCloudFixture fixture)
         {
-            lock (s_lock)
-            {
-                if (s_instance == null)
-                    s_instance = new BatchStandIns(fixture.Pool);
-                return s_instance;
-            }
-        }
-
-        private BatchStandIns(TmConnectionPool pool)
-        {
+            TmConnectionPool pool = fixture.Pool;
             Pool = pool;
             Dir = Path.Combine(Path.GetTempPath(), "scloud-batch-" + Guid.NewGuid().ToString("N"));
             Install = Path.Combine(Dir, "install") + Path.DirectorySeparatorChar;
             Directory.CreateDirectory(Path.Combine(Install, "TempProfiles"));
             Directory.CreateDirectory(Path.Combine(Install, "WebUI", "WebApp", "TreeIcons", "Icons"));
             Directory.CreateDirectory(Path.Combine(Directory.GetCurrentDirectory(), "ATSE", "UnzipFiles"));
-            AppDomain.CurrentDomain.ProcessExit += delegate { Stop(); };
 
             // The hub.
             HubPort = SCloudFixture.FreePort();
@@ -169,7 +157,7 @@ namespace Backend.Tests.sCloudProcessorBatch
             return "\"" + s + "\"";
         }
 
-        private void Stop()
+        public void Dispose()
         {
             foreach (Process p in m_processes)
             {
@@ -181,6 +169,13 @@ namespace Backend.Tests.sCloudProcessorBatch
                 catch (InvalidOperationException)
                 {
                 }
+            }
+            try
+            {
+                Directory.Delete(Dir, true);
+            }
+            catch (IOException)
+            {
             }
         }
     }
