@@ -56,14 +56,30 @@ namespace SqlServerStandIn
                     byte[] payload = ReadMessage(out type, out status);
                     if (payload == null) break;
                     if ((status & 0x08) != 0 || (status & 0x10) != 0) ResetConnection((status & 0x10) != 0);
+                    try
+                    {
+                        switch (type)
+                        {
+                            case PRELOGIN: PreLogin(); continue;
+                            case LOGIN7: if (!Login(payload)) return; continue;
+                            case SQLBATCH: Batch(payload); continue;
+                            case RPC: Rpc(payload); continue;
+                            case TRANSMGR: TransactionManager(payload); continue;
+                            case BULKLOAD: Bulk(payload); continue;
+                        }
+                    }
+                    catch (Exception ex) when (!(ex is IOException) && _db != null)
+                    {
+                        // a request the stand-in could not carry out: an error for this request only
+                        Log("request failed: " + ex);
+                        TdsWriter err = new TdsWriter();
+                        err.Error(50000, 1, 16, "SQL Server stand-in: " + ex.Message);
+                        err.Done(TdsWriter.DONE, TdsWriter.DoneError, 0, 0);
+                        Send(err);
+                        continue;
+                    }
                     switch (type)
                     {
-                        case PRELOGIN: PreLogin(); break;
-                        case LOGIN7: if (!Login(payload)) return; break;
-                        case SQLBATCH: Batch(payload); break;
-                        case RPC: Rpc(payload); break;
-                        case TRANSMGR: TransactionManager(payload); break;
-                        case BULKLOAD: Bulk(payload); break;
                         case ATTENTION:
                             {
                                 TdsWriter w = new TdsWriter();
@@ -119,7 +135,21 @@ namespace SqlServerStandIn
             return true;
         }
 
-        void Send(TdsWriter w) { SendMessage(REPLY, w.ToArray()); }
+        void Send(TdsWriter w)
+        {
+            // the client gave up (attention, e.g. a command timeout) while the request ran: the
+            // answer is only the acknowledgement
+            byte[] first = new byte[1];
+            if (_client.Available > 0 && _client.Client.Receive(first, 0, 1, SocketFlags.Peek) == 1 && first[0] == ATTENTION)
+            {
+                byte type, status;
+                ReadMessage(out type, out status);
+                Log("attention: answer dropped");
+                w = new TdsWriter();
+                w.Done(TdsWriter.DONE, TdsWriter.DoneAttn, 0, 0);
+            }
+            SendMessage(REPLY, w.ToArray());
+        }
 
         void SendMessage(byte type, byte[] data)
         {
@@ -291,11 +321,18 @@ namespace SqlServerStandIn
                 string[] parts = sql.Substring(TsqlRewriter.Directive.Length).Split(' ');
                 bool on = parts.Length > 1 && parts[1] == "ON";
                 if (parts[0] == "FMTONLY") _fmtOnly = on; else _browse = on;
+                Log("set " + parts[0] + (on ? " ON" : " OFF"));
                 return true;
             }
             bool isSelect = sql.TrimStart().StartsWith("SELECT", StringComparison.OrdinalIgnoreCase)
                 || sql.TrimStart().StartsWith("(", StringComparison.Ordinal);
             if (_fmtOnly && !isSelect) return true; // metadata only: nothing else runs
+            // TOP (@n): MariaDB takes no variable in LIMIT, so the variable's value goes in
+            sql = System.Text.RegularExpressions.Regex.Replace(sql, @"\bLIMIT\s+(@\w+)", m =>
+            {
+                object v = Scalar("SELECT " + m.Groups[1].Value);
+                return "LIMIT " + (v == null || v is DBNull ? "18446744073709551615" : Convert.ToInt64(v).ToString());
+            });
             Log("sql: " + (sql.Length > 800 ? sql.Substring(0, 800) + "…" : sql));
             try
             {
@@ -305,7 +342,11 @@ namespace SqlServerStandIn
                     int affectedBefore = 0;
                     do
                     {
-                        if (reader.FieldCount > 0)
+                        if (reader.FieldCount > 0 && sql.StartsWith(TsqlRewriter.NoResult))
+                        {
+                            while (reader.Read()) { }
+                        }
+                        else if (reader.FieldCount > 0)
                         {
                             int rows = WriteResultSet(reader, w, _fmtOnly, _browse);
                             w.Done(doneToken, (ushort)(TdsWriter.DoneMore | TdsWriter.DoneCount), TdsWriter.CmdSelect, rows);
@@ -319,6 +360,8 @@ namespace SqlServerStandIn
                         }
                     } while (reader.NextResult());
                 }
+                System.Text.RegularExpressions.Match use = System.Text.RegularExpressions.Regex.Match(sql, @"^\s*USE\s+`?([^`;\s]+)`?\s*;?\s*$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                if (use.Success) w.EnvChange(1, use.Groups[1].Value, _loginDatabase);
                 return true;
             }
             catch (MySqlException ex)
@@ -376,6 +419,15 @@ namespace SqlServerStandIn
             {
                 names[i] = reader.GetName(i);
                 types[i] = MapType(reader.GetFieldType(i), schema[i], rows, i);
+                // T-SQL's COUNT (and int arithmetic, @@TRANCOUNT...) is int; MariaDB's is bigint. An
+                // expression column (no base table) whose values fit goes as int.
+                if (types[i].Kind == Kind.Int && types[i].Size == 8
+                    && (names[i].StartsWith("COUNT(", StringComparison.OrdinalIgnoreCase) || string.IsNullOrEmpty(schema[i].BaseTableName))
+                    && rows.All(r => r[i] == null || (Convert.ToDecimal(r[i]) >= int.MinValue && Convert.ToDecimal(r[i]) <= int.MaxValue)))
+                {
+                    types[i] = new TdsType(Kind.Int, 4);
+                    for (int r = 0; r < rows.Count; r++) if (rows[r][i] != null) rows[r][i] = Convert.ToInt32(rows[r][i]);
+                }
                 flags[i] = (ushort)(1 | (2 << 2) | (schema[i].IsAutoIncrement == true ? 0x10 : 0));
                 if (types[i].Kind == Kind.NVarChar && !(reader.GetFieldType(i) == typeof(string)))
                     for (int r = 0; r < rows.Count; r++) if (rows[r][i] != null) rows[r][i] = TdsWriter.ToText(rows[r][i]);
@@ -418,6 +470,7 @@ namespace SqlServerStandIn
             if (t == typeof(byte)) return new TdsType(Kind.Int, 1);
             if (t == typeof(sbyte) || t == typeof(short)) return new TdsType(Kind.Int, 2);
             if (t == typeof(ushort) || t == typeof(int)) return new TdsType(Kind.Int, 4);
+            if (t == typeof(long) && col.ColumnName.StartsWith("COUNT(", StringComparison.OrdinalIgnoreCase)) return new TdsType(Kind.Int, 4); // T-SQL's COUNT is int
             if (t == typeof(uint) || t == typeof(long) || t == typeof(ulong)) return new TdsType(Kind.Int, 8);
             if (t == typeof(float)) return new TdsType(Kind.Float, 4);
             if (t == typeof(double)) return new TdsType(Kind.Float, 8);
@@ -540,7 +593,11 @@ namespace SqlServerStandIn
             }
             if (!SetVariables(values.Where(p => !string.IsNullOrEmpty(p.Value.Name)).Select(p => new KeyValuePair<string, RpcParam>(VarName(p.Value.Name), p.Value)), w))
                 return false;
-            if (!ExecuteText(stmt, w, TdsWriter.DONEINPROC)) return false;
+            // SET options inside sp_executesql last until it ends, as in SQL Server
+            bool fmtOnly = _fmtOnly, browse = _browse;
+            bool ok = ExecuteText(stmt, w, TdsWriter.DONEINPROC);
+            _fmtOnly = fmtOnly; _browse = browse;
+            if (!ok) return false;
             w.ReturnStatus(0);
             return ReturnOutputs(values.Where(p => p.Value.IsOutput && !string.IsNullOrEmpty(p.Value.Name))
                 .Select(p => new KeyValuePair<int, RpcParam>(p.Key, p.Value)).ToList(), null, w);
