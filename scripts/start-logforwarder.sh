@@ -17,6 +17,15 @@ export MONO_REGISTRY_PATH="$RUN/registry"
 export SERVICE_STATE_DIR="$RUN/services"
 mkdir -p "$HOMEDIR" "$MONO_REGISTRY_PATH" "$SERVICE_STATE_DIR"
 
+# The CALLEDOR service, restarted as at boot. Stop it first: its process manager (stand-in) shuts
+# the processes it launched down over IPC.
+pid="$(cat "$SERVICE_STATE_DIR/calledor.pid" 2>/dev/null || true)"
+if [ -n "$pid" ] && kill -0 "$pid" 2>/dev/null; then
+  kill -TERM "$pid"
+  for _ in $(seq 1 150); do kill -0 "$pid" 2>/dev/null || break; sleep 0.2; done
+fi
+echo Stopped >"$SERVICE_STATE_DIR/calledor.state"
+
 # Build the program, its native INI stand-in and the process-manager stand-in.
 bash "$ROOT/stubs/Kernel32Ini/build.sh"
 dotnet build -nologo -v q "$ROOT/008_LogForwarder/LogForwarder.csproj" >"$RUN/build.log" || { cat "$RUN/build.log"; exit 1; }
@@ -49,14 +58,11 @@ if (!System.IO.File.Exists("DataSource.xml"))
     new AlmeZo.CALLEDOR.Utilities.WebUtilities.EncryptDecrypt().NewEncryptStr(System.Environment.GetEnvironmentVariable("SQLSTANDIN_PASSWORD") ?? "CmSa_2026")));
 '
 
-# The CALLEDOR service: its process manager (stand-in) runs from the home folder.
-echo "cd '$HOMEDIR' && exec mono ProcessManager.exe" >"$SERVICE_STATE_DIR/calledor.start"
-pid="$(cat "$SERVICE_STATE_DIR/calledor.pid" 2>/dev/null || true)"
-if [ -z "$pid" ] || ! kill -0 "$pid" 2>/dev/null; then
-  setsid sh -c "$(cat "$SERVICE_STATE_DIR/calledor.start")" >>"$RUN/processmanager.out" 2>&1 &
-  echo $! >"$SERVICE_STATE_DIR/calledor.pid"
-fi
-echo Running >"$SERVICE_STATE_DIR/calledor.state"
+# Its process manager runs from the home folder, where it launches what ProcessManager.xml lists,
+# as a copy of the mono runtime named ProcessManager: the program looks for it by that name.
+cp -f "$(readlink -f "$(command -v mono)")" "$HOMEDIR/ProcessManager"
+echo "cd '$HOMEDIR' && exec ./ProcessManager ProcessManager.exe" >"$SERVICE_STATE_DIR/calledor.start"
+rm -f "$HOMEDIR/LogForwarderPort.txt"
 
 # Syslog receiver stand-in.
 if ! [ -e "$RUN/syslog.pid" ] || ! kill -0 "$(cat "$RUN/syslog.pid")" 2>/dev/null; then
@@ -73,6 +79,14 @@ if [ -z "${DISPLAY:-}" ]; then
     echo $! >"$RUN/xvfb.pid"
     sleep 1
   fi
+fi
+
+setsid sh -c "$(cat "$SERVICE_STATE_DIR/calledor.start")" >>"$RUN/processmanager.out" 2>&1 &
+echo $! >"$SERVICE_STATE_DIR/calledor.pid"
+echo Running >"$SERVICE_STATE_DIR/calledor.state"
+# A background copy it launches must find itself the only copy: wait until its IPC port is up.
+if grep -q 'ID_LOG_FORWARDER' "$HOMEDIR/ProcessManager.xml"; then
+  for _ in $(seq 1 150); do [ -e "$HOMEDIR/LogForwarderPort.txt" ] && break; sleep 0.2; done
 fi
 
 echo "LogForwarder home: $HOMEDIR  DISPLAY=$DISPLAY  syslog: $RUN/syslog.log  log: $HOMEDIR/DebugLog"
