@@ -8,6 +8,7 @@ using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Threading;
 
 [assembly: AssemblyVersion("4.0.0.0")]
@@ -110,7 +111,7 @@ namespace System.ServiceProcess
                 int pid = ReadPid();
                 if (ProcessAlive(pid))
                 {
-                    Process.Start(new ProcessStartInfo("kill", "-TERM " + pid) { UseShellExecute = false }).WaitForExit();
+                    kill(pid, SIGTERM);
                     for (int i = 0; i < 300 && ProcessAlive(pid); i++)
                         Thread.Sleep(100);
                 }
@@ -145,6 +146,11 @@ namespace System.ServiceProcess
             int.TryParse(File.ReadAllText(FilePath(".pid")).Trim(), out pid);
             return pid;
         }
+
+        const int SIGTERM = 15;
+
+        [DllImport("libc", SetLastError = true)]
+        static extern int kill(int pid, int sig);
 
         static bool ProcessAlive(int pid)
         {
