@@ -141,6 +141,24 @@ namespace Backend.Tests.Part008
             }
         }
 
+        /// <summary>
+        /// What Start (and Close) check before they go on: an IPv4 receiver that is neither 0.0.0.0
+        /// nor broadcast, and a port of 1-65535; each refusal shows its message.
+        /// </summary>
+        [Fact]
+        public void Validation_RefusesBadReceiverAddressOrPortWithItsMessage()
+        {
+            TestDisplay.Ensure();
+            using (LogForwarderHome home = new LogForwarderHome())
+            {
+                Assert.Equal(new[] { "True", "" }, (string[])home.Run("VerifyReceiver", "127.0.0.1", "514"));
+                Assert.Equal(new[] { "False", "Type a valid IPv4 address." }, (string[])home.Run("VerifyReceiver", "300.1.1.1", "514"));
+                Assert.Equal(new[] { "False", "Type a valid IPv4 address." }, (string[])home.Run("VerifyReceiver", "255.255.255.255", "514"));
+                Assert.Equal(new[] { "False", "Type a valid port number[1 - 65535]. The default is 514." }, (string[])home.Run("VerifyReceiver", "127.0.0.1", "0"));
+                Assert.Equal(new[] { "False", "Type a valid port number. The default is 514." }, (string[])home.Run("VerifyReceiver", "127.0.0.1", "5l4"));
+            }
+        }
+
         [Fact]
         public void StartStop_AddsAndRemovesTheProcessManagerEntry()
         {
@@ -325,6 +343,36 @@ namespace Backend.Tests.Part008
             replies.Add(((SystemInternalMessage)Ask(client, SystemInternalMessage.CMD_SHUTDOWN).PopInt16()).ToString());
             replies.Add(exit.WaitOne(0).ToString());
             return replies.ToArray();
+        }
+
+        /// <summary>
+        /// Form1's receiver check on a window (not shown) with the given address and port, without
+        /// the ping; message boxes it shows are read and closed. Returns the result and the messages.
+        /// </summary>
+        internal static string[] VerifyReceiver(string ip, string port)
+        {
+            using (Form1 form = new Form1())
+            using (System.Windows.Forms.Timer closer = new System.Windows.Forms.Timer())
+            {
+                ((System.Windows.Forms.TextBox)typeof(Form1).GetField("textBoxIP", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).Text = ip;
+                ((System.Windows.Forms.TextBox)typeof(Form1).GetField("textBoxPort", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).Text = port;
+                List<string> shown = new List<string>();
+                closer.Interval = 100;
+                closer.Tick += delegate
+                {
+                    foreach (System.Windows.Forms.Form box in System.Windows.Forms.Application.OpenForms)
+                    {
+                        if (box == form)
+                            continue;
+                        shown.Add((string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box));
+                        box.Close();
+                        break;
+                    }
+                };
+                closer.Start();
+                bool ok = (bool)typeof(Form1).GetMethod("VerifyLogReceiverSettings", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { false });
+                return new[] { ok.ToString(), string.Join("|", shown) };
+            }
         }
 
         private static IPCBufferReader Ask(IPCClient client, SystemInternalMessage message)
