@@ -3,7 +3,7 @@
 # run/008/home (the exe, its INI/XML/SQL data, DataSource.xml), seeds Mono's registry
 # (MONO_REGISTRY_PATH), registers the CALLEDOR service as running (its process-manager stand-in
 # started), starts the database (scripts/start-db.sh), a syslog receiver on 127.0.0.1 and, when no
-# DISPLAY is set, Xvfb; then runs the program from its home folder.
+# DISPLAY is set, Xvfb with a window manager; then runs the program from its home folder.
 #   SYSLOG_PORT     receiver port, written to config.ini [destination] when the home is first laid (5140)
 #   XVFB_DISPLAY    display number for Xvfb when DISPLAY is unset (:90)
 #   LOGFORWARDER_NO_RUN=1  prepare everything but don't start the program
@@ -78,6 +78,8 @@ if [ -z "${DISPLAY:-}" ]; then
     setsid Xvfb "$DISPLAY" -screen 0 1024x768x24 >"$RUN/xvfb.log" 2>&1 &
     echo $! >"$RUN/xvfb.pid"
     sleep 1
+    # A window manager gives the windows their title bar and close button.
+    command -v openbox >/dev/null && { setsid openbox >"$RUN/openbox.log" 2>&1 & echo $! >"$RUN/openbox.pid"; }
   fi
 fi
 
