@@ -135,7 +135,21 @@ namespace SqlServerStandIn
             return true;
         }
 
-        void Send(TdsWriter w) { SendMessage(REPLY, w.ToArray()); }
+        void Send(TdsWriter w)
+        {
+            // the client gave up (attention, e.g. a command timeout) while the request ran: the
+            // answer is only the acknowledgement
+            byte[] first = new byte[1];
+            if (_client.Available > 0 && _client.Client.Receive(first, 0, 1, SocketFlags.Peek) == 1 && first[0] == ATTENTION)
+            {
+                byte type, status;
+                ReadMessage(out type, out status);
+                Log("attention: answer dropped");
+                w = new TdsWriter();
+                w.Done(TdsWriter.DONE, TdsWriter.DoneAttn, 0, 0);
+            }
+            SendMessage(REPLY, w.ToArray());
+        }
 
         void SendMessage(byte type, byte[] data)
         {
@@ -346,6 +360,8 @@ namespace SqlServerStandIn
                         }
                     } while (reader.NextResult());
                 }
+                System.Text.RegularExpressions.Match use = System.Text.RegularExpressions.Regex.Match(sql, @"^\s*USE\s+`?([^`;\s]+)`?\s*;?\s*$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                if (use.Success) w.EnvChange(1, use.Groups[1].Value, _loginDatabase);
                 return true;
             }
             catch (MySqlException ex)
@@ -454,6 +470,7 @@ namespace SqlServerStandIn
             if (t == typeof(byte)) return new TdsType(Kind.Int, 1);
             if (t == typeof(sbyte) || t == typeof(short)) return new TdsType(Kind.Int, 2);
             if (t == typeof(ushort) || t == typeof(int)) return new TdsType(Kind.Int, 4);
+            if (t == typeof(long) && col.ColumnName.StartsWith("COUNT(", StringComparison.OrdinalIgnoreCase)) return new TdsType(Kind.Int, 4); // T-SQL's COUNT is int
             if (t == typeof(uint) || t == typeof(long) || t == typeof(ulong)) return new TdsType(Kind.Int, 8);
             if (t == typeof(float)) return new TdsType(Kind.Float, 4);
             if (t == typeof(double)) return new TdsType(Kind.Float, 8);

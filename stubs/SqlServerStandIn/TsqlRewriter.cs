@@ -17,7 +17,7 @@ namespace SqlServerStandIn
         public const string ReturnValue = "RETURN_VALUE";
     }
 
-    public sealed class TsqlRewriter
+    public sealed partial class TsqlRewriter
     {
         enum T { Word, Ident, Str, Num, Punct, Space, Comment }
 
@@ -84,21 +84,65 @@ namespace SqlServerStandIn
         /// <summary>Rewrites a T-SQL batch into MariaDB statements, one per top-level ';'. Empty ones are left out.</summary>
         public List<string> Rewrite(string tsql)
         {
-            List<Tok> toks = Tokenize(tsql);
+            return Rewrite(SelectAliases(Tokenize(tsql)));
+        }
+
+        List<string> Rewrite(List<Tok> toks)
+        {
             List<string> result = new List<string>();
-            int depth = 0, start = 0;
+            int depth = 0, start = 0, blocks = 0;
             for (int i = 0; i <= toks.Count; i++)
             {
                 if (i < toks.Count)
                 {
                     if (toks[i].IsP("(")) depth++;
                     else if (toks[i].IsP(")")) depth--;
-                    if (!(toks[i].IsP(";") && depth == 0)) continue;
+                    else if ((toks[i].Is("BEGIN") && !At(toks, Next(toks, i)).Is("TRAN") && !At(toks, Next(toks, i)).Is("TRANSACTION")) || toks[i].Is("CASE")) blocks++;
+                    else if (toks[i].Is("END") && blocks > 0) blocks--;
+                    if (!(toks[i].IsP(";") && depth == 0 && blocks == 0)) continue;
                 }
-                RewriteStatement(toks.GetRange(start, i - start), result);
+                RewriteStatementOrIf(toks.GetRange(start, i - start), result);
                 start = i + 1;
             }
             return result.Where(s => s.Trim().Length > 0).ToList();
+        }
+
+        // T-SQL's "alias = expression" select items -> "expression AS alias" (not @variable = ...).
+        static readonly string[] SelectListEnds = { "FROM", "INTO", "WHERE", "UNION", "EXCEPT", "INTERSECT", "ORDER", "GROUP", "HAVING" };
+
+        static List<Tok> SelectAliases(List<Tok> toks)
+        {
+            Stack<int> selects = new Stack<int>(); // paren depths of the open select lists
+            int depth = 0;
+            for (int i = 0; i < toks.Count; i++)
+            {
+                Tok t = toks[i];
+                if (t.IsP("(")) { depth++; continue; }
+                if (t.IsP(")")) { depth--; while (selects.Count > 0 && selects.Peek() > depth) selects.Pop(); continue; }
+                if (t.Is("SELECT")) { selects.Push(depth); continue; }
+                bool inList = selects.Count > 0 && selects.Peek() == depth;
+                if (inList && (t.IsP(";") || SelectListEnds.Any(t.Is))) { selects.Pop(); continue; }
+                if (!inList || !IsName(t) || t.Text.StartsWith("@")) continue;
+                int p = i - 1;
+                while (p >= 0 && !Significant(toks[p])) p--;
+                if (p < 0 || !(toks[p].IsP(",") || toks[p].Is("SELECT") || toks[p].Is("DISTINCT"))) continue;
+                int eq = i + 1;
+                while (eq < toks.Count && !Significant(toks[eq])) eq++;
+                if (eq >= toks.Count || !toks[eq].IsP("=")) continue;
+                int e = eq + 1, d = 0;
+                for (; e < toks.Count; e++)
+                {
+                    if (toks[e].IsP("(")) d++;
+                    else if (toks[e].IsP(")")) { if (d == 0) break; d--; }
+                    else if (d == 0 && (toks[e].IsP(",") || toks[e].IsP(";") || SelectListEnds.Any(toks[e].Is))) break;
+                }
+                List<Tok> item = toks.GetRange(eq + 1, e - eq - 1);
+                item.AddRange(new[] { new Tok(T.Space, " "), new Tok(T.Word, "AS"), new Tok(T.Space, " "), t, new Tok(T.Space, " ") });
+                toks.RemoveRange(i, e - i);
+                toks.InsertRange(i, item);
+                i += item.Count - 1;
+            }
+            return toks;
         }
 
         // ---- tokenizer ------------------------------------------------------------------------------
@@ -277,6 +321,14 @@ namespace SqlServerStandIn
                         }
                     }
 
+                    // IF cond stmt [ELSE stmt] -> BEGIN NOT ATOMIC IF cond THEN stmt; [ELSE stmt;] END IF; END
+                    if (t.Is("IF") && depth == 0)
+                    {
+                        flush();
+                        i = RewriteIf(toks, i, output);
+                        continue;
+                    }
+
                     // DECLARE @a type [= value], ... -> SET @a = value (user variables need no declaration)
                     if (t.Is("DECLARE") && depth == 0 && next.Text.StartsWith("@"))
                     {
@@ -453,9 +505,7 @@ namespace SqlServerStandIn
         string RenderRange(List<Tok> toks, int from, int to)
         {
             // re-run the rewrite on the inner tokens so N'..', GETDATE() etc. are handled there too
-            List<string> inner = new List<string>();
-            RewriteStatement(toks.GetRange(from, to - from), inner);
-            return string.Join(";", inner).Trim();
+            return string.Join("; ", Rewrite(toks.GetRange(from, to - from)).Select(x => x.Trim())).Trim();
         }
 
         // ---- EXEC ----------------------------------------------------------------------------------
@@ -547,6 +597,63 @@ namespace SqlServerStandIn
             sb.Append("CALL ").Append(Render(procTok)).Append('(').Append(string.Join(", ", callArgs)).Append(')');
             foreach (string s in post) sb.Append("; ").Append(s);
             return last;
+        }
+
+        int RewriteIf(List<Tok> toks, int i, List<string> output)
+        {
+            int condStart = i + 1;
+            int k = Next(toks, i);
+            int d = 0;
+            while (k < toks.Count && !(d == 0 && toks[k].Type == T.Word && StatementStarts.Contains(toks[k].Text) && !toks[k].Is("SELECT")))
+            {
+                if (toks[k].IsP("(")) d++; else if (toks[k].IsP(")")) d--;
+                k = Next(toks, k);
+            }
+            string cond = RenderRange(toks, condStart, k);
+            int end;
+            string then = Branch(toks, k, out end);
+            StringBuilder sb = new StringBuilder("BEGIN NOT ATOMIC IF ").Append(cond).Append(" THEN ").Append(then).Append("; ");
+            int last = end;
+            int e = Next(toks, end);
+            if (At(toks, e).Is("ELSE"))
+            {
+                string other = Branch(toks, Next(toks, e), out end);
+                sb.Append("ELSE ").Append(other).Append("; ");
+                last = end;
+            }
+            sb.Append("END IF; END");
+            output.Add(sb.ToString());
+            return last;
+        }
+
+        /// <summary>One statement, or a BEGIN ... END block, from index k; end is its last token.</summary>
+        string Branch(List<Tok> toks, int k, out int end)
+        {
+            if (At(toks, k).Is("BEGIN") && !At(toks, Next(toks, k)).Is("TRAN") && !At(toks, Next(toks, k)).Is("TRANSACTION"))
+            {
+                int nest = 0;
+                for (int j = k; j < toks.Count; j++)
+                {
+                    if (toks[j].Is("BEGIN") || toks[j].Is("CASE")) nest++;
+                    else if (toks[j].Is("END") && --nest == 0) { end = j; return RenderRange(toks, k + 1, j); }
+                }
+                end = toks.Count - 1;
+                return RenderRange(toks, k + 1, toks.Count);
+            }
+            string kind = At(toks, k).Text.ToUpperInvariant();
+            bool hasRows = false;
+            int d = 0, last = k;
+            for (int j = Next(toks, k); j < toks.Count; j = Next(toks, j))
+            {
+                Tok t = toks[j];
+                if (d == 0 && (t.Is("ELSE") || (t.Type == T.Word && (StatementStarts.Contains(t.Text) && !t.Is("SELECT") && !t.Is("SET") && !t.Is("UPDATE") && !t.Is("INSERT") && !t.Is("DELETE"))) || (t.Type == T.Word && StartsNewStatement(t, kind, hasRows, At(toks, Prev(toks, j))))))
+                    break;
+                if (d == 0 && (t.Is("SELECT") || t.Is("VALUES"))) hasRows = true;
+                if (t.IsP("(")) d++; else if (t.IsP(")")) d--;
+                last = j;
+            }
+            end = last;
+            return RenderRange(toks, k, last + 1);
         }
 
         int RewriteDeclare(List<Tok> toks, int i, List<string> output)
