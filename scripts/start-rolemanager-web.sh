@@ -6,7 +6,8 @@
 #   home      SystemConfiguration.xml (install path, logon restriction) and WebUI/WebApp: Web.Config
 #             (roleManager provider, db_CMConnectionString encrypted by EncryptDecrypt, log4net),
 #             Roles.ashx (calls ASP.NET's Roles API) and bin/ (the library and the host)
-# The database (scripts/start-db.sh) is started unless NO_DB=1.
+# The database (scripts/start-db.sh) is started unless NO_DB=1. --demo loads db/demo/010.sql (alice, bob,
+# the Administrator and Operator roles).
 # Settings: ROLEWEB_PORT (8090), ROLEWEB_RUN (run/010), SQLSTANDIN_PORT (14330), SQLSTANDIN_PASSWORD.
 set -euo pipefail
 ROOT="$(cd "$(dirname "$0")/.." && pwd)"
@@ -21,6 +22,9 @@ export MONO_IOMAP=all MONO_REGISTRY_PATH="$RUN/registry"
 [ -e "$LIB/AlmeZo.CALLEDOR.Utilities.dll" ] || dotnet build -v q "$ROOT/Library/Library.csproj" >/dev/null
 [ -e "$ROOT/stubs/AspNetHost/bin/Debug/AspNetHost.exe" ] || bash "$ROOT/stubs/AspNetHost/build.sh"
 [ "${NO_DB:-0}" = 1 ] || bash "$ROOT/scripts/start-db.sh"
+if [ "${1:-}" = "--demo" ]; then
+    mariadb --no-defaults -S "${MARIADB_DIR:-$ROOT/run/mariadb}/mysqld.sock" -uroot db_ControlManager <"$ROOT/db/demo/010.sql"
+fi
 
 mkdir -p "$WEBAPP/bin" "$MONO_REGISTRY_PATH/LocalMachine/software/almezo/tvcs"
 cp "$LIB"/*.dll "$ROOT/stubs/AspNetHost/bin/Debug/AspNetHost.exe" "$WEBAPP/bin/"
