@@ -8,9 +8,6 @@ namespace Common.NET
     {
         public WebServiceInvoker(Uri serviceUri)
         {
-            ServiceUri = serviceUri;
         }
-
-        public Uri ServiceUri { get; private set; }
     }
 }

@@ -6,7 +6,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using DnsClient;
@@ -19,12 +18,7 @@ namespace DnDns.Enums
     public enum NsType
     {
         A = 1,
-        NS = 2,
-        CNAME = 5,
-        PTR = 12,
-        MX = 15,
-        TXT = 16,
-        AAAA = 28
+        PTR = 12
     }
 
     public enum NsClass
@@ -83,11 +77,6 @@ namespace DnDns.Query
         {
             if (record is PtrRecord) return ((PtrRecord)record).PtrDomainName.Value;
             if (record is ARecord) return ((ARecord)record).Address.ToString();
-            if (record is AaaaRecord) return ((AaaaRecord)record).Address.ToString();
-            if (record is CNameRecord) return ((CNameRecord)record).CanonicalName.Value;
-            if (record is NsRecord) return ((NsRecord)record).NSDName.Value;
-            if (record is MxRecord) return ((MxRecord)record).Exchange.Value;
-            if (record is TxtRecord) return string.Join("", ((TxtRecord)record).Text.ToArray());
             return record.ToString();
         }
 

@@ -41,13 +41,10 @@ namespace System.Management
 
     public class ManagementObject : ManagementBaseObject
     {
-        internal ManagementObject(int pid, string name, string commandLine, int uid)
+        internal ManagementObject(int pid, string name, int uid)
         {
             _props["ProcessId"] = (uint)pid;
-            _props["Handle"] = pid.ToString();
             _props["Name"] = name;
-            _props["Caption"] = name;
-            _props["CommandLine"] = commandLine;
             _uid = uid;
         }
 
@@ -64,10 +61,7 @@ namespace System.Management
         {
             GetMethodParameters(methodName);
             ManagementBaseObject result = new ManagementBaseObject();
-            string user = UserName(_uid);
-            result["ReturnValue"] = (uint)(user == null ? 2 : 0);
-            result["User"] = user;
-            result["Domain"] = user == null ? null : Environment.MachineName;
+            result["User"] = UserName(_uid);
             return result;
         }
 
@@ -91,8 +85,6 @@ namespace System.Management
         {
             _items = items;
         }
-
-        public int Count { get { return _items.Count; } }
 
         public IEnumerator GetEnumerator()
         {
@@ -173,7 +165,7 @@ namespace System.Management
                                 break;
                             }
                 }
-                return new ManagementObject(pid, name, string.Join(" ", args), uid);
+                return new ManagementObject(pid, name, uid);
             }
             catch (IOException)
             {

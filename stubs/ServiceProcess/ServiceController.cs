@@ -41,8 +41,6 @@ namespace System.ServiceProcess
             MachineName = ".";
         }
 
-        public string ServiceName { get { return _name; } }
-
         public string MachineName { get; set; }
 
         public static string StateDirectory

@@ -33,7 +33,6 @@ namespace AlmeZo.MileTia.Whois.NET
         public string OrganizationName { get; set; }
         public DateTime CreationTime { get; set; }
         public string Country { get; set; }
-        public string Raw { get; set; }
     }
 
     /// <summary>
@@ -91,7 +90,6 @@ namespace AlmeZo.MileTia.Whois.NET
             string server = ReadFirstServer();
             WhoisResponse response = new WhoisResponse();
             List<string> asked = new List<string>();
-            StringBuilder raw = new StringBuilder();
             while (server != null && !asked.Contains(server.ToLowerInvariant()) && asked.Count <= MaxReferrals)
             {
                 asked.Add(server.ToLowerInvariant());
@@ -108,12 +106,10 @@ namespace AlmeZo.MileTia.Whois.NET
                     m_log.WarnFormat("{0}: referral {1} failed: {2}", MethodBase.GetCurrentMethod().Name, server, ex.Message);
                     break;
                 }
-                raw.Append(text);
                 response = new WhoisResponse();
                 Parse(text, response);
                 server = FindReferral(text);
             }
-            response.Raw = raw.ToString();
             return response;
         }
 

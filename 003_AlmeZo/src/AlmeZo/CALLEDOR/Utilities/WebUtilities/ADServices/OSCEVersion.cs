@@ -18,16 +18,6 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ADServices
             m_sub = subVersion;
         }
 
-        public int MainVersion
-        {
-            get { return m_main; }
-        }
-
-        public int SubVersion
-        {
-            get { return m_sub; }
-        }
-
         /// <summary>
         /// Negative, zero or positive as this version is older than, the same as or newer than
         /// main.sub, compared as numbers: 10.10 is newer than 10.5.
