@@ -1,13 +1,15 @@
 /*
  * Stands in for the native scan engine atse32.dll that 004's ATSEWrapper imports: the functions it
- * calls, no more. A scan reads the file, works out its SHA-1 and CRC-32, and reports them to the
- * advanced-file-information callback as one VSAFI_CDMD_V1 block (block ID 22) when that block was
- * enabled with VSSetConfig(VSCFG_AFI_EVENT_ENABLE, 22). Windows paths (backslashes) are taken as
- * this host's paths.
+ * calls, no more. A scan reads the file, works out its SHA-1 (nettle) and CRC-32 (zlib), and reports
+ * them to the advanced-file-information callback as one VSAFI_CDMD_V1 block (block ID 22) when that
+ * block was enabled with VSSetConfig(VSCFG_AFI_EVENT_ENABLE, 22). Windows paths (backslashes) are
+ * taken as this host's paths.
  */
 #include <stdint.h>
 #include <stdio.h>
 #include <string.h>
+#include <nettle/sha1.h>
+#include <zlib.h>
 
 #define MAX_SESSIONS 16
 #define VSCFG_AFI_EVENT_ENABLE 0x0100FFFDu
@@ -37,7 +39,6 @@ typedef int32_t (*VS_ADV_FILE_INFO_CALLBACK_FUNC)(int32_t vsc, VSAFIH *pVSAFIH, 
 typedef struct {
     int used;
     int cdmdEnabled;
-    int extractArchive;
     VS_ADV_FILE_INFO_CALLBACK_FUNC callback;
 } Session;
 
@@ -50,73 +51,6 @@ static Session *session(int vsc)
     return &sessions[vsc];
 }
 
-/* SHA-1 (FIPS 180-4) */
-typedef struct { uint32_t h[5]; uint64_t len; uint8_t buf[64]; size_t n; } Sha1;
-
-#define ROL(x, s) (((x) << (s)) | ((x) >> (32 - (s))))
-
-static void sha1_block(Sha1 *c, const uint8_t *p)
-{
-    uint32_t w[80], a, b, d, e, f, k, t, cc;
-    int i;
-    for (i = 0; i < 16; i++)
-        w[i] = (uint32_t)p[4 * i] << 24 | (uint32_t)p[4 * i + 1] << 16 | (uint32_t)p[4 * i + 2] << 8 | p[4 * i + 3];
-    for (; i < 80; i++)
-        w[i] = ROL(w[i - 3] ^ w[i - 8] ^ w[i - 14] ^ w[i - 16], 1);
-    a = c->h[0]; b = c->h[1]; cc = c->h[2]; d = c->h[3]; e = c->h[4];
-    for (i = 0; i < 80; i++) {
-        if (i < 20) { f = (b & cc) | (~b & d); k = 0x5A827999; }
-        else if (i < 40) { f = b ^ cc ^ d; k = 0x6ED9EBA1; }
-        else if (i < 60) { f = (b & cc) | (b & d) | (cc & d); k = 0x8F1BBCDC; }
-        else { f = b ^ cc ^ d; k = 0xCA62C1D6; }
-        t = ROL(a, 5) + f + e + k + w[i];
-        e = d; d = cc; cc = ROL(b, 30); b = a; a = t;
-    }
-    c->h[0] += a; c->h[1] += b; c->h[2] += cc; c->h[3] += d; c->h[4] += e;
-}
-
-static void sha1_init(Sha1 *c)
-{
-    c->h[0] = 0x67452301; c->h[1] = 0xEFCDAB89; c->h[2] = 0x98BADCFE; c->h[3] = 0x10325476; c->h[4] = 0xC3D2E1F0;
-    c->len = 0; c->n = 0;
-}
-
-static void sha1_update(Sha1 *c, const uint8_t *p, size_t len)
-{
-    c->len += len;
-    while (len--) {
-        c->buf[c->n++] = *p++;
-        if (c->n == 64) { sha1_block(c, c->buf); c->n = 0; }
-    }
-}
-
-static void sha1_final(Sha1 *c, uint8_t out[20])
-{
-    uint64_t bits = c->len * 8;
-    uint8_t pad = 0x80, zero = 0, lenbuf[8];
-    int i;
-    sha1_update(c, &pad, 1);
-    while (c->n != 56)
-        sha1_update(c, &zero, 1);
-    for (i = 0; i < 8; i++)
-        lenbuf[i] = (uint8_t)(bits >> (56 - 8 * i));
-    sha1_update(c, lenbuf, 8);
-    for (i = 0; i < 20; i++)
-        out[i] = (uint8_t)(c->h[i / 4] >> (24 - 8 * (i % 4)));
-}
-
-static uint32_t crc32_update(uint32_t crc, const uint8_t *p, size_t len)
-{
-    int k;
-    crc = ~crc;
-    while (len--) {
-        crc ^= *p++;
-        for (k = 0; k < 8; k++)
-            crc = (crc >> 1) ^ (0xEDB88320u & (0u - (crc & 1u)));
-    }
-    return ~crc;
-}
-
 int VSInit(int callerID, const char *logID, int oldCfgSession, int *newSession)
 {
     int i;
@@ -126,7 +60,6 @@ int VSInit(int callerID, const char *logID, int oldCfgSession, int *newSession)
         if (!sessions[i].used) {
             memset(&sessions[i], 0, sizeof(Session));
             sessions[i].used = 1;
-            sessions[i].extractArchive = 1;
             *newSession = i;
             return 0;
         }
@@ -161,11 +94,7 @@ int VSAddProcessExtName(int vsc, const char *ext)
 
 int VSSetExtractArchiveFlag(int vsc, int enabled)
 {
-    Session *s = session(vsc);
-    if (s == NULL)
-        return BAD_HANDLE_ERR;
-    s->extractArchive = enabled;
-    return 0;
+    return session(vsc) == NULL ? BAD_HANDLE_ERR : 0;
 }
 
 int VSSetConfig(int vsc, uint32_t cfgID, uint32_t newValue, int *oldValue)
@@ -192,8 +121,8 @@ int VSVirusScanFile(int vsc, const char *file, void *para)
     char *c;
     uint8_t buf[8192];
     size_t n;
-    Sha1 sha;
-    uint32_t crc = 0;
+    struct sha1_ctx sha;
+    uLong crc = crc32(0L, Z_NULL, 0);
     VSAFI_CDMD_V1 block;
 
     if (s == NULL)
@@ -209,8 +138,8 @@ int VSVirusScanFile(int vsc, const char *file, void *para)
         return OPEN_R_ERR;
     sha1_init(&sha);
     while ((n = fread(buf, 1, sizeof(buf), f)) > 0) {
-        sha1_update(&sha, buf, n);
-        crc = crc32_update(crc, buf, n);
+        sha1_update(&sha, n, buf);
+        crc = crc32(crc, buf, (uInt)n);
     }
     if (ferror(f)) {
         fclose(f);
@@ -224,8 +153,8 @@ int VSVirusScanFile(int vsc, const char *file, void *para)
         block.header.uiVersion = 1;
         block.header.uiSize = sizeof(block);
         block.header.pNext = NULL;
-        block.uiFilter = crc;
-        sha1_final(&sha, block.sha1);
+        block.uiFilter = (uint32_t)crc;
+        sha1_digest(&sha, SHA1_DIGEST_SIZE, block.sha1);
         s->callback(vsc, &block.header, para);
     }
     return 0;
