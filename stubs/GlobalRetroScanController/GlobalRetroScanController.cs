@@ -4,7 +4,7 @@
 // state changes in the tables of db/schema/011batch.sql. Return codes: 0 success, -1 failure.
 using System;
 using System.Data;
-using System.Data.SqlClient;
+using AlmeZo.CALLEDOR.Utilities.PolicyDatabaseCommonUtility;
 
 namespace AlmeZo.CALLEDOR.Utilities.GlobalRetroScanController
 {
@@ -40,7 +40,7 @@ namespace AlmeZo.CALLEDOR.Utilities.GlobalRetroScanController
         public int CreateUserInfo()
         {
             return Execute("INSERT INTO tb_GlobalRetroScanUser (UserID, CreatedUTC) VALUES (@user, @now)",
-                new SqlParameter("@user", Guid.NewGuid().ToString()), new SqlParameter("@now", DateTime.UtcNow));
+                "@user", Guid.NewGuid().ToString(), "@now", DateTime.UtcNow);
         }
 
         /// <summary>
@@ -48,22 +48,16 @@ namespace AlmeZo.CALLEDOR.Utilities.GlobalRetroScanController
         /// </summary>
         public int SyncAggregatedGUID()
         {
-            string user = Scalar("SELECT UserID FROM tb_GlobalRetroScanUser") as string;
+            string user = SqlHelper.Scalar(m_connStr, "SELECT UserID FROM tb_GlobalRetroScanUser") as string;
             if (user == null)
                 return -1;
-            return Execute("UPDATE tb_GlobalRetroScanServer SET AggregatedGuid = @user", new SqlParameter("@user", user));
+            return Execute("UPDATE tb_GlobalRetroScanServer SET AggregatedGuid = @user", "@user", user);
         }
 
         public DataTable GetGlobalRetroScanTask(uint status)
         {
-            DataTable dt = new DataTable();
-            using (SqlConnection conn = new SqlConnection(m_connStr))
-            using (SqlCommand cmd = new SqlCommand("SELECT TaskID, ServerGuid, Status, RequestUTC, ReportUTC FROM tb_GlobalRetroScanTask WHERE Status = @status", conn))
-            {
-                cmd.Parameters.Add(new SqlParameter("@status", (int)status));
-                new SqlDataAdapter(cmd).Fill(dt);
-            }
-            return dt;
+            return SqlHelper.Table(m_connStr, "SELECT TaskID, ServerGuid, Status, RequestUTC, ReportUTC FROM tb_GlobalRetroScanTask WHERE Status = @status",
+                "@status", (int)status);
         }
 
         /// <summary>
@@ -74,7 +68,7 @@ namespace AlmeZo.CALLEDOR.Utilities.GlobalRetroScanController
             return Execute("INSERT INTO tb_GlobalRetroScanTask (ServerGuid, Status, RequestUTC) " +
                 "SELECT s.ServerGuid, @status, @now FROM tb_GlobalRetroScanServer s WHERE s.AggregatedGuid IS NOT NULL " +
                 "AND NOT EXISTS (SELECT 1 FROM tb_GlobalRetroScanTask t WHERE t.ServerGuid = s.ServerGuid AND t.Status = @status)",
-                new SqlParameter("@status", (int)TaskRequested), new SqlParameter("@now", DateTime.UtcNow));
+                "@status", (int)TaskRequested, "@now", DateTime.UtcNow);
         }
 
         /// <summary>
@@ -83,37 +77,19 @@ namespace AlmeZo.CALLEDOR.Utilities.GlobalRetroScanController
         public int RetrieveAllGlobalRetroScanReport()
         {
             return Execute("UPDATE tb_GlobalRetroScanTask SET Status = @done, ReportUTC = @now WHERE Status = @requested",
-                new SqlParameter("@done", (int)TaskReported), new SqlParameter("@now", DateTime.UtcNow),
-                new SqlParameter("@requested", (int)TaskRequested));
+                "@done", (int)TaskReported, "@now", DateTime.UtcNow, "@requested", (int)TaskRequested);
         }
 
         private int Count(string sql)
         {
-            return Convert.ToInt32(Scalar(sql));
+            return Convert.ToInt32(SqlHelper.Scalar(m_connStr, sql));
         }
 
-        private object Scalar(string sql)
-        {
-            using (SqlConnection conn = new SqlConnection(m_connStr))
-            using (SqlCommand cmd = new SqlCommand(sql, conn))
-            {
-                conn.Open();
-                object value = cmd.ExecuteScalar();
-                return value == DBNull.Value ? null : value;
-            }
-        }
-
-        private int Execute(string sql, params SqlParameter[] parameters)
+        private int Execute(string sql, params object[] args)
         {
             try
             {
-                using (SqlConnection conn = new SqlConnection(m_connStr))
-                using (SqlCommand cmd = new SqlCommand(sql, conn))
-                {
-                    cmd.Parameters.AddRange(parameters);
-                    conn.Open();
-                    cmd.ExecuteNonQuery();
-                }
+                SqlHelper.Execute(m_connStr, sql, args);
                 return 0;
             }
             catch (Exception)
