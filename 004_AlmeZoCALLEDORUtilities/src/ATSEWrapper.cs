@@ -101,7 +101,11 @@ namespace AlmeZo.CALLEDOR.Utilities
             VSCFG_AFI_DUMMY_ID = VSCFG_AFI_MAX_ID,
         };
 
-        public enum AFI_FRAG_ID : uint { VSAFI_CDM_SHA1 = (uint)AFI_BLOCK_ID.AFI_CDMD_V1_ID };
+        public enum AFI_FRAG_ID : uint
+        {
+            VSAFI_CDM_SHA1 = (uint)AFI_BLOCK_ID.AFI_CDMD_V1_ID,
+        };
+
         public enum AFI_EVENT_SWITCH : int
         {
             VSCFG_AFI_PASSWORD_FLAG = 0x01000001,

@@ -1,4 +1,4 @@
--- sCloudProcessor offline-batch jobs (issue 7): suspicious-object sync with the hub, scan-engine
+-- sCloudProcessor offline-batch jobs: suspicious-object sync with the hub, scan-engine
 -- import, product profile merge and global retro scan. MariaDB form of the T-SQL objects, see
 -- db/README.md. tb_SystemInfo, tb_SystemConfiguration and tb_ProcessInfo are shared with the rest
 -- of sCloudProcessor (db/schema/011.sql); they are created here only if that file has not.

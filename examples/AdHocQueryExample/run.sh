@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
-# Runs the issue 9 example against the SQL Server stand-in (scripts/start-db.sh must have run;
-# SQLSTANDIN_PORT as there). Writes entities.csv and entities.xml beside the program.
+# Runs the ad-hoc query and custom view example against the SQL Server stand-in
+# (scripts/start-db.sh must have run; SQLSTANDIN_PORT as there). Writes entities.csv and
+# entities.xml beside the program.
 set -euo pipefail
 cd "$(dirname "$0")/../.."
 export MONO_IOMAP=all

@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Runs the issue 10 example: starts the endpoint-server stand-in on ENDPOINTSERVER_PORT (25500),
+# Runs the endpoint inventory example: starts the endpoint-server stand-in on ENDPOINTSERVER_PORT (25500),
 # runs InventoryExample against it and the SQL Server stand-in (scripts/start-db.sh must have run),
 # then stops the stand-in.
 set -euo pipefail

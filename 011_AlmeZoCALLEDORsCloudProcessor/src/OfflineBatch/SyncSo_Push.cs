@@ -12,7 +12,10 @@ using System.Runtime.InteropServices;
 using AlmeZo.CALLEDOR.Utilities.CommonUtility;
 using AlmeZo.CALLEDOR.Utilities.DB;
 using AlmeZo.CALLEDOR.Utilities;
-using static AlmeZo.CALLEDOR.Utilities.ATSEWrapper;
+using VSAFIH = AlmeZo.CALLEDOR.Utilities.ATSEWrapper.VSAFIH;
+using VSAFI_CDMD_V1 = AlmeZo.CALLEDOR.Utilities.ATSEWrapper.VSAFI_CDMD_V1;
+using AFI_FRAG_ID = AlmeZo.CALLEDOR.Utilities.ATSEWrapper.AFI_FRAG_ID;
+using VS_ADV_FILE_INFO_CALLBACK_FUNC = AlmeZo.CALLEDOR.Utilities.ATSEWrapper.VS_ADV_FILE_INFO_CALLBACK_FUNC;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities.XmlUtility;
 using CurlSharp;
 
