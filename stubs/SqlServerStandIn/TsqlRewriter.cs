@@ -1,5 +1,5 @@
 // Stands in for SQL Server: the small textual rewrites that turn the jobs' T-SQL into MariaDB SQL
-// (TOP n, [name], dbo., table hints, GETDATE(), ISNULL, NEWID(), N'', EXEC, BEGIN TRAN, SET options,
+// (TOP n, [name], dbo., NOLOCK, GETDATE(), N'', EXEC, IF/ELSE, BEGIN TRAN, SET options,
 // table-valued functions). Everything else is passed on as written.
 using System;
 using System.Collections.Generic;
@@ -36,37 +36,16 @@ namespace SqlServerStandIn
             "PRINT", "COMMIT", "ROLLBACK", "BEGIN", "END", "RETURN", "WHILE", "MERGE", "ALTER", "CALL", "SELECT", "SET"
         };
 
-        static readonly HashSet<string> TableHints = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
-        {
-            "NOLOCK", "READUNCOMMITTED", "READCOMMITTED", "ROWLOCK", "UPDLOCK", "HOLDLOCK", "READPAST", "TABLOCK",
-            "TABLOCKX", "PAGLOCK", "XLOCK", "NOWAIT", "SERIALIZABLE", "REPEATABLEREAD"
-        };
-
+        // SET options the clients send; the stand-in drops them (FMTONLY and NO_BROWSETABLE it keeps itself)
         static readonly HashSet<string> SetOptions = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
-            "NOCOUNT", "ARITHABORT", "ARITHIGNORE", "ANSI_NULLS", "ANSI_PADDING", "ANSI_WARNINGS", "ANSI_NULL_DFLT_ON",
-            "ANSI_NULL_DFLT_OFF", "ANSI_DEFAULTS", "CONCAT_NULL_YIELDS_NULL", "QUOTED_IDENTIFIER", "NUMERIC_ROUNDABORT",
-            "XACT_ABORT", "NO_BROWSETABLE", "FMTONLY", "TEXTSIZE", "DATEFORMAT", "DATEFIRST", "LANGUAGE", "LOCK_TIMEOUT",
-            "ROWCOUNT", "DEADLOCK_PRIORITY", "CURSOR_CLOSE_ON_COMMIT", "STATISTICS", "FORCEPLAN", "IDENTITY_INSERT"
+            "ARITHABORT", "NO_BROWSETABLE", "FMTONLY"
         };
 
         // name() with no arguments -> MariaDB text
         static readonly Dictionary<string, string> NoArgFunctions = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {
-            { "GETDATE", "NOW(3)" }, { "GETUTCDATE", "UTC_TIMESTAMP(3)" }, { "SYSDATETIME", "NOW(6)" },
-            { "SYSUTCDATETIME", "UTC_TIMESTAMP(6)" }, { "NEWID", "UUID()" }, { "SCOPE_IDENTITY", "LAST_INSERT_ID()" },
-            { "DB_NAME", "DATABASE()" }, { "SUSER_SNAME", "CURRENT_USER()" }, { "USER_NAME", "CURRENT_USER()" },
-        };
-
-        static readonly Dictionary<string, string> RenamedFunctions = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
-        {
-            { "ISNULL", "IFNULL" }, { "LEN", "CHAR_LENGTH" }, { "DATALENGTH", "LENGTH" },
-        };
-
-        static readonly Dictionary<string, string> GlobalVariables = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
-        {
-            { "@@IDENTITY", "LAST_INSERT_ID()" }, { "@@ROWCOUNT", "ROW_COUNT()" }, { "@@SPID", "CONNECTION_ID()" },
-            { "@@VERSION", "VERSION()" }, { "@@TRANCOUNT", "@@in_transaction" }, { "@@ERROR", "0" },
+            { "GETDATE", "NOW(3)" }, { "GETUTCDATE", "UTC_TIMESTAMP(3)" }, { "SCOPE_IDENTITY", "LAST_INSERT_ID()" },
         };
 
         /// <summary>Statements starting with this are session settings for the stand-in itself.</summary>
@@ -321,14 +300,6 @@ namespace SqlServerStandIn
                         }
                     }
 
-                    // IF cond stmt [ELSE stmt] -> BEGIN NOT ATOMIC IF cond THEN stmt; [ELSE stmt;] END IF; END
-                    if (t.Is("IF") && depth == 0)
-                    {
-                        flush();
-                        i = RewriteIf(toks, i, output);
-                        continue;
-                    }
-
                     // DECLARE @a type [= value], ... -> SET @a = value (user variables need no declaration)
                     if (t.Is("DECLARE") && depth == 0 && next.Text.StartsWith("@"))
                     {
@@ -371,8 +342,8 @@ namespace SqlServerStandIn
                         if (!At(toks, after).Is("FROM")) { sb.Append("DELETE FROM"); continue; }
                     }
 
-                    // WITH (NOLOCK) and other table hints; bare (NOLOCK)
-                    if (t.Is("WITH") && next.IsP("(") && TableHints.Contains(At(toks, Next(toks, n)).Text))
+                    // WITH (NOLOCK)
+                    if (t.Is("WITH") && next.IsP("(") && At(toks, Next(toks, n)).Is("NOLOCK"))
                     {
                         i = Matching(toks, n);
                         continue;
@@ -392,15 +363,12 @@ namespace SqlServerStandIn
                         continue;
                     }
 
-                    // SET <session option> ... -> nothing (IMPLICIT_TRANSACTIONS -> autocommit)
-                    if (t.Is("SET") && next.Type == T.Word && (SetOptions.Contains(next.Text) || next.Is("IMPLICIT_TRANSACTIONS")))
+                    // SET <session option> ... -> nothing
+                    if (t.Is("SET") && next.Type == T.Word && SetOptions.Contains(next.Text))
                     {
                         int k = n;
                         while (At(toks, Next(toks, k)).IsP(",")) k = Next(toks, Next(toks, k));
                         int v = Next(toks, k);
-                        if (next.Is("IDENTITY_INSERT")) v = Next(toks, v); // SET IDENTITY_INSERT table ON
-                        if (next.Is("IMPLICIT_TRANSACTIONS"))
-                            sb.Append(At(toks, v).Is("ON") ? "SET autocommit=0;" : "SET autocommit=1;");
                         if (next.Is("FMTONLY") || next.Is("NO_BROWSETABLE"))
                         {
                             flush();
@@ -441,14 +409,9 @@ namespace SqlServerStandIn
                         i = Next(toks, n);
                         continue;
                     }
-                    if (RenamedFunctions.TryGetValue(t.Text, out string renamed) && next.IsP("("))
+                    if (t.Is("@@TRANCOUNT"))
                     {
-                        sb.Append(renamed);
-                        continue;
-                    }
-                    if (GlobalVariables.TryGetValue(t.Text, out string global))
-                    {
-                        sb.Append(global);
+                        sb.Append("@@in_transaction");
                         continue;
                     }
                 }
@@ -545,7 +508,7 @@ namespace SqlServerStandIn
                 StringBuilder value = new StringBuilder();
                 if (At(toks, a).IsP("-") || At(toks, a).IsP("+")) { value.Append(At(toks, a).Text); a = Next(toks, a); }
                 Tok v = At(toks, a);
-                value.Append(v.Is("DEFAULT") ? "NULL" : v.Type == T.Word && GlobalVariables.ContainsKey(v.Text) ? GlobalVariables[v.Text] : Render(v));
+                value.Append(v.Is("DEFAULT") ? "NULL" : Render(v));
                 arg.Value = value.ToString();
                 last = a;
                 int after = Next(toks, a);
@@ -597,63 +560,6 @@ namespace SqlServerStandIn
             sb.Append("CALL ").Append(Render(procTok)).Append('(').Append(string.Join(", ", callArgs)).Append(')');
             foreach (string s in post) sb.Append("; ").Append(s);
             return last;
-        }
-
-        int RewriteIf(List<Tok> toks, int i, List<string> output)
-        {
-            int condStart = i + 1;
-            int k = Next(toks, i);
-            int d = 0;
-            while (k < toks.Count && !(d == 0 && toks[k].Type == T.Word && StatementStarts.Contains(toks[k].Text) && !toks[k].Is("SELECT")))
-            {
-                if (toks[k].IsP("(")) d++; else if (toks[k].IsP(")")) d--;
-                k = Next(toks, k);
-            }
-            string cond = RenderRange(toks, condStart, k);
-            int end;
-            string then = Branch(toks, k, out end);
-            StringBuilder sb = new StringBuilder("BEGIN NOT ATOMIC IF ").Append(cond).Append(" THEN ").Append(then).Append("; ");
-            int last = end;
-            int e = Next(toks, end);
-            if (At(toks, e).Is("ELSE"))
-            {
-                string other = Branch(toks, Next(toks, e), out end);
-                sb.Append("ELSE ").Append(other).Append("; ");
-                last = end;
-            }
-            sb.Append("END IF; END");
-            output.Add(sb.ToString());
-            return last;
-        }
-
-        /// <summary>One statement, or a BEGIN ... END block, from index k; end is its last token.</summary>
-        string Branch(List<Tok> toks, int k, out int end)
-        {
-            if (At(toks, k).Is("BEGIN") && !At(toks, Next(toks, k)).Is("TRAN") && !At(toks, Next(toks, k)).Is("TRANSACTION"))
-            {
-                int nest = 0;
-                for (int j = k; j < toks.Count; j++)
-                {
-                    if (toks[j].Is("BEGIN") || toks[j].Is("CASE")) nest++;
-                    else if (toks[j].Is("END") && --nest == 0) { end = j; return RenderRange(toks, k + 1, j); }
-                }
-                end = toks.Count - 1;
-                return RenderRange(toks, k + 1, toks.Count);
-            }
-            string kind = At(toks, k).Text.ToUpperInvariant();
-            bool hasRows = false;
-            int d = 0, last = k;
-            for (int j = Next(toks, k); j < toks.Count; j = Next(toks, j))
-            {
-                Tok t = toks[j];
-                if (d == 0 && (t.Is("ELSE") || (t.Type == T.Word && (StatementStarts.Contains(t.Text) && !t.Is("SELECT") && !t.Is("SET") && !t.Is("UPDATE") && !t.Is("INSERT") && !t.Is("DELETE"))) || (t.Type == T.Word && StartsNewStatement(t, kind, hasRows, At(toks, Prev(toks, j))))))
-                    break;
-                if (d == 0 && (t.Is("SELECT") || t.Is("VALUES"))) hasRows = true;
-                if (t.IsP("(")) d++; else if (t.IsP(")")) d--;
-                last = j;
-            }
-            end = last;
-            return RenderRange(toks, k, last + 1);
         }
 
         int RewriteDeclare(List<Tok> toks, int i, List<string> output)
