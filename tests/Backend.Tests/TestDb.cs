@@ -120,6 +120,19 @@ namespace Backend.Tests
             }
         }
 
+        /// <summary>A tb_Account row (type 1 user, 2 role); returns its Guid.</summary>
+        public static string Account(string id, int type)
+        {
+            string guid = Guid.NewGuid().ToString().ToUpper();
+            Execute("INSERT INTO tb_Account (Guid, [ID], Type, DisplayName) VALUES (@Guid, @ID, @Type, @ID)", "@Guid", guid, "@ID", id, "@Type", type);
+            return guid;
+        }
+
+        public static void InRole(string userGuid, string roleGuid)
+        {
+            Execute("INSERT INTO tb_AccountRoleRelation (AccountGuid, RoleGuid) VALUES (@User, @Role)", "@User", userGuid, "@Role", roleGuid);
+        }
+
         public static SqlConnection Open()
         {
             SqlConnection conn = new SqlConnection(ConnectionString);

@@ -108,11 +108,6 @@ namespace AlmeZo.CALLEDOR.Utilities.IPC
             return m_reader.ReadInt16();
         }
 
-        public ushort PopUInt16()
-        {
-            return m_reader.ReadUInt16();
-        }
-
         public int PopInt32()
         {
             return m_reader.ReadInt32();

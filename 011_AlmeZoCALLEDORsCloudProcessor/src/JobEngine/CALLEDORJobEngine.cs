@@ -244,26 +244,6 @@ namespace AlmeZo.CALLEDOR.JobEngine
             }
         }
 
-        public bool Contains(string jobID)
-        {
-            lock (jobs_)
-            {
-                return jobs_.ContainsKey(jobID);
-            }
-        }
-
-        public CALLEDORJob this[string jobID]
-        {
-            get
-            {
-                lock (jobs_)
-                {
-                    CALLEDORJob job;
-                    return jobs_.TryGetValue(jobID, out job) ? job : null;
-                }
-            }
-        }
-
         private CALLEDORJob Add(CALLEDORJob job)
         {
             lock (jobs_)

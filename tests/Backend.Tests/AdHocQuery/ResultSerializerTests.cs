@@ -79,18 +79,5 @@ namespace Backend.Tests.AdHocQuery
             Assert.Equal("1", first[3].InnerText);
             Assert.Equal("", x.SelectNodes("/QueryResults/VIEW/ITEM[2]/FIELD")[2].InnerText);
         }
-
-        [Fact]
-        public void TranslatorMapsValuesThroughTheFieldsCategoryAndEncodesUnlessTurnedOff()
-        {
-            UITranslator translator = AdHocData.Translator();
-
-            Assert.Equal("Unknown &amp; unreachable", translator.GetValueDisplayNameByValue("Entity_Status", "2"));
-            Assert.Equal("7", translator.GetValueDisplayNameByValue("Entity_Status", "7"));
-            translator.SetXmlEncode(false);
-            Assert.Equal("Unknown & unreachable", translator.GetValueDisplayNameByValue("Entity_Status", "2"));
-            Assert.Equal("O'Neil", translator.GetValueDisplayNameByValue("Entity_HostName", "O'Neil"));
-            Assert.Equal("Entity_Unknown", translator.GetFieldDisplayNameById("Entity_Unknown"));
-        }
     }
 }

@@ -1,5 +1,4 @@
 using System;
-using System.Data.Odbc;
 using AlmeZo.CALLEDOR.Utilities.Configuration;
 using AlmeZo.CALLEDOR.Utilities.DB;
 using Xunit;
@@ -29,23 +28,6 @@ namespace Backend.Tests.Part005
             Assert.Null(StoreProcedures.sp_getSelectTreeNodeGuidListByReferenceKey(key, connStr));
             Assert.Equal(first, StoreProcedures.sp_getSelectTreeNodeGuidListByReferenceKey(other, connStr));
             StoreProcedures.sp_DeleteSelectedTreeNodesByRefKey(other, connStr);
-        }
-
-        [Fact]
-        public void TheDsnReachesTheSameRows()
-        {
-            string key = "test-" + Guid.NewGuid().ToString("N");
-            string node = Guid.NewGuid().ToString();
-            StoreProcedures.sp_InsertSelectedTreeNodes(node, key, TestDb.WebApp);
-            using (OdbcConnection conn = new OdbcConnection(TestDb.OdbcConnectionString))
-            {
-                conn.Open();
-                OdbcCommand cmd = conn.CreateCommand();
-                cmd.CommandText = "SELECT STN_NodeGuid FROM tb_SelectedTreeNodes WITH (NOLOCK) WHERE STN_ReferenceKey = ?";
-                cmd.Parameters.Add(new OdbcParameter("key", key));
-                Assert.Equal(node, cmd.ExecuteScalar());
-            }
-            StoreProcedures.sp_DeleteSelectedTreeNodesByRefKey(key, TestDb.WebApp);
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Xml;
 using AlmeZo.CALLEDOR.Utilities.Configuration;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities.Confirguration.Membership;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities.XmlUtility;
@@ -8,9 +9,9 @@ using Xunit;
 namespace Backend.Tests.RoleProvider
 {
     /// <summary>
-    /// 009's logon restriction: the policy packed in one value, and the block it decides. The
-    /// classes read the install path from the product home's SystemConfiguration.xml (the test
-    /// folder here), written when missing.
+    /// 009's logon restriction: the policy packed in one value, saved and read back, and the block it
+    /// decides. The classes read the install path from the product home's SystemConfiguration.xml
+    /// (the test folder here), written when missing.
     /// </summary>
     public class LogonRestrictionTests
     {
@@ -50,6 +51,38 @@ namespace Backend.Tests.RoleProvider
             Assert.True(manager.IsReachBlockCondition(4));
             Assert.True(manager.IsUnderBlockStatus(DateTime.Now.AddMinutes(-14)));
             Assert.False(manager.IsUnderBlockStatus(DateTime.Now.AddMinutes(-16)));
+        }
+
+        [Fact]
+        public void SettingSavedIsReadBack()
+        {
+            string file = Path.Combine(ProductHome.Directory, "SystemConfiguration.logon.xml");
+            File.WriteAllText(file, "<SystemConfiguration><Parameter Name=\"m_strOther\" Value=\"x\" /></SystemConfiguration>");
+
+            SystemConfigurationXmlWrapper config = new SystemConfigurationXmlWrapper();
+            config.LoadFromFile(file);
+            LogonRestrictionSetting setting = new LogonRestrictionSetting(config);
+            Assert.False(setting.IsEnable);
+            setting.IsEnable = true;
+            setting.FailedTimes = 4;
+            setting.BlockedTime = 20;
+            setting.Save();
+            setting.FailedTimes = 5;
+            setting.BlockedTime = 30;
+            setting.Save();
+
+            SystemConfigurationXmlWrapper reread = new SystemConfigurationXmlWrapper();
+            reread.LoadFromFile(file);
+            LogonRestrictionSetting loaded = new LogonRestrictionSetting(reread);
+            Assert.True(loaded.IsEnable);
+            Assert.Equal(5, loaded.FailedTimes);
+            Assert.Equal(30, loaded.BlockedTime);
+            Assert.Equal("17104926", reread.GetValueByParameterName("m_iLogonRestrictionSettings"));
+            Assert.Equal("x", reread.GetValueByParameterName("m_strOther"));
+            Assert.Equal(string.Empty, reread.GetValueByParameterName("m_strNotThere"));
+            XmlDocument doc = new XmlDocument();
+            doc.Load(file);
+            Assert.Equal(1, doc.SelectNodes("/SystemConfiguration/Parameter[@Name='m_iLogonRestrictionSettings']").Count);
         }
     }
 }

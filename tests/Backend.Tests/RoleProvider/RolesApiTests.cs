@@ -21,17 +21,10 @@ namespace Backend.Tests.RoleProvider
         /// <summary>Roles Ra and Rb, user ua in Ra, user ub in no role.</summary>
         void Accounts()
         {
-            string ra = Account(Name("Ra"), 2);
-            Account(Name("Rb"), 2);
-            TestDb.Execute("INSERT INTO tb_AccountRoleRelation (AccountGuid, RoleGuid) VALUES (@U, @R)", "@U", Account(Name("ua"), 1), "@R", ra);
-            Account(Name("ub"), 1);
-        }
-
-        static string Account(string id, int type)
-        {
-            string guid = Guid.NewGuid().ToString().ToUpper();
-            TestDb.Execute("INSERT INTO tb_Account (Guid, [ID], Type, DisplayName) VALUES (@G, @ID, @T, @ID)", "@G", guid, "@ID", id, "@T", type);
-            return guid;
+            string ra = TestDb.Account(Name("Ra"), 2);
+            TestDb.Account(Name("Rb"), 2);
+            TestDb.InRole(TestDb.Account(Name("ua"), 1), ra);
+            TestDb.Account(Name("ub"), 1);
         }
 
         string[] Lines(string op, string user, string role)

@@ -10,9 +10,9 @@ namespace Backend.Tests.WidgetSettingReplicator
         {
             ReplicatorSite site = new ReplicatorSite();
             site.CreateWidgetDb(site.LiveDb);
-            ReplicatorSite.Sqlite(site.LiveDb, "INSERT INTO users (email) VALUES ('" + live + "');");
+            ReplicatorSite.Sqlite(site.LiveDb, "INSERT INTO users (email) VALUES (@Email)", "@Email", live);
             site.CreateWidgetDb(site.BackupDb);
-            ReplicatorSite.Sqlite(site.BackupDb, "INSERT INTO users (email) VALUES ('" + backup + "');");
+            ReplicatorSite.Sqlite(site.BackupDb, "INSERT INTO users (email) VALUES (@Email)", "@Email", backup);
             return site;
         }
 

@@ -14,12 +14,12 @@ namespace Backend.Tests.WidgetSettingReplicator
         {
             ReplicatorSite site = new ReplicatorSite();
             string src = site.Name("src"), newUser = site.Name("new");
-            string role = ReplicatorSite.Account(site.Name("R"), 2);
-            string srcGuid = ReplicatorSite.Account(src, 1);
-            ReplicatorSite.InRole(srcGuid, role);
+            string role = TestDb.Account(site.Name("R"), 2);
+            string srcGuid = TestDb.Account(src, 1);
+            TestDb.InRole(srcGuid, role);
             TestDb.Execute("INSERT INTO tb_AccountResourceRelation (AccountGuid, ResourceGuid, Permission) VALUES (@G, 'AAAAAAAA-0000-0000-0000-000000000001', 3), (@G, 'AAAAAAAA-0000-0000-0000-000000000002', 1)", "@G", srcGuid);
             site.CreateWidgetDb(site.BackupDb);
-            ReplicatorSite.Sqlite(site.BackupDb, "INSERT INTO users (email) VALUES ('" + src + "');");
+            ReplicatorSite.Sqlite(site.BackupDb, "INSERT INTO users (email) VALUES (@Email)", "@Email", src);
             site.WritePlan("[Group1]\nSourceUserName=" + src + "\nNewUserNames=" + newUser + "\nNewUserPassword=Pw_1\n");
 
             string output;

@@ -9,12 +9,12 @@ namespace Backend.Tests.WidgetSettingReplicator
         static ReplicatorSite Site()
         {
             ReplicatorSite site = new ReplicatorSite();
-            string ra = ReplicatorSite.Account(site.Name("Ra"), 2), rb = ReplicatorSite.Account(site.Name("Rb"), 2), rt = ReplicatorSite.Account(site.Name("Rt"), 2);
-            ReplicatorSite.InRole(ReplicatorSite.Account(site.Name("src"), 1), ra);
-            ReplicatorSite.InRole(ReplicatorSite.Account(site.Name("tgt"), 1), rb);
-            ReplicatorSite.InRole(ReplicatorSite.Account(site.Name("mem"), 1), rt);
+            string ra = TestDb.Account(site.Name("Ra"), 2), rb = TestDb.Account(site.Name("Rb"), 2), rt = TestDb.Account(site.Name("Rt"), 2);
+            TestDb.InRole(TestDb.Account(site.Name("src"), 1), ra);
+            TestDb.InRole(TestDb.Account(site.Name("tgt"), 1), rb);
+            TestDb.InRole(TestDb.Account(site.Name("mem"), 1), rt);
             site.CreateWidgetDb(site.BackupDb);
-            ReplicatorSite.Sqlite(site.BackupDb, "INSERT INTO users (email) VALUES ('" + site.Name("src") + "');");
+            ReplicatorSite.Sqlite(site.BackupDb, "INSERT INTO users (email) VALUES (@Email)", "@Email", site.Name("src"));
             return site;
         }
 

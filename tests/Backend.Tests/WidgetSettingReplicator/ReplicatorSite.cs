@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SQLite;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
@@ -47,36 +48,30 @@ namespace Backend.Tests.WidgetSettingReplicator
             Sqlite(path, schema.Substring(0, schema.IndexOf("INSERT", StringComparison.Ordinal)));
         }
 
-        /// <summary>Runs SQL on a widget database with the sqlite3 shell; returns its rows, columns joined by '|'.</summary>
-        public static List<string> Sqlite(string path, string sql)
+        /// <summary>Runs SQL on a widget database, parameters as "@name", value pairs; returns its rows, columns joined by '|'.</summary>
+        public static List<string> Sqlite(string path, string sql, params object[] nameValuePairs)
         {
-            ProcessStartInfo psi = new ProcessStartInfo("sqlite3", "-batch -separator \"|\" \"" + path + "\"");
-            psi.UseShellExecute = false;
-            psi.RedirectStandardInput = true;
-            psi.RedirectStandardOutput = true;
-            using (Process p = Process.Start(psi))
+            List<string> rows = new List<string>();
+            using (SQLiteConnection conn = new SQLiteConnection("Data Source=" + path))
+            using (SQLiteCommand cmd = new SQLiteCommand(sql, conn))
             {
-                p.StandardInput.Write(sql);
-                p.StandardInput.Close();
-                string output = p.StandardOutput.ReadToEnd();
-                p.WaitForExit();
-                if (p.ExitCode != 0)
-                    throw new InvalidOperationException("sqlite3 failed: " + sql);
-                return new List<string>(output.Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries));
+                for (int i = 0; i + 1 < nameValuePairs.Length; i += 2)
+                    cmd.Parameters.AddWithValue((string)nameValuePairs[i], nameValuePairs[i + 1]);
+                conn.Open();
+                using (SQLiteDataReader reader = cmd.ExecuteReader())
+                {
+                    do
+                    {
+                        while (reader.Read())
+                        {
+                            object[] values = new object[reader.FieldCount];
+                            reader.GetValues(values);
+                            rows.Add(string.Join("|", values));
+                        }
+                    } while (reader.NextResult());
+                }
             }
-        }
-
-        /// <summary>A tb_Account row (type 1 user, 2 role); returns its Guid.</summary>
-        public static string Account(string id, int type)
-        {
-            string guid = Guid.NewGuid().ToString().ToUpper();
-            TestDb.Execute("INSERT INTO tb_Account (Guid, [ID], Type, DisplayName) VALUES (@Guid, @ID, @Type, @ID)", "@Guid", guid, "@ID", id, "@Type", type);
-            return guid;
-        }
-
-        public static void InRole(string userGuid, string roleGuid)
-        {
-            TestDb.Execute("INSERT INTO tb_AccountRoleRelation (AccountGuid, RoleGuid) VALUES (@User, @Role)", "@User", userGuid, "@Role", roleGuid);
+            return rows;
         }
 
         public void WritePlan(string ini)

@@ -14,18 +14,18 @@ namespace Backend.Tests.WidgetSettingReplicator
         {
             ReplicatorSite site = new ReplicatorSite();
             string src = site.Name("src"), tgt = site.Name("tgt");
-            string role = ReplicatorSite.Account(site.Name("R"), 2);
-            ReplicatorSite.InRole(ReplicatorSite.Account(src, 1), role);
-            string tgtGuid = ReplicatorSite.Account(tgt, 1);
-            ReplicatorSite.InRole(tgtGuid, role);
+            string role = TestDb.Account(site.Name("R"), 2);
+            TestDb.InRole(TestDb.Account(src, 1), role);
+            string tgtGuid = TestDb.Account(tgt, 1);
+            TestDb.InRole(tgtGuid, role);
             TestDb.Execute("INSERT INTO tb_SelectedTreeNodes (STN_ReferenceKey, STN_AccountGuid, STN_SelectedNodes) VALUES (@Key, '', '')", "@Key", src + "!!w1");
             site.CreateWidgetDb(site.BackupDb);
             // The widget data as the widget framework stores it: a quoted JSON text whose scope holds
             // escaped node ids (written here with ' for " and ~ for \).
             string data = ("'{~'lang~':~'en~',~'scope~':{~'scopes~':~'[~~~'" + Node1 + "~~~',~~~'" + Node2 + "~~~']~'}}'").Replace("~", "\\").Replace("'", "\"");
             ReplicatorSite.Sqlite(site.BackupDb,
-                "INSERT INTO users (id, email) VALUES (1, '" + src + "'), (2, '" + tgt + "');" +
-                "INSERT INTO userdata (uid, wid, modname, data) VALUES (1, 'w1', 'summary', '" + data + "');");
+                "INSERT INTO users (id, email) VALUES (1, @Src), (2, @Tgt);" +
+                "INSERT INTO userdata (uid, wid, modname, data) VALUES (1, 'w1', 'summary', @Data);", "@Src", src, "@Tgt", tgt, "@Data", data);
 
             string output;
             int exit = site.Run(out output, "GetDataSourceInfo", "GetUserAccountDict", "GetSqliteUserAccountDict", "ReplicateToUsers|" + src + "|" + tgt, "UpdateTbSelectedTreeNodes");
@@ -35,7 +35,7 @@ namespace Backend.Tests.WidgetSettingReplicator
             Assert.Equal(1, rows.Rows.Count);
             Assert.Equal(tgtGuid, rows.Rows[0]["STN_AccountGuid"]);
             Assert.Equal(Node1 + "," + Node2, rows.Rows[0]["STN_SelectedNodes"]);
-            Assert.Equal(new[] { "w1" }, ReplicatorSite.Sqlite(site.BackupDb, "SELECT wid FROM userdata WHERE uid = (SELECT id FROM users WHERE email = '" + tgt + "');"));
+            Assert.Equal(new[] { "w1" }, ReplicatorSite.Sqlite(site.BackupDb, "SELECT wid FROM userdata WHERE uid = (SELECT id FROM users WHERE email = @Tgt)", "@Tgt", tgt));
         }
     }
 }

@@ -26,9 +26,9 @@ namespace Backend.Tests.WidgetSettingReplicator
             Assert.Single(target);
             string id = target[0].Split('|')[0];
             Assert.Equal(id + "|p|layout-src|c|u|pd|de|dark", target[0]);
-            Assert.Equal(new[] { "w1|m1|d1", "w2|m2|d2" }, ReplicatorSite.Sqlite(db, "SELECT wid, modname, data FROM userdata WHERE uid = " + id + " ORDER BY wid;"));
-            Assert.Equal(new[] { "srv-src|g1" }, ReplicatorSite.Sqlite(db, "SELECT name, guid FROM serverlist WHERE owner = " + id));
-            Assert.Equal(new[] { "proxy-src" }, ReplicatorSite.Sqlite(db, "SELECT name FROM proxylist WHERE owner = " + id));
+            Assert.Equal(new[] { "w1|m1|d1", "w2|m2|d2" }, ReplicatorSite.Sqlite(db, "SELECT wid, modname, data FROM userdata WHERE uid = @Id ORDER BY wid", "@Id", id));
+            Assert.Equal(new[] { "srv-src|g1" }, ReplicatorSite.Sqlite(db, "SELECT name, guid FROM serverlist WHERE owner = @Id", "@Id", id));
+            Assert.Equal(new[] { "proxy-src" }, ReplicatorSite.Sqlite(db, "SELECT name FROM proxylist WHERE owner = @Id", "@Id", id));
             // The old target's widgets are gone; the source keeps its own.
             Assert.Empty(ReplicatorSite.Sqlite(db, "SELECT wid FROM userdata WHERE wid = 'wOld'"));
             Assert.Equal(2, ReplicatorSite.Sqlite(db, "SELECT wid FROM userdata WHERE uid = 1").Count);

@@ -85,7 +85,7 @@ namespace Backend.Tests.sCloudProcessor
                     StreamBuffer get = new StreamBuffer();
                     get.AddInt16((short)IPCSvrInfoMessage.SVR_GET_REQUEST);
                     IPCBufferReader info = new IPCBufferReader(client.Send(get));
-                    Assert.Equal((ushort)IPCSvrInfoMessage.SVR_GET_RESPONSE, info.PopUInt16());
+                    Assert.Equal((short)IPCSvrInfoMessage.SVR_GET_RESPONSE, info.PopInt16());
                     Assert.Equal((uint)p.Id, info.PopUInt32());
 
                     StreamBuffer stop = new StreamBuffer();

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using AlmeZo.CALLEDOR.JobEngine;
@@ -25,6 +26,14 @@ namespace Backend.Tests.sCloudProcessor
             return new CALLEDORJobEngine(null, f_.Pool, typeof(TaskMonitor).Assembly, log4net.LogManager.GetLogger("test"));
         }
 
+        /// <summary>The engine's jobs by ID, taken as its loop takes them when due (three days on) and given back.</summary>
+        private static Dictionary<string, CALLEDORJob> Jobs(CALLEDORJobEngine engine)
+        {
+            List<CALLEDORJob> due = engine.JobInfo.TakeDueJobs(DateTime.Now.AddDays(3));
+            due.ForEach(engine.JobInfo.Finished);
+            return due.ToDictionary(j => j.ID);
+        }
+
         [Fact]
         public void ScheduleSnapshotDiffAddsChangesAndRemovesJobs()
         {
@@ -36,10 +45,11 @@ namespace Backend.Tests.sCloudProcessor
             ScheduleTaskMonitor monitor = new ScheduleTaskMonitor(f_.Pool, engine);
 
             monitor.UpdateScheduleTask();
-            Assert.Equal(TimeSpan.FromSeconds(600), engine.JobInfo["ScheduleTask+1"].Repeat);
-            Assert.True(engine.JobInfo.Contains("ScheduleTask+2"));
-            Assert.Equal(TimeSpan.FromDays(2), engine.JobInfo["ScheduleTask+3"].Repeat);
-            Assert.Equal(new TimeSpan(3, 0, 0), engine.JobInfo["ScheduleTask+3"].NextRun.TimeOfDay);
+            Dictionary<string, CALLEDORJob> jobs = Jobs(engine);
+            Assert.Equal(TimeSpan.FromSeconds(600), jobs["ScheduleTask+1"].Repeat);
+            Assert.True(jobs.ContainsKey("ScheduleTask+2"));
+            Assert.Equal(TimeSpan.FromDays(2), jobs["ScheduleTask+3"].Repeat);
+            Assert.Equal(new TimeSpan(3, 0, 0), jobs["ScheduleTask+3"].NextRun.TimeOfDay);
 
             // An edit other than time, cycle or SpecificTime is not a change; a cycle edit is.
             TestDb.Execute("UPDATE tb_ScheduleTask SET FrequencyRange = 30 WHERE ScheduleID = 1");
@@ -48,10 +58,11 @@ namespace Backend.Tests.sCloudProcessor
             SCloudJobTests.AddTask(4, "d", "PolicyCheck", "");
             monitor.UpdateScheduleTask();
 
-            Assert.Equal(TimeSpan.FromSeconds(30), engine.JobInfo["ScheduleTask+1"].Repeat);
-            Assert.False(engine.JobInfo.Contains("ScheduleTask+2"));
-            Assert.False(engine.JobInfo.Contains("ScheduleTask+3"));
-            Assert.True(engine.JobInfo.Contains("ScheduleTask+4"));
+            jobs = Jobs(engine);
+            Assert.Equal(TimeSpan.FromSeconds(30), jobs["ScheduleTask+1"].Repeat);
+            Assert.False(jobs.ContainsKey("ScheduleTask+2"));
+            Assert.False(jobs.ContainsKey("ScheduleTask+3"));
+            Assert.True(jobs.ContainsKey("ScheduleTask+4"));
         }
 
         [Fact]
@@ -63,17 +74,18 @@ namespace Backend.Tests.sCloudProcessor
             TaskMonitor monitor = new TaskMonitor(f_.Pool, engine, TimeSpan.FromSeconds(1));
 
             monitor.SyncTask();
-            Assert.Equal(TimeSpan.FromMinutes(60), engine.JobInfo["P1"].Repeat);
+            Assert.Equal(TimeSpan.FromMinutes(60), Jobs(engine)["P1"].Repeat);
 
             TestDb.Execute("UPDATE tb_Policy SET RepeatCycleInMins = 15 WHERE PolicyID = 'P1'");
             TestDb.Execute("UPDATE tb_Policy SET IsActivated = 0 WHERE PolicyID = 'P2'");
             monitor.SyncTask();
-            Assert.Equal(TimeSpan.FromMinutes(15), engine.JobInfo["P1"].Repeat);
-            Assert.False(engine.JobInfo.Contains("P2"));
+            Dictionary<string, CALLEDORJob> jobs = Jobs(engine);
+            Assert.Equal(TimeSpan.FromMinutes(15), jobs["P1"].Repeat);
+            Assert.False(jobs.ContainsKey("P2"));
 
             TestDb.Execute("DELETE FROM tb_Policy WHERE PolicyID = 'P1'");
             monitor.SyncTask();
-            Assert.False(engine.JobInfo.Contains("P1"));
+            Assert.False(Jobs(engine).ContainsKey("P1"));
         }
 
         [Fact]

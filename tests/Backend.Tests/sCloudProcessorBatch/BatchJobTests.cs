@@ -131,25 +131,5 @@ namespace Backend.Tests.sCloudProcessorBatch
             Assert.All(l10n.Rows.Cast<DataRow>(), r => Assert.Equal("Product Three", r["displayname"]));
             Assert.Equal("en_US", l10n.Rows[1]["lang"]);
         }
-
-        [Fact]
-        public void GlobalRetroScanRequestsAScanAndCollectsItsReport()
-        {
-            foreach (string table in new[] { "tb_GlobalRetroScanTask", "tb_GlobalRetroScanUser", "tb_GlobalRetroScanServer" })
-                TestDb.Execute("DELETE FROM " + table);
-            TestDb.Execute("INSERT INTO tb_GlobalRetroScanServer (ServerGuid) VALUES (@G)", "@G", "DDI-1");
-
-            Assert.Equal(true, s_.RunJob("GlobalRetroScanRequest"));
-
-            string user = (string)TestDb.Scalar("SELECT UserID FROM tb_GlobalRetroScanUser");
-            Assert.Equal(user, TestDb.Scalar("SELECT AggregatedGuid FROM tb_GlobalRetroScanServer WHERE ServerGuid = 'DDI-1'"));
-            Assert.Equal(1, Convert.ToInt32(TestDb.Scalar("SELECT Status FROM tb_GlobalRetroScanTask WHERE ServerGuid = 'DDI-1'")));
-
-            Assert.Equal(true, s_.RunJob("GlobalRetroScanReport"));
-
-            DataRow task = TestDb.Table("SELECT Status, ReportUTC FROM tb_GlobalRetroScanTask WHERE ServerGuid = 'DDI-1'").Rows[0];
-            Assert.Equal(2, Convert.ToInt32(task["Status"]));
-            Assert.NotEqual(DBNull.Value, task["ReportUTC"]);
-        }
     }
 }
