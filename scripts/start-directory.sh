@@ -20,9 +20,10 @@ URL="ldap://127.0.0.1:$DIRECTORY_PORT"
 mkdir -p "$DIR"
 
 # Stop the slapd of this run folder, if any.
-if [ -f "$DIR/slapd.pid" ] && kill -0 "$(cat "$DIR/slapd.pid")" 2>/dev/null; then
-    kill "$(cat "$DIR/slapd.pid")"
-    for _ in $(seq 1 50); do kill -0 "$(cat "$DIR/slapd.pid")" 2>/dev/null || break; sleep 0.2; done
+OLD="$(cat "$DIR/slapd.pid" 2>/dev/null || true)"
+if [ -n "$OLD" ] && kill -0 "$OLD" 2>/dev/null; then
+    kill "$OLD"
+    for _ in $(seq 1 50); do kill -0 "$OLD" 2>/dev/null || break; sleep 0.2; done
 fi
 rm -rf "$DIR/sales" "$DIR/configuration" "$DIR/corp" "$DIR/slapd.pid"
 mkdir -p "$DIR/sales" "$DIR/configuration" "$DIR/corp"
