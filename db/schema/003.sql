@@ -29,3 +29,22 @@ CREATE TABLE IF NOT EXISTS tb_SystemConfiguration (
   Name  VARCHAR(256) NOT NULL PRIMARY KEY,
   Value LONGTEXT     NULL
 );
+
+-- The OU and computer tree of a directory setting (ADServerDataWrapper.UpdateDatabases), one pair
+-- of tables per suffix the caller names; here the suffix 1. Type 1 = OU or container, 2 = computer;
+-- DN and DomainName hold the text NULL where they do not apply. The tree gives each OU's
+-- nested-set span.
+CREATE TABLE IF NOT EXISTS tb_AD_OuComputerRelation_1 (
+  GUID       VARCHAR(64)   NOT NULL,
+  ParentGUID VARCHAR(64)   NOT NULL,
+  Name       NVARCHAR(64)  NOT NULL,
+  Type       INT           NOT NULL,
+  DN         NVARCHAR(1024) NULL,
+  DomainName NVARCHAR(64)  NULL
+);
+
+CREATE TABLE IF NOT EXISTS tb_AD_OuTree_1 (
+  Guid       VARCHAR(64)   NOT NULL,
+  LeftIndex  INT           NOT NULL,
+  RightIndex INT           NOT NULL
+);

@@ -108,7 +108,8 @@ namespace System.DirectoryServices.ActiveDirectory
                     }
                     foreach (LdapEntry trust in server.Search("CN=System," + forest.m_rootDN, LdapConnection.SCOPE_ONE,
                         "(objectClass=trustedDomain)", new string[] { "trustPartner" }, 0, 0))
-                        forest.m_trusts.Add(trust.getAttribute("trustPartner").StringValue);
+                        if (trust.getAttribute("trustPartner") != null)
+                            forest.m_trusts.Add(trust.getAttribute("trustPartner").StringValue);
                     return forest;
                 }
             }

@@ -152,7 +152,7 @@ namespace System.DirectoryServices
             using (DirectoryServer server = m_parent.Open())
             {
                 foreach (LdapEntry child in server.Search(server.BaseDN, LdapConnection.SCOPE_ONE, "(objectClass=*)", null, 0, 0))
-                    children.Add(new DirectoryEntry(server.Path.ToPath(child.DN), m_parent.Username, m_parent.Password, DirectoryServer.Values(child)));
+                    children.Add(new DirectoryEntry(server.Path.ToPath(DirectoryServer.DN(child)), m_parent.Username, m_parent.Password, DirectoryServer.Values(child)));
             }
             return children.GetEnumerator();
         }

@@ -58,8 +58,9 @@ namespace System.DirectoryServices
             string[] attrs = null;
             if (PropertiesToLoad.Count > 0)
             {
-                attrs = new string[PropertiesToLoad.Count];
+                attrs = new string[PropertiesToLoad.Count + 1];
                 PropertiesToLoad.CopyTo(attrs, 0);
+                attrs[attrs.Length - 1] = "distinguishedName";   // for the result's path
             }
             List<SearchResult> results = new List<SearchResult>();
             using (DirectoryServer server = SearchRoot.Open())
@@ -73,7 +74,7 @@ namespace System.DirectoryServices
                 foreach (string baseDN in bases)
                 {
                     foreach (LdapEntry entry in server.Search(baseDN, (int)SearchScope, Filter, attrs, PageSize, sizeLimit))
-                        results.Add(new SearchResult(server.Path.ToPath(entry.DN), DirectoryServer.Values(entry)));
+                        results.Add(new SearchResult(server.Path.ToPath(DirectoryServer.DN(entry)), DirectoryServer.Values(entry)));
                     if (sizeLimit > 0 && results.Count >= sizeLimit)
                         break;
                 }

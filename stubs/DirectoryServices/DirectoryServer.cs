@@ -95,7 +95,7 @@ namespace System.DirectoryServices
                 m_domainDN = DomainDN(path.Host);
                 if (m_domainDN == null)
                 {
-                    m_conn.Disconnect();
+                    Dispose();
                     throw new COMException("The specified domain either does not exist or could not be contacted.", E_NO_SUCH_DOMAIN);
                 }
             }
@@ -107,7 +107,7 @@ namespace System.DirectoryServices
                 }
                 catch (LdapException e)
                 {
-                    m_conn.Disconnect();
+                    Dispose();
                     if (e.ResultCode == LdapException.INVALID_CREDENTIALS || e.ResultCode == LdapException.UNWILLING_TO_PERFORM)
                         throw new DirectoryServicesCOMException("The user name or password is incorrect.", E_LOGON_FAILURE, e);
                     throw Error(e);
@@ -255,7 +255,16 @@ namespace System.DirectoryServices
         // realSearchControlValue ::= SEQUENCE { size INTEGER, cookie OCTET STRING } (RFC 2696)
         static sbyte[] PagedValue(int size, sbyte[] cookie)
         {
-            List<byte> body = new List<byte> { 0x02, 4, (byte)(size >> 24), (byte)(size >> 16), (byte)(size >> 8), (byte)size, 0x04 };
+            List<byte> body = new List<byte>();
+            int v = size;
+            do
+            {
+                body.Insert(0, (byte)v);
+                v >>= 8;
+            }
+            while (v > 0 || body[0] >= 0x80);
+            body.InsertRange(0, new byte[] { 0x02, (byte)body.Count });
+            body.Add(0x04);
             body.AddRange(Length(cookie.Length));
             body.AddRange(Bytes(cookie));
             List<byte> value = new List<byte> { 0x30 };
@@ -281,7 +290,8 @@ namespace System.DirectoryServices
                 int i = 1;
                 ReadLength(v, ref i);                     // SEQUENCE
                 i++;
-                i += ReadLength(v, ref i);                // INTEGER: the server's size estimate
+                int size = ReadLength(v, ref i);          // INTEGER: the server's size estimate
+                i += size;
                 i++;
                 int n = ReadLength(v, ref i);             // OCTET STRING: the cookie
                 sbyte[] cookie = new sbyte[n];
@@ -321,6 +331,13 @@ namespace System.DirectoryServices
             return values;
         }
 
+        /// <summary>The entry's DN in AD's spelling (its distinguishedName; slapd writes "cn=" for "CN=").</summary>
+        public static string DN(LdapEntry entry)
+        {
+            LdapAttribute dn = entry.getAttribute("distinguishedName");
+            return dn == null ? entry.DN : dn.StringValue;
+        }
+
         static byte[] Bytes(sbyte[] value)
         {
             byte[] bytes = new byte[value.Length];
@@ -335,7 +352,14 @@ namespace System.DirectoryServices
 
         public void Dispose()
         {
-            m_conn.Disconnect();
+            try
+            {
+                m_conn.Disconnect();
+            }
+            catch (NullReferenceException)
+            {
+                // Novell's Connection.shutdown races with its reader thread; the socket is closed.
+            }
         }
     }
 }

@@ -662,7 +662,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ADServices
         {
             if (path.Contains("LDAP"))
             {
-                return path.Replace("LDAP:", "").Replace("/", "");
+                return RetrieveServerAddr(path);
             }
 
             return path;
