@@ -5,4 +5,5 @@ cd "$(dirname "$0")/.."
 export MONO_IOMAP=all
 for b in stubs/*/build.sh; do [ -e "$b" ] && bash "$b"; done
 [ -e scripts/start-db.sh ] && bash scripts/start-db.sh
+bash scripts/start-directory.sh
 dotnet test tests/Backend.Tests/Backend.Tests.csproj
