@@ -92,26 +92,24 @@ namespace System.DirectoryServices.ActiveDirectory
             AdsPath path = new AdsPath { Host = context.Name };
             try
             {
-                using (DirectoryServer server = new DirectoryServer(path, context.UserName, context.Password))
+                DirectoryServer server = new DirectoryServer(path, context.UserName, context.Password);
+                if (context.ContextType != DirectoryContextType.DirectoryServer && server.DomainOfHost == null)
+                    throw new ActiveDirectoryObjectNotFoundException("The specified domain does not exist or cannot be contacted.");
+                domainDN = server.BaseDN;
+                Forest forest = new Forest();
+                forest.m_rootDN = server.RootDseValue("configurationNamingContext").Substring("CN=Configuration,".Length);
+                foreach (LdapEntry partition in server.Partitions(""))
                 {
-                    if (context.ContextType != DirectoryContextType.DirectoryServer && server.DomainOfHost == null)
-                        throw new ActiveDirectoryObjectNotFoundException("The specified domain does not exist or cannot be contacted.");
-                    domainDN = server.BaseDN;
-                    Forest forest = new Forest();
-                    forest.m_rootDN = server.RootDseValue("configurationNamingContext").Substring("CN=Configuration,".Length);
-                    foreach (LdapEntry partition in server.Partitions(""))
-                    {
-                        string[] d = { partition.getAttribute("nCName").StringValue, partition.getAttribute("dnsRoot").StringValue };
-                        forest.m_domains.Add(d);
-                        if (string.Equals(d[0], forest.m_rootDN, StringComparison.OrdinalIgnoreCase))
-                            forest.Name = d[1];
-                    }
-                    foreach (LdapEntry trust in server.Search("CN=System," + forest.m_rootDN, LdapConnection.SCOPE_ONE,
-                        "(objectClass=trustedDomain)", new string[] { "trustPartner" }, 0, 0))
-                        if (trust.getAttribute("trustPartner") != null)
-                            forest.m_trusts.Add(trust.getAttribute("trustPartner").StringValue);
-                    return forest;
+                    string[] d = { partition.getAttribute("nCName").StringValue, partition.getAttribute("dnsRoot").StringValue };
+                    forest.m_domains.Add(d);
+                    if (string.Equals(d[0], forest.m_rootDN, StringComparison.OrdinalIgnoreCase))
+                        forest.Name = d[1];
                 }
+                foreach (LdapEntry trust in server.Search("CN=System," + forest.m_rootDN, LdapConnection.SCOPE_ONE,
+                    "(objectClass=trustedDomain)", new string[] { "trustPartner" }, 0, 0))
+                    if (trust.getAttribute("trustPartner") != null)
+                        forest.m_trusts.Add(trust.getAttribute("trustPartner").StringValue);
+                return forest;
             }
             catch (DirectoryServicesCOMException e)
             {

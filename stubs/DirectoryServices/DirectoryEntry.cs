@@ -58,11 +58,9 @@ namespace System.DirectoryServices
             {
                 if (m_properties == null)
                 {
-                    using (DirectoryServer server = Open())
-                    {
-                        m_properties = new PropertyCollection(DirectoryServer.Values(server.Path.IsRootDse
-                            ? server.RootDse : server.Read(server.BaseDN, null)));
-                    }
+                    DirectoryServer server = Open();
+                    m_properties = new PropertyCollection(DirectoryServer.Values(server.Path.IsRootDse
+                        ? server.RootDse : server.Read(server.BaseDN, null)));
                 }
                 return m_properties;
             }
@@ -110,10 +108,8 @@ namespace System.DirectoryServices
         {
             get
             {
-                using (DirectoryServer server = Open())
-                {
-                    server.Read(server.Path.IsRootDse ? "" : server.BaseDN, new string[] { "1.1" });
-                }
+                DirectoryServer server = Open();
+                server.Read(server.Path.IsRootDse ? "" : server.BaseDN, new string[] { "1.1" });
                 return this;
             }
         }
@@ -149,11 +145,9 @@ namespace System.DirectoryServices
         public IEnumerator GetEnumerator()
         {
             List<DirectoryEntry> children = new List<DirectoryEntry>();
-            using (DirectoryServer server = m_parent.Open())
-            {
-                foreach (LdapEntry child in server.Search(server.BaseDN, LdapConnection.SCOPE_ONE, "(objectClass=*)", null, 0, 0))
-                    children.Add(new DirectoryEntry(server.Path.ToPath(DirectoryServer.DN(child)), m_parent.Username, m_parent.Password, DirectoryServer.Values(child)));
-            }
+            DirectoryServer server = m_parent.Open();
+            foreach (LdapEntry child in server.Search(server.BaseDN, LdapConnection.SCOPE_ONE, "(objectClass=*)", null, 0, 0))
+                children.Add(new DirectoryEntry(server.Path.ToPath(DirectoryServer.DN(child)), m_parent.Username, m_parent.Password, DirectoryServer.Values(child)));
             return children.GetEnumerator();
         }
     }

@@ -63,21 +63,19 @@ namespace System.DirectoryServices
                 attrs[attrs.Length - 1] = "distinguishedName";   // for the result's path
             }
             List<SearchResult> results = new List<SearchResult>();
-            using (DirectoryServer server = SearchRoot.Open())
+            DirectoryServer server = SearchRoot.Open();
+            List<string> bases = new List<string>();
+            if (server.Path.IsGC && server.Path.DN.Length == 0)
+                foreach (LdapEntry partition in server.Partitions(""))
+                    bases.Add(partition.getAttribute("nCName").StringValue);
+            else
+                bases.Add(server.BaseDN);
+            foreach (string baseDN in bases)
             {
-                List<string> bases = new List<string>();
-                if (server.Path.IsGC && server.Path.DN.Length == 0)
-                    foreach (LdapEntry partition in server.Partitions(""))
-                        bases.Add(partition.getAttribute("nCName").StringValue);
-                else
-                    bases.Add(server.BaseDN);
-                foreach (string baseDN in bases)
-                {
-                    foreach (LdapEntry entry in server.Search(baseDN, (int)SearchScope, Filter, attrs, PageSize, sizeLimit))
-                        results.Add(new SearchResult(server.Path.ToPath(DirectoryServer.DN(entry)), DirectoryServer.Values(entry)));
-                    if (sizeLimit > 0 && results.Count >= sizeLimit)
-                        break;
-                }
+                foreach (LdapEntry entry in server.Search(baseDN, (int)SearchScope, Filter, attrs, PageSize, sizeLimit))
+                    results.Add(new SearchResult(server.Path.ToPath(DirectoryServer.DN(entry)), DirectoryServer.Values(entry)));
+                if (sizeLimit > 0 && results.Count >= sizeLimit)
+                    break;
             }
             return results;
         }

@@ -5,7 +5,7 @@
 // host) is the server itself; any other name is a domain, DNS or NetBIOS, found in the forest's
 // partitions (crossRef dnsRoot or nETBIOSName -> nCName) as the locator finds it; an unknown domain
 // fails with ERROR_NO_SUCH_DOMAIN. A user is a DN, DOMAIN\sam, sam@domain or sam, turned into a DN
-// by its sAMAccountName before the bind. Each operation opens its own session.
+// by its sAMAccountName before the bind.
 using System.Collections.Generic;
 using System.Net;
 using System.Reflection;
@@ -56,7 +56,7 @@ namespace System.DirectoryServices
         }
     }
 
-    internal class DirectoryServer : IDisposable
+    internal class DirectoryServer
     {
         const int E_LOGON_FAILURE = unchecked((int)0x8007052E);
         const int E_NO_SUCH_DOMAIN = unchecked((int)0x8007054B);
@@ -66,52 +66,65 @@ namespace System.DirectoryServices
         const string PagedResultsOid = "1.2.840.113556.1.4.319";
         static readonly HashSet<string> Binary = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "objectGUID", "objectSid" };
 
-        readonly LdapConnection m_conn = new LdapConnection();
+        // One connection per server and logon, kept for the life of the process: Novell's
+        // Disconnect aborts its reader thread (Thread.Abort), which Mono 6.8 does not always survive.
+        static readonly Dictionary<string, LdapConnection> s_connections = new Dictionary<string, LdapConnection>();
+
         readonly AdsPath m_path;
         readonly string m_domainDN;
+        LdapConnection m_conn;
         LdapEntry m_rootDse;
 
         public DirectoryServer(AdsPath path, string user, string password)
         {
             m_path = path;
-            string server = Environment.GetEnvironmentVariable("DIRECTORY_SERVER");
-            if (string.IsNullOrEmpty(server))
-                server = "127.0.0.1:" + (Environment.GetEnvironmentVariable("DIRECTORY_PORT") ?? "3899");
-            int colon = server.LastIndexOf(':');
-            string serverHost = server.Substring(0, colon);
-            try
-            {
-                m_conn.Connect(serverHost, int.Parse(server.Substring(colon + 1)));
-            }
-            catch (LdapException e)
-            {
-                throw Error(e);
-            }
+            m_conn = Connection("", null, null);
             IPAddress ip;
             if (path.Host != null && !path.Host.Contains(":") && !IPAddress.TryParse(path.Host, out ip)
                 && !string.Equals(path.Host, "localhost", StringComparison.OrdinalIgnoreCase)
-                && !string.Equals(path.Host, serverHost, StringComparison.OrdinalIgnoreCase))
+                && !string.Equals(path.Host, Server.Split(':')[0], StringComparison.OrdinalIgnoreCase))
             {
                 m_domainDN = DomainDN(path.Host);
                 if (m_domainDN == null)
-                {
-                    Dispose();
                     throw new COMException("The specified domain either does not exist or could not be contacted.", E_NO_SUCH_DOMAIN);
-                }
             }
             if (!string.IsNullOrEmpty(user))
+                m_conn = Connection(user + "\n" + password, UserDN(user), password ?? "");
+        }
+
+        static string Server
+        {
+            get
             {
+                string server = Environment.GetEnvironmentVariable("DIRECTORY_SERVER");
+                return string.IsNullOrEmpty(server) ? "127.0.0.1:" + (Environment.GetEnvironmentVariable("DIRECTORY_PORT") ?? "3899") : server;
+            }
+        }
+
+        /// <summary>The connection of a logon (anonymous without a DN), bound on first use.</summary>
+        static LdapConnection Connection(string logon, string dn, string password)
+        {
+            string server = Server;
+            lock (s_connections)
+            {
+                LdapConnection conn;
+                if (s_connections.TryGetValue(server + "\n" + logon, out conn))
+                    return conn;
+                conn = new LdapConnection();
                 try
                 {
-                    m_conn.Bind(LdapConnection.Ldap_V3, UserDN(user), password ?? "");
+                    conn.Connect(server.Substring(0, server.LastIndexOf(':')), int.Parse(server.Substring(server.LastIndexOf(':') + 1)));
+                    if (dn != null)
+                        conn.Bind(LdapConnection.Ldap_V3, dn, password);
                 }
                 catch (LdapException e)
                 {
-                    Dispose();
                     if (e.ResultCode == LdapException.INVALID_CREDENTIALS || e.ResultCode == LdapException.UNWILLING_TO_PERFORM)
                         throw new DirectoryServicesCOMException("The user name or password is incorrect.", E_LOGON_FAILURE, e);
                     throw Error(e);
                 }
+                s_connections[server + "\n" + logon] = conn;
+                return conn;
             }
         }
 
@@ -236,6 +249,11 @@ namespace System.DirectoryServices
             }
             catch (LdapException e)
             {
+                if (e.ResultCode == LdapException.CONNECT_ERROR || e.ResultCode == LdapException.SERVER_DOWN)
+                    lock (s_connections)
+                        foreach (KeyValuePair<string, LdapConnection> c in new List<KeyValuePair<string, LdapConnection>>(s_connections))
+                            if (c.Value == m_conn)
+                                s_connections.Remove(c.Key);
                 throw Error(e);
             }
             return found;
@@ -348,18 +366,6 @@ namespace System.DirectoryServices
         static string Escape(string value)
         {
             return value.Replace("\\", "\\5c").Replace("*", "\\2a").Replace("(", "\\28").Replace(")", "\\29").Replace("\0", "\\00");
-        }
-
-        public void Dispose()
-        {
-            try
-            {
-                m_conn.Disconnect();
-            }
-            catch (NullReferenceException)
-            {
-                // Novell's Connection.shutdown races with its reader thread; the socket is closed.
-            }
         }
     }
 }
