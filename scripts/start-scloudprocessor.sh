@@ -63,8 +63,8 @@ XML
 regkey() { # path name type value
     local dir="$MONO_REGISTRY_PATH/LocalMachine/$1"
     mkdir -p "$dir"
-    [ -f "$dir/values.xml" ] || echo "<values></values>" >"$dir/values.xml"
-    sed -i "/<value name=\"$2\"/d; s|</values>|<value name=\"$2\" type=\"$3\">$4</value></values>|" "$dir/values.xml"
+    [ -f "$dir/values.xml" ] || printf '<values>\n</values>\n' >"$dir/values.xml"
+    sed -i "/<value name=\"$2\"/d; s|</values>|<value name=\"$2\" type=\"$3\">$4</value>\n</values>|" "$dir/values.xml"
 }
 regkey software/almezo/tvcs HomeDirectory string "$HOME_DIR"
 regkey software/almezo/tvcs WebAddress string 127.0.0.1
@@ -103,4 +103,5 @@ echo $! >"$RUN/cmdprocessor.pid"
 cp -r "$BIN/." "$RUN/bin/"
 cd "$RUN/bin"
 echo "sCloudProcessor.NET starting in $RUN/bin (log: $RUN/bin/Log/sCloudProcessor.NET.log)"
+echo $$ >"$RUN/scloud.pid"
 exec mono sCloudProcessor.NET.exe
