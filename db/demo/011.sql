@@ -1,6 +1,7 @@
 -- Demo rows for sCloudProcessor (scripts/start-scloudprocessor.sh --demo): one product server, a
 -- policy deployed to it, a parent policy with a child, a policy type to re-sort, one schedule task
--- per command and a DDES retro-scan queue. Re-loadable (INSERT IGNORE).
+-- per command (the proxy task's Password encrypted with EncryptDecrypt.NewEncryptStr, URL-encoded)
+-- and a DDES retro-scan queue. Re-loadable (INSERT IGNORE).
 INSERT IGNORE INTO tb_server_list (ServerID, DisplayName, ServerType, Host, Protocol, Port, UserID, Password, PluginServiceID)
 VALUES ('SRV-DEMO-1', 'Demo product server', 0, '127.0.0.1', 'https', '4343', 'admin', 'secret', 'PLS-1');
 
@@ -23,7 +24,8 @@ INSERT IGNORE INTO tb_ScheduleTask (ScheduleID, ScheduleName, ServerType, Target
   (104, 'SOSubscription', 'sCloud', 'COMMAND_READ_SUBSCRIPTION_TASK', '', 0, 600, 1),
   (105, 'RetroScan', 'sCloud', 'COMMAND_RETRO_SCAN', '', 0, 600, 1),
   (106, 'GlobalPolicyResorterScheduleName', 'sCloud', 'PolicyResort', 'AntiMalware', 0, 86400, 1),
-  (107, 'SRV-DEMO-1', 'sadl', 'ServerProxySetting', 'ServerGUID=SRV-DEMO-1', 0, 3600, 1);
+  (107, 'SRV-DEMO-1', 'sadl', 'ServerProxySetting',
+   'ServerGUID=SRV-DEMO-1&Password=6BUlWYio6pMojYS0hwvFa9JyoDNoV1DqLJ%2FJP%2Fp12ow%3D', 0, 3600, 1);
 
 INSERT INTO tb_Inventory_DDES_TaskQueue (ScanCriteria, CriteriaType, ThreatContent_MD5)
 VALUES ('C:\Windows\evil.exe', 1, '0cc175b9c0f1b6a831c399e269772661'), ('203.0.113.7', 3, '92eb5ffee6ae2fec3ad71c777531578f');

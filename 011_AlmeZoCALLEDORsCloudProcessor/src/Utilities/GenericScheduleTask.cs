@@ -4,6 +4,7 @@ using System.Data;
 using System.Web;
 
 using AlmeZo.CALLEDOR.Utilities.PolicyDatabaseCommonUtility;
+using AlmeZo.CALLEDOR.Utilities.WebUtilities;
 
 namespace AlmeZo.CALLEDOR.Utilities.GenericScheduleTask
 {
@@ -135,11 +136,19 @@ namespace AlmeZo.CALLEDOR.Utilities.GenericScheduleTask
         }
 
         /// <summary>
-        /// The stand-in database keeps Parameters as plain text, so it is handed on as stored.
+        /// The parameters with Password and ProxyPassword, which are stored encrypted with
+        /// EncryptDecrypt, decrypted; parameters without them are handed on as stored.
         /// </summary>
         public static string DescryptSchedulerParameter(string parameters)
         {
-            return parameters ?? string.Empty;
+            NameValueCollection nvc = HttpUtility.ParseQueryString(parameters ?? string.Empty);
+            if (nvc["Password"] == null && nvc["ProxyPassword"] == null)
+                return parameters ?? string.Empty;
+            EncryptDecrypt ed = new EncryptDecrypt();
+            foreach (string key in new[] { "Password", "ProxyPassword" })
+                if (nvc[key] != null)
+                    nvc[key] = ed.NewDecryptStr(nvc[key]);
+            return nvc.ToString();
         }
 
         /// <summary>

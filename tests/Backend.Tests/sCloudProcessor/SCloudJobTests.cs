@@ -198,7 +198,7 @@ namespace Backend.Tests.sCloudProcessor
                 Tuple.Create(7, "Subscription", "COMMAND_READ_SUBSCRIPTION_TASK", ""),
                 Tuple.Create(8, "RetroScan", "COMMAND_RETRO_SCAN", ""),
                 Tuple.Create(9, "KeepAlive", "COMMAND_INTERNAL_KEEPALIVE", ""),
-                Tuple.Create(10, "proxy", "PolicyCheck", "ServerGUID=SRV-W"),
+                Tuple.Create(10, "proxy", "PolicyCheck", "ServerGUID=SRV-W&Password=" + Uri.EscapeDataString(new EncryptDecrypt().NewEncryptStr("pw-10"))),
             };
             foreach (var t in tasks)
                 AddTask(t.Item1, t.Item2, t.Item3, t.Item4);
@@ -224,6 +224,7 @@ namespace Backend.Tests.sCloudProcessor
             JObject proxy = f_.Posts("Target", "PolicyCheck").Single();
             Assert.Equal(TestDb.Scalar("SELECT ID FROM tb_ScheduleTask WHERE ScheduleID = 10").ToString(), (string)proxy["form"]["ScheduleTaskIDNumber"]);
             Assert.Contains("ProxyServer=", (string)proxy["form"]["Parameters"]);
+            Assert.Contains("&Password=pw-10", (string)proxy["form"]["Parameters"]);
         }
     }
 }
