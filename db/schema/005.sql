@@ -23,7 +23,8 @@ DELIMITER ;
 
 -- 005 StoreProcedures (the rest), ProcessInfoTable, MenuListBuilder and MenuFavriteWrapper.
 -- tb_TreeNode and tb_AccountResourceRelation are in 001.sql; tb_Account, tb_AccountRoleRelation
--- and tb_AccountMenuRelation in 010.sql (read when the procedures run). tb_ProcessInfo is shared
+-- and tb_AccountMenuRelation in 010.sql (read when the procedures run), and there too the view
+-- v_UserInfo (a view needs its tables when it is created). tb_ProcessInfo is shared
 -- with 011 (011batch.sql keeps this definition).
 
 -- The console's processes: name, state, program file, listening port and host.

@@ -40,6 +40,14 @@ CREATE OR REPLACE VIEW v_UsersInRoles AS
   JOIN tb_Account u ON u.Guid = ar.AccountGuid
   JOIN tb_Account r ON r.Guid = ar.RoleGuid AND r.Type = 2;
 
+-- Every console user with its role (NULL for none), read by 005's StoreProcedures (sp_GetSuperUserGuid).
+CREATE OR REPLACE VIEW v_UserInfo AS
+  SELECT u.Guid AS UserGuid, r.ID AS RoleName
+  FROM tb_Account u
+  LEFT JOIN tb_AccountRoleRelation ar ON ar.AccountGuid = u.Guid
+  LEFT JOIN tb_Account r ON r.Guid = ar.RoleGuid AND r.Type = 2
+  WHERE u.Type <> 2;
+
 DELIMITER //
 
 CREATE PROCEDURE sp_InsertUserInRole(IN Username VARCHAR(64), IN Rolename VARCHAR(64))

@@ -85,6 +85,23 @@ namespace Backend.Tests.Inventory
         }
 
         [Fact]
+        public void SuperUserGuidIsReadFromTheUserView()
+        {
+            string role = Guid.NewGuid().ToString(), user = Guid.NewGuid().ToString(), other = Guid.NewGuid().ToString();
+            TestDb.Execute("INSERT INTO tb_Account (Guid, ID, Type) VALUES (@r, '_SuperUsers', 2), (@u, @u, 1), (@o, @o, 1)", "@r", role, "@u", user, "@o", other);
+            TestDb.Execute("INSERT INTO tb_AccountRoleRelation (AccountGuid, RoleGuid) VALUES (@u, @r)", "@u", user, "@r", role);
+            try
+            {
+                Assert.Equal(user, StoreProcedures.sp_GetSuperUserGuid(TestDb.WebApp));
+            }
+            finally
+            {
+                TestDb.Execute("DELETE FROM tb_AccountRoleRelation WHERE RoleGuid = @r", "@r", role);
+                TestDb.Execute("DELETE FROM tb_Account WHERE Guid IN (@r, @u, @o)", "@r", role, "@u", user, "@o", other);
+            }
+        }
+
+        [Fact]
         public void ProcessInfoIsReadAndWrittenBack()
         {
             string name = "svc" + Guid.NewGuid().ToString("N").Substring(0, 10);
