@@ -1,9 +1,10 @@
 #!/usr/bin/env bash
 # Starts the database the programs use in SQL Server's place: MariaDB on a data folder of its own
-# (run/mariadb), the database db_ControlManager created anew from db/schema/*.sql (name order), and
-# stubs/SqlServerStandIn (the SQL Server stand-in, a TDS endpoint handing on to MariaDB) in the
-# background. Writes the unixODBC/FreeTDS DSN files under run/odbc. Re-runnable: a MariaDB already
-# running on this data folder is kept, the schema reloaded and the stand-in restarted.
+# (run/mariadb), the database db_ControlManager created from db/schema/*.sql (name order) when it does
+# not exist yet, and stubs/SqlServerStandIn (the SQL Server stand-in, a TDS endpoint handing on to
+# MariaDB) in the background. Writes the unixODBC/FreeTDS DSN files under run/odbc. Re-runnable: a
+# MariaDB already running on this data folder is kept with its data and the stand-in restarted.
+# Option: --reload drops db_ControlManager and loads the schema anew (scripts/test.sh uses it).
 # Settings (environment): SQLSTANDIN_PORT (14330), MARIADB_PORT (13306), MARIADB_DIR (run/mariadb),
 # SQLSTANDIN_PASSWORD (password of the sa login), ODBCSYSINI/ODBCINI (run/odbc).
 set -euo pipefail
@@ -58,13 +59,14 @@ ALTER USER 'sa'@'localhost' IDENTIFIED BY '$SQLSTANDIN_PASSWORD';
 ALTER USER 'sa'@'127.0.0.1' IDENTIFIED BY '$SQLSTANDIN_PASSWORD';
 GRANT ALL PRIVILEGES ON *.* TO 'sa'@'localhost' WITH GRANT OPTION;
 GRANT ALL PRIVILEGES ON *.* TO 'sa'@'127.0.0.1' WITH GRANT OPTION;
-DROP DATABASE IF EXISTS $DB_NAME;
-CREATE DATABASE $DB_NAME;
 SQL
-for f in "$ROOT"/db/schema/*.sql; do
-    [ -e "$f" ] || continue
-    mysql_root "$DB_NAME" <"$f" || { echo "schema file failed: $f" >&2; exit 1; }
-done
+if [ "${1:-}" = --reload ] || [ -z "$(mysql_root -N -e "SHOW DATABASES LIKE '$DB_NAME'")" ]; then
+    mysql_root -e "DROP DATABASE IF EXISTS $DB_NAME; CREATE DATABASE $DB_NAME"
+    for f in "$ROOT"/db/schema/*.sql; do
+        [ -e "$f" ] || continue
+        mysql_root "$DB_NAME" <"$f" || { mysql_root -e "DROP DATABASE $DB_NAME"; echo "schema file failed: $f" >&2; exit 1; }
+    done
+fi
 
 # --- unixODBC / FreeTDS DSN ---------------------------------------------------------------------
 TDSODBC="$(ls /usr/lib/*/odbc/libtdsodbc.so 2>/dev/null | head -n1 || true)"

@@ -4,5 +4,5 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 export MONO_IOMAP=all
 for b in stubs/*/build.sh; do [ -e "$b" ] && bash "$b"; done
-[ -e scripts/start-db.sh ] && bash scripts/start-db.sh
+[ -e scripts/start-db.sh ] && bash scripts/start-db.sh --reload
 dotnet test tests/Backend.Tests/Backend.Tests.csproj
