@@ -12,8 +12,8 @@ namespace Backend.Tests.WidgetSettingReplicator
         static ReplicatorSite Site()
         {
             ReplicatorSite site = new ReplicatorSite();
-            string src = ReplicatorSite.Account(site.Name("src"), 1);
-            ReplicatorSite.InRole(src, ReplicatorSite.Account(site.Name("R"), 2));
+            string src = TestDb.Account(site.Name("src"), 1);
+            TestDb.InRole(src, TestDb.Account(site.Name("R"), 2));
             TestDb.Execute("INSERT INTO tb_AccountResourceRelation (AccountGuid, ResourceGuid, Permission) VALUES (@G, 'AAAAAAAA-0000-0000-0000-000000000001', 3)", "@G", src);
             site.CreateWidgetDb(site.BackupDb);
             ReplicatorSite.Sqlite(site.BackupDb, "INSERT INTO users (email) VALUES ('" + site.Name("src") + "');");
