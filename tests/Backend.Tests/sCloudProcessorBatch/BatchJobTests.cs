@@ -131,5 +131,23 @@ namespace Backend.Tests.sCloudProcessorBatch
             Assert.All(l10n.Rows.Cast<DataRow>(), r => Assert.Equal("Product Three", r["displayname"]));
             Assert.Equal("en_US", l10n.Rows[1]["lang"]);
         }
+
+        [Fact]
+        public void GlobalRetroScanRequestWaitsForAServerAndCreatesTheUserOnce()
+        {
+            foreach (string table in new[] { "tb_GlobalRetroScanTask", "tb_GlobalRetroScanUser", "tb_GlobalRetroScanServer" })
+                TestDb.Execute("DELETE FROM " + table);
+
+            Assert.Equal(true, s_.RunJob("GlobalRetroScanRequest"));
+            Assert.Equal(0, Convert.ToInt32(TestDb.Scalar("SELECT COUNT(*) FROM tb_GlobalRetroScanUser")));
+
+            TestDb.Execute("INSERT INTO tb_GlobalRetroScanServer (ServerGuid) VALUES (@G)", "@G", "DDI-1");
+            Assert.Equal(true, s_.RunJob("GlobalRetroScanRequest"));
+            Assert.Equal(true, s_.RunJob("GlobalRetroScanReport"));
+            Assert.Equal(true, s_.RunJob("GlobalRetroScanRequest"));
+
+            Assert.Equal(1, Convert.ToInt32(TestDb.Scalar("SELECT COUNT(*) FROM tb_GlobalRetroScanUser")));
+            Assert.Equal(new[] { 1, 2 }, TestDb.Table("SELECT Status FROM tb_GlobalRetroScanTask ORDER BY Status").Rows.Cast<DataRow>().Select(r => Convert.ToInt32(r[0])));
+        }
     }
 }
