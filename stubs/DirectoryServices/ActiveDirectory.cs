@@ -68,7 +68,7 @@ namespace System.DirectoryServices.ActiveDirectory
         {
             List<TrustRelationshipInformation> trusts = new List<TrustRelationshipInformation>();
             foreach (string partner in m_trusts)
-                trusts.Add(new TrustRelationshipInformation(Name, partner));
+                trusts.Add(new TrustRelationshipInformation(partner));
             return new TrustRelationshipInformationCollection(trusts);
         }
 
@@ -183,13 +183,11 @@ namespace System.DirectoryServices.ActiveDirectory
 
     public class TrustRelationshipInformation
     {
-        internal TrustRelationshipInformation(string sourceName, string targetName)
+        internal TrustRelationshipInformation(string targetName)
         {
-            SourceName = sourceName;
             TargetName = targetName;
         }
 
-        public string SourceName { get; private set; }
         public string TargetName { get; private set; }
     }
 

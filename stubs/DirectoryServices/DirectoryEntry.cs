@@ -11,18 +11,10 @@ namespace System.DirectoryServices
 {
     public class DirectoryServicesCOMException : COMException
     {
-        internal DirectoryServicesCOMException(string message, int hr, LdapException inner)
+        internal DirectoryServicesCOMException(string message, int hr)
             : base(message, hr)
         {
-            if (inner != null)
-            {
-                ExtendedError = inner.ResultCode;
-                ExtendedErrorMessage = inner.LdapErrorMessage;
-            }
         }
-
-        public int ExtendedError { get; private set; }
-        public string ExtendedErrorMessage { get; private set; }
     }
 
     public class DirectoryEntry : IDisposable

@@ -120,7 +120,7 @@ namespace System.DirectoryServices
                 catch (LdapException e)
                 {
                     if (e.ResultCode == LdapException.INVALID_CREDENTIALS || e.ResultCode == LdapException.UNWILLING_TO_PERFORM)
-                        throw new DirectoryServicesCOMException("The user name or password is incorrect.", E_LOGON_FAILURE, e);
+                        throw new DirectoryServicesCOMException("The user name or password is incorrect.", E_LOGON_FAILURE);
                     throw Error(e);
                 }
                 s_connections[server + "\n" + logon] = conn;
@@ -198,14 +198,14 @@ namespace System.DirectoryServices
                 if (found.Count > 0)
                     return found[0].DN;
             }
-            throw new DirectoryServicesCOMException("The user name or password is incorrect.", E_LOGON_FAILURE, null);
+            throw new DirectoryServicesCOMException("The user name or password is incorrect.", E_LOGON_FAILURE);
         }
 
         public LdapEntry Read(string dn, string[] attrs)
         {
             List<LdapEntry> found = Search(dn, LdapConnection.SCOPE_BASE, "(objectClass=*)", attrs, 0, 0);
             if (found.Count == 0)
-                throw new DirectoryServicesCOMException("There is no such object on the server.", E_NO_SUCH_OBJECT, null);
+                throw new DirectoryServicesCOMException("There is no such object on the server.", E_NO_SUCH_OBJECT);
             return found[0];
         }
 
@@ -264,10 +264,10 @@ namespace System.DirectoryServices
             if (e.ResultCode == LdapException.CONNECT_ERROR || e.ResultCode == LdapException.SERVER_DOWN)
                 return new COMException("The server is not operational.", E_SERVER_DOWN);
             if (e.ResultCode == LdapException.NO_SUCH_OBJECT)
-                return new DirectoryServicesCOMException("There is no such object on the server.", E_NO_SUCH_OBJECT, e);
+                return new DirectoryServicesCOMException("There is no such object on the server.", E_NO_SUCH_OBJECT);
             if (e.ResultCode == LdapException.FILTER_ERROR)
                 return new ArgumentException("The search filter is invalid.", e);
-            return new DirectoryServicesCOMException(e.Message, E_OPERATIONS_ERROR, e);
+            return new DirectoryServicesCOMException(e.Message, E_OPERATIONS_ERROR);
         }
 
         // realSearchControlValue ::= SEQUENCE { size INTEGER, cookie OCTET STRING } (RFC 2696)
