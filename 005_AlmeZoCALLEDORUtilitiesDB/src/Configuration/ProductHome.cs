@@ -15,21 +15,25 @@ namespace AlmeZo.CALLEDOR.Utilities.Configuration
         {
             get
             {
-                foreach (string key in s_keys)
+                // Mono's registry loses values when several threads read a key at once.
+                lock (s_keys)
                 {
-                    try
+                    foreach (string key in s_keys)
                     {
-                        using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(key))
+                        try
                         {
-                            string home = (rk == null) ? null : rk.GetValue("HomeDirectory") as string;
-                            if (!string.IsNullOrEmpty(home))
+                            using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(key))
                             {
-                                return home.Replace('\\', System.IO.Path.DirectorySeparatorChar);
+                                string home = (rk == null) ? null : rk.GetValue("HomeDirectory") as string;
+                                if (!string.IsNullOrEmpty(home))
+                                {
+                                    return home.Replace('\\', System.IO.Path.DirectorySeparatorChar);
+                                }
                             }
                         }
-                    }
-                    catch (Exception)
-                    {
+                        catch (Exception)
+                        {
+                        }
                     }
                 }
                 return AppDomain.CurrentDomain.BaseDirectory;
