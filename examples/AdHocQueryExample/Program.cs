@@ -10,19 +10,10 @@ using AlmeZo.CALLEDOR.Utilities.Configuration;
 using AlmeZo.CALLEDOR.Utilities.DB;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities.AdHocQuery;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities.Confirguration.Membership;
+using Examples;
 
 namespace AdHocQueryExample
 {
-    /// <summary>The web host's connection string.</summary>
-    class HostConnectionString : IConnectionString
-    {
-        private readonly string m_connStr;
-        public HostConnectionString(string connStr) { m_connStr = connStr; }
-        public string ConnStrKey { get { return "db_CMConnectionString"; } }
-        public string GetConnectionString(string key, out string providerName) { providerName = "System.Data.SqlClient"; return m_connStr; }
-        public string GetConnectionString(out string providerName) { return GetConnectionString(ConnStrKey, out providerName); }
-    }
-
     static class Program
     {
         const string UserGuid = "9e0e7a10-0000-4000-8000-00000000a001";

@@ -12,19 +12,10 @@ using AlmeZo.CALLEDOR.Utilities;
 using AlmeZo.CALLEDOR.Utilities.Configuration;
 using AlmeZo.CALLEDOR.Utilities.DB;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities.ADServices;
+using Examples;
 
 namespace DirectoryExample
 {
-    /// <summary>The caller's connection string.</summary>
-    class HostConnectionString : IConnectionString
-    {
-        private readonly string m_connStr;
-        public HostConnectionString(string connStr) { m_connStr = connStr; }
-        public string ConnStrKey { get { return "db_CMConnectionString"; } }
-        public string GetConnectionString(string key, out string providerName) { providerName = "System.Data.SqlClient"; return m_connStr; }
-        public string GetConnectionString(out string providerName) { return GetConnectionString(ConnStrKey, out providerName); }
-    }
-
     static class Program
     {
         const string User = "CORP\\Administrator";
@@ -57,13 +48,13 @@ namespace DirectoryExample
             index = 0;
             ou.EnumerateOUAndMachineByADPath(ref index);
             PrintTree("   from OU=Sales", ou);
-            Exec(connStr, "DELETE FROM tb_AD_OuComputerRelation_1");
-            Exec(connStr, "DELETE FROM tb_AD_OuTree_1");
+            ExampleDb.Exec(connStr, "DELETE FROM tb_AD_OuComputerRelation_1");
+            ExampleDb.Exec(connStr, "DELETE FROM tb_AD_OuTree_1");
             TmConnectionPool pool = new TmConnectionPool(10, 1, 1, new HostConnectionString(connStr));
             using (IAutoConn c = pool.GetConnection())
                 ADServerDataWrapper.UpdateDatabases(c, 1, "1", domain.OuComputerList, domain.OuTree);
-            Print("   tb_AD_OuComputerRelation_1 (domain root)", Query(connStr, "SELECT Name, Type, DN, DomainName FROM tb_AD_OuComputerRelation_1 ORDER BY Type, Name"));
-            Print("   tb_AD_OuTree_1", Query(connStr, "SELECT LeftIndex, RightIndex, Guid FROM tb_AD_OuTree_1 ORDER BY LeftIndex"));
+            ExampleDb.Print("   tb_AD_OuComputerRelation_1 (domain root)", ExampleDb.Query(connStr, "SELECT Name, Type, DN, DomainName FROM tb_AD_OuComputerRelation_1 ORDER BY Type, Name"));
+            ExampleDb.Print("   tb_AD_OuTree_1", ExampleDb.Query(connStr, "SELECT LeftIndex, RightIndex, Guid FROM tb_AD_OuTree_1 ORDER BY LeftIndex"));
             ADServerWrapper gc = new ADServerWrapper(root, User, password, ADServiceConnectType.AD_CONNECT_TYPE_FORCE_GC);
             Console.WriteLine("   global catalog, computers of the forest: {0}", string.Join(", ",
                 gc.QueryADUserObj("(objectClass=computer)", new string[] { "cn" }, 3).Cast<SearchResult>().Select(r => r.Properties["cn"][0]).OrderBy(n => n)));
@@ -93,28 +84,6 @@ namespace DirectoryExample
                 Console.WriteLine("   [{0,2},{1,2}] {2}: {3}", ou.leftIndex, ou.rightIndex, records[ou.guid].name, string.Join(", ",
                     records.Values.Where(r => r.parentGuid == ou.guid && r.type == "2").Select(r => r.name + " (" + r.domainName + ")")));
             }
-        }
-
-        static void Exec(string connStr, string sql)
-        {
-            using (SqlConnection c = new SqlConnection(connStr))
-            {
-                c.Open();
-                new SqlCommand(sql, c).ExecuteNonQuery();
-            }
-        }
-
-        static DataTable Query(string connStr, string sql)
-        {
-            DataTable table = new DataTable();
-            new SqlDataAdapter(sql, connStr).Fill(table);
-            return table;
-        }
-
-        static void Print(string title, DataTable table)
-        {
-            Console.WriteLine("{0}:", title);
-            foreach (DataRow row in table.Rows) Console.WriteLine("     " + string.Join(" | ", row.ItemArray));
         }
     }
 }

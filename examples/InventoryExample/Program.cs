@@ -14,19 +14,10 @@ using AlmeZo.CALLEDOR.Utilities.Configuration;
 using AlmeZo.CALLEDOR.Utilities.DB;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities.ADServices;
 using ICSharpCode.SharpZipLib.Zip;
+using Examples;
 
 namespace InventoryExample
 {
-    /// <summary>The caller's connection string.</summary>
-    class HostConnectionString : IConnectionString
-    {
-        private readonly string m_connStr;
-        public HostConnectionString(string connStr) { m_connStr = connStr; }
-        public string ConnStrKey { get { return "db_CMConnectionString"; } }
-        public string GetConnectionString(string key, out string providerName) { providerName = "System.Data.SqlClient"; return m_connStr; }
-        public string GetConnectionString(out string providerName) { return GetConnectionString(ConnStrKey, out providerName); }
-    }
-
     static class Program
     {
         const string UserGuid = "9e0e7a10-0000-4000-8000-00000000b001";
@@ -49,13 +40,13 @@ namespace InventoryExample
             foreach (string domain in osce.DomainEntities) osce.GetClients(domain);
             Console.WriteLine("server version {0}, {1} clients", osce.Version, osce.ClientRecords.Count);
             using (IAutoConn c = pool.GetConnection()) OSCEServerDataWrapper.UpdateDatabase(c, 1, osce);
-            Print("tb_ADComputerOfOSCE", Query(connStr, "SELECT GUID, ENGINE, PATTERN, PATTERNLUT, PROGRAMVERSION, VDI FROM tb_ADComputerOfOSCE WHERE SETTINGID = 1"));
+            ExampleDb.Print("tb_ADComputerOfOSCE", ExampleDb.Query(connStr, "SELECT GUID, ENGINE, PATTERN, PATTERNLUT, PROGRAMVERSION, VDI FROM tb_ADComputerOfOSCE WHERE SETTINGID = 1"));
 
             // 003: post-install status after a manual AD sync that succeeded.
-            Exec(connStr, "DELETE FROM tb_ADServiceSetting");
-            Exec(connStr, "INSERT INTO tb_ADServiceSetting (ServerType, IsEnable, FailType, LastUpdateTime) VALUES (1, 1, 0, GETDATE()), (4, 1, 0, GETDATE())");
-            Exec(connStr, "DELETE FROM tb_SystemConfiguration WHERE Name = 'm_AdUserSyncState'");
-            Exec(connStr, "INSERT INTO tb_SystemConfiguration (Name, Value) VALUES ('m_AdUserSyncState', '8')");
+            ExampleDb.Exec(connStr, "DELETE FROM tb_ADServiceSetting");
+            ExampleDb.Exec(connStr, "INSERT INTO tb_ADServiceSetting (ServerType, IsEnable, FailType, LastUpdateTime) VALUES (1, 1, 0, GETDATE()), (4, 1, 0, GETDATE())");
+            ExampleDb.Exec(connStr, "DELETE FROM tb_SystemConfiguration WHERE Name = 'm_AdUserSyncState'");
+            ExampleDb.Exec(connStr, "INSERT INTO tb_SystemConfiguration (Name, Value) VALUES ('m_AdUserSyncState', '8')");
             Console.WriteLine("post-install status -2 becomes {0}\n", new PostInstallADUtility(connStr).ChangeStatusIfADSyncDone("-2"));
 
             // 004: scan a zipped file with the engine and get its SHA-1 back.
@@ -83,27 +74,27 @@ namespace InventoryExample
             Console.WriteLine("after delete: '{0}'", StoreProcedures.sp_getSelectTreeNodeGuidListByReferenceKey(key, conn));
             Console.WriteLine("UI language of JPN: {0}", StoreProcedures.sp_getUILangCodeBySrvCode("JPN", conn));
 
-            Exec(connStr, "DELETE FROM tb_ProcessInfo WHERE PI_Name = 'ExampleService'");
-            Exec(connStr, "INSERT INTO tb_ProcessInfo (PI_Name, PI_State, PI_FileName, PI_ListenPort, PI_HostName) VALUES ('ExampleService', 1, 'ExampleService.exe', 20001, 'localhost')");
+            ExampleDb.Exec(connStr, "DELETE FROM tb_ProcessInfo WHERE PI_Name = 'ExampleService'");
+            ExampleDb.Exec(connStr, "INSERT INTO tb_ProcessInfo (PI_Name, PI_State, PI_FileName, PI_ListenPort, PI_HostName) VALUES ('ExampleService', 1, 'ExampleService.exe', 20001, 'localhost')");
             ProcessInfoTable processes = ProcessInfoTable.GetProcessInfoTable(conn);
             Console.WriteLine("ExampleService listens on {0}", processes.ProcessesInfo["ExampleService"].Port);
             foreach (DataRow row in processes.ProcessesInfoTable.Rows)
                 if ((string)row["PI_Name"] == "ExampleService") row["PI_ListenPort"] = 20002;
             processes.Update();
-            Console.WriteLine("written back: port {0}\n", Query(connStr, "SELECT PI_ListenPort FROM tb_ProcessInfo WHERE PI_Name = 'ExampleService'").Rows[0][0]);
+            Console.WriteLine("written back: port {0}\n", ExampleDb.Query(connStr, "SELECT PI_ListenPort FROM tb_ProcessInfo WHERE PI_Name = 'ExampleService'").Rows[0][0]);
 
             // 005: rebuild the menu list from MenuList.xml and a plug-in file; favourite links.
             using (IAutoConn c = pool.GetConnection()) MenuListBuilder.SyncMenuList(c, "PlugInMenu.xml");
-            Print("tb_MenuList", Query(connStr, "SELECT MenuId, ParentMenuId, Title, LeftIndex, RightIndex, IsPlugIn FROM tb_MenuList ORDER BY LeftIndex"));
+            ExampleDb.Print("tb_MenuList", ExampleDb.Query(connStr, "SELECT MenuId, ParentMenuId, Title, LeftIndex, RightIndex, IsPlugIn FROM tb_MenuList ORDER BY LeftIndex"));
             MenuFavriteWrapper.DeleteLinkFromFavorite(connStr, UserGuid, "2100");
             MenuFavriteWrapper.DeleteLinkFromFavorite(connStr, UserGuid, "6100");
             Console.WriteLine("add 2100: {0}, add 6100: {1}, add 2100 again: {2}",
                 MenuFavriteWrapper.AddLinkToFavorite(connStr, UserGuid, "2100"),
                 MenuFavriteWrapper.AddLinkToFavorite(connStr, UserGuid, "6100"),
                 MenuFavriteWrapper.AddLinkToFavorite(connStr, UserGuid, "2100"));
-            Print("favourites", MenuFavriteWrapper.GetUserFavoriteMenu(connStr, UserGuid));
+            ExampleDb.Print("favourites", MenuFavriteWrapper.GetUserFavoriteMenu(connStr, UserGuid));
             Console.WriteLine("delete 2100: {0}", MenuFavriteWrapper.DeleteLinkFromFavorite(connStr, UserGuid, "2100"));
-            Print("favourites", MenuFavriteWrapper.GetUserFavoriteMenu(connStr, UserGuid));
+            ExampleDb.Print("favourites", MenuFavriteWrapper.GetUserFavoriteMenu(connStr, UserGuid));
             return 0;
         }
 
@@ -116,29 +107,6 @@ namespace InventoryExample
                     s_sha1 = BitConverter.ToString(((ATSEWrapper.VSAFI_CDMD_V1)Marshal.PtrToStructure(p, typeof(ATSEWrapper.VSAFI_CDMD_V1))).sha1).Replace("-", "");
             }
             return 0;
-        }
-
-        static void Exec(string connStr, string sql)
-        {
-            using (SqlConnection c = new SqlConnection(connStr))
-            {
-                c.Open();
-                new SqlCommand(sql, c).ExecuteNonQuery();
-            }
-        }
-
-        static DataTable Query(string connStr, string sql)
-        {
-            DataTable table = new DataTable();
-            new SqlDataAdapter(sql, connStr).Fill(table);
-            return table;
-        }
-
-        static void Print(string title, DataTable table)
-        {
-            Console.WriteLine("{0}:", title);
-            foreach (DataRow row in table.Rows) Console.WriteLine("  " + string.Join(" | ", row.ItemArray));
-            Console.WriteLine();
         }
     }
 }

@@ -1,0 +1,45 @@
+// What the examples' host does for the libraries: the connection string it hands them, and the
+// statements it runs to set up and show the rows the jobs work on.
+using System;
+using System.Data;
+using System.Data.SqlClient;
+using AlmeZo.CALLEDOR.Utilities.Configuration;
+
+namespace Examples
+{
+    /// <summary>The host's connection string.</summary>
+    class HostConnectionString : IConnectionString
+    {
+        private readonly string m_connStr;
+        public HostConnectionString(string connStr) { m_connStr = connStr; }
+        public string ConnStrKey { get { return "db_CMConnectionString"; } }
+        public string GetConnectionString(string key, out string providerName) { providerName = "System.Data.SqlClient"; return m_connStr; }
+        public string GetConnectionString(out string providerName) { return GetConnectionString(ConnStrKey, out providerName); }
+    }
+
+    static class ExampleDb
+    {
+        public static void Exec(string connStr, string sql)
+        {
+            using (SqlConnection c = new SqlConnection(connStr))
+            {
+                c.Open();
+                new SqlCommand(sql, c).ExecuteNonQuery();
+            }
+        }
+
+        public static DataTable Query(string connStr, string sql)
+        {
+            DataTable table = new DataTable();
+            new SqlDataAdapter(sql, connStr).Fill(table);
+            return table;
+        }
+
+        public static void Print(string title, DataTable table)
+        {
+            Console.WriteLine("{0}:", title);
+            foreach (DataRow row in table.Rows) Console.WriteLine("  " + string.Join(" | ", row.ItemArray));
+            Console.WriteLine();
+        }
+    }
+}
