@@ -16,7 +16,7 @@ namespace Backend.Tests.WidgetSettingReplicator
             TestDb.InRole(src, TestDb.Account(site.Name("R"), 2));
             TestDb.Execute("INSERT INTO tb_AccountResourceRelation (AccountGuid, ResourceGuid, Permission) VALUES (@G, 'AAAAAAAA-0000-0000-0000-000000000001', 3)", "@G", src);
             site.CreateWidgetDb(site.BackupDb);
-            ReplicatorSite.Sqlite(site.BackupDb, "INSERT INTO users (email) VALUES ('" + site.Name("src") + "');");
+            ReplicatorSite.Sqlite(site.BackupDb, "INSERT INTO users (email) VALUES (@Email)", "@Email", site.Name("src"));
             return site;
         }
 
