@@ -145,7 +145,7 @@ namespace AlmeZo.CALLEDOR.Utilities.GenericScheduleTask
             if (nvc["Password"] == null && nvc["ProxyPassword"] == null)
                 return parameters ?? string.Empty;
             EncryptDecrypt ed = new EncryptDecrypt();
-            foreach (string key in new[] { "Password", "ProxyPassword" })
+            foreach (string key in new string[] { "Password", "ProxyPassword" })
                 if (nvc[key] != null)
                     nvc[key] = ed.NewDecryptStr(nvc[key]);
             return nvc.ToString();
@@ -164,11 +164,11 @@ namespace AlmeZo.CALLEDOR.Utilities.GenericScheduleTask
                 return type == null ? -1 : Convert.ToInt32(type);
             }
 
-            DataTable dt = SqlHelper.Table(connStr, "SELECT ServerType FROM tb_ScheduleTask WHERE Parameters = @Parameters",
-                "@Parameters", parameters ?? string.Empty);
+            DataTable dt = SqlHelper.Table(connStr, "SELECT ServerType, Parameters FROM tb_ScheduleTask");
             ProdoctServerType stored;
-            if (dt.Rows.Count > 0 && Enum.TryParse(dt.Rows[0][0].ToString(), out stored))
-                return (int)stored;
+            foreach (DataRow row in dt.Rows)
+                if (DescryptSchedulerParameter(row["Parameters"].ToString()) == (parameters ?? string.Empty) && Enum.TryParse(row["ServerType"].ToString(), out stored))
+                    return (int)stored;
             return -1;
         }
 

@@ -199,6 +199,7 @@ namespace Backend.Tests.sCloudProcessor
                 Tuple.Create(8, "RetroScan", "COMMAND_RETRO_SCAN", ""),
                 Tuple.Create(9, "KeepAlive", "COMMAND_INTERNAL_KEEPALIVE", ""),
                 Tuple.Create(10, "proxy", "PolicyCheck", "ServerGUID=SRV-W&Password=" + Uri.EscapeDataString(new EncryptDecrypt().NewEncryptStr("pw-10"))),
+                Tuple.Create(11, "proxy", "ReportCheck", "Password=" + Uri.EscapeDataString(new EncryptDecrypt().NewEncryptStr("pw-11"))),
             };
             foreach (var t in tasks)
                 AddTask(t.Item1, t.Item2, t.Item3, t.Item4);
@@ -225,6 +226,7 @@ namespace Backend.Tests.sCloudProcessor
             Assert.Equal(TestDb.Scalar("SELECT ID FROM tb_ScheduleTask WHERE ScheduleID = 10").ToString(), (string)proxy["form"]["ScheduleTaskIDNumber"]);
             Assert.Contains("ProxyServer=", (string)proxy["form"]["Parameters"]);
             Assert.Contains("&Password=pw-10", (string)proxy["form"]["Parameters"]);
+            Assert.Equal("Password=pw-11", (string)f_.Posts("Target", "ReportCheck").Single()["form"]["Parameters"]);
         }
     }
 }
