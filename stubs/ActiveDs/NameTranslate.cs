@@ -1,8 +1,8 @@
 // Stands in for the ActiveDs COM classes ADSystemInfoClass and NameTranslateClass (activeds.tlb)
 // with the members 012 AccountCreator calls. NameTranslate turns an NT4 name (DOMAIN\sam, type 3)
 // into a distinguished name (type 1) and back, by searching the directory over LDAP
-// (System.DirectoryServices) at the domain given to Init. The NetBIOS name is the directory's
-// nETBIOSName for the domain, else its first DC label in capitals.
+// (System.DirectoryServices) at the domain given to Init. The NetBIOS name is the nETBIOSName of
+// the domain's partition under the rootDSE's configurationNamingContext.
 using System;
 using System.DirectoryServices;
 using System.Runtime.InteropServices;
@@ -98,16 +98,8 @@ namespace ActiveDs
         string NetBiosName(string dn)
         {
             string domainDN = dn.Substring(Math.Max(0, dn.IndexOf("DC=", StringComparison.OrdinalIgnoreCase)));
-            try
-            {
-                SearchResult partition = FindOne(Entry("CN=Partitions,CN=Configuration," + domainDN), "(&(nETBIOSName=*)(nCName=" + Escape(domainDN) + "))");
-                if (partition.Properties["nETBIOSName"].Count > 0)
-                    return (string)partition.Properties["nETBIOSName"][0];
-            }
-            catch (COMException)
-            {
-            }
-            return domainDN.Split(',')[0].Substring(3).ToUpperInvariant();
+            string configNC = Entry("rootDSE").Properties["configurationNamingContext"].Value.ToString();
+            return (string)FindOne(Entry(configNC), "(&(nETBIOSName=*)(nCName=" + Escape(domainDN) + "))").Properties["nETBIOSName"][0];
         }
 
         static string Escape(string value)
