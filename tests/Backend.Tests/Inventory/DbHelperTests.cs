@@ -88,7 +88,8 @@ namespace Backend.Tests.Inventory
         public void SuperUserGuidIsReadFromTheUserView()
         {
             string role = Guid.NewGuid().ToString(), user = Guid.NewGuid().ToString(), other = Guid.NewGuid().ToString();
-            TestDb.Execute("INSERT INTO tb_Account (Guid, ID, Type) VALUES (@r, '_SuperUsers', 2), (@u, @u, 1), (@o, @o, 1)", "@r", role, "@u", user, "@o", other);
+            TestDb.Execute("INSERT INTO tb_Account (Guid, ID, Type) VALUES (@r, @Name, @Role), (@u, @u, @User), (@o, @o, @User)",
+                "@r", role, "@Name", "_SuperUsers", "@Role", 2, "@u", user, "@User", 1, "@o", other);
             TestDb.Execute("INSERT INTO tb_AccountRoleRelation (AccountGuid, RoleGuid) VALUES (@u, @r)", "@u", user, "@r", role);
             try
             {

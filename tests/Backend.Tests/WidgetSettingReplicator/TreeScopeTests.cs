@@ -24,8 +24,9 @@ namespace Backend.Tests.WidgetSettingReplicator
             // escaped node ids (written here with ' for " and ~ for \).
             string data = ("'{~'lang~':~'en~',~'scope~':{~'scopes~':~'[~~~'" + Node1 + "~~~',~~~'" + Node2 + "~~~']~'}}'").Replace("~", "\\").Replace("'", "\"");
             ReplicatorSite.Sqlite(site.BackupDb,
-                "INSERT INTO users (id, email) VALUES (1, @Src), (2, @Tgt);" +
-                "INSERT INTO userdata (uid, wid, modname, data) VALUES (1, 'w1', 'summary', @Data);", "@Src", src, "@Tgt", tgt, "@Data", data);
+                "INSERT INTO users (id, email) VALUES (@SrcId, @Src), (@TgtId, @Tgt);" +
+                "INSERT INTO userdata (uid, wid, modname, data) VALUES (@SrcId, @Wid, @Mod, @Data);",
+                "@SrcId", 1, "@Src", src, "@TgtId", 2, "@Tgt", tgt, "@Wid", "w1", "@Mod", "summary", "@Data", data);
 
             string output;
             int exit = site.Run(out output, "GetDataSourceInfo", "GetUserAccountDict", "GetSqliteUserAccountDict", "ReplicateToUsers|" + src + "|" + tgt, "UpdateTbSelectedTreeNodes");
