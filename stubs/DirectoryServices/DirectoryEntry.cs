@@ -162,10 +162,6 @@ namespace System.DirectoryServices
             }
         }
 
-        public bool Contains(string propertyName)
-        {
-            return m_values.ContainsKey(propertyName);
-        }
     }
 
     public class PropertyValueCollection : ReadOnlyCollectionBase
