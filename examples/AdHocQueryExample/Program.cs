@@ -2,11 +2,9 @@
 // in the session, the connection string, and the sample rows the query reads. Run:
 //   mono AdHocQueryExample.exe [connection string]   (default: the SQL Server stand-in, SQLSTANDIN_PORT)
 using System;
-using System.Data.SqlClient;
 using System.IO;
 using System.Web;
 using System.Web.SessionState;
-using AlmeZo.CALLEDOR.Utilities.Configuration;
 using AlmeZo.CALLEDOR.Utilities.DB;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities.AdHocQuery;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities.Confirguration.Membership;
@@ -104,39 +102,28 @@ namespace AdHocQueryExample
         // access to the folder and the user's node selection.
         static void SeedRows(string connStr)
         {
-            using (SqlConnection c = new SqlConnection(connStr))
+            ExampleDb.Exec(connStr, "DELETE FROM tb_TreeNode WHERE Guid LIKE @p0", "9e0e7a10-%");
+            ExampleDb.Exec(connStr, "DELETE FROM tb_Tree WHERE Guid LIKE @p0", "9e0e7a10-%");
+            ExampleDb.Exec(connStr, "DELETE FROM tb_EntityInfo WHERE EntityID LIKE @p0", "9e0e7a10-%");
+            ExampleDb.Exec(connStr, "DELETE FROM tb_AccountResourceRelation WHERE AccountGuid = @p0", UserGuid);
+            Node(connStr, RootGuid, null, 0, "Root", 1, 10);
+            Node(connStr, FolderGuid, RootGuid, 1, "Office", 2, 9);
+            string[] names = { "PC-ALPHA", "PC-BETA", "SRV-GAMMA" };
+            for (int i = 0; i < Endpoints.Length; i++)
             {
-                c.Open();
-                Exec(c, "DELETE FROM tb_TreeNode WHERE Guid LIKE '9e0e7a10-%'");
-                Exec(c, "DELETE FROM tb_Tree WHERE Guid LIKE '9e0e7a10-%'");
-                Exec(c, "DELETE FROM tb_EntityInfo WHERE EntityID LIKE '9e0e7a10-%'");
-                Exec(c, "DELETE FROM tb_AccountResourceRelation WHERE AccountGuid = @p0", UserGuid);
-                Node(c, RootGuid, null, 0, "Root", 1, 10);
-                Node(c, FolderGuid, RootGuid, 1, "Office", 2, 9);
-                string[] names = { "PC-ALPHA", "PC-BETA", "SRV-GAMMA" };
-                for (int i = 0; i < Endpoints.Length; i++)
-                {
-                    Node(c, Endpoints[i], FolderGuid, 2, names[i], 3 + 2 * i, 4 + 2 * i);
-                    Exec(c, "INSERT INTO tb_EntityInfo (EntityID, HostName, IPAddress, ConnectionStatus, LastSeen) VALUES (@p0, @p1, @p2, @p3, @p4)",
-                        Endpoints[i], names[i], "10.0.0." + (11 + i), i == 1 ? 0 : 1, new DateTime(2026, 12, 1, 14, 5, 9).AddDays(i));
-                }
-                Exec(c, "INSERT INTO tb_AccountResourceRelation (AccountGuid, ResourceGuid, Permission) VALUES (@p0, @p1, 1)", UserGuid, FolderGuid);
-                Exec(c, "DELETE FROM tb_SelectedTreeNodes WHERE STN_ReferenceKey = @p0", ReferenceKey);
-                Exec(c, "INSERT INTO tb_SelectedTreeNodes (STN_NodeGuid, STN_ReferenceKey) VALUES (@p0, @p1)", FolderGuid, ReferenceKey);
+                Node(connStr, Endpoints[i], FolderGuid, 2, names[i], 3 + 2 * i, 4 + 2 * i);
+                ExampleDb.Exec(connStr, "INSERT INTO tb_EntityInfo (EntityID, HostName, IPAddress, ConnectionStatus, LastSeen) VALUES (@p0, @p1, @p2, @p3, @p4)",
+                    Endpoints[i], names[i], "10.0.0." + (11 + i), i == 1 ? 0 : 1, new DateTime(2026, 12, 1, 14, 5, 9).AddDays(i));
             }
+            ExampleDb.Exec(connStr, "INSERT INTO tb_AccountResourceRelation (AccountGuid, ResourceGuid, Permission) VALUES (@p0, @p1, @p2)", UserGuid, FolderGuid, 1);
+            ExampleDb.Exec(connStr, "DELETE FROM tb_SelectedTreeNodes WHERE STN_ReferenceKey = @p0", ReferenceKey);
+            ExampleDb.Exec(connStr, "INSERT INTO tb_SelectedTreeNodes (STN_NodeGuid, STN_ReferenceKey) VALUES (@p0, @p1)", FolderGuid, ReferenceKey);
         }
 
-        static void Node(SqlConnection c, string guid, string parent, int type, string name, int left, int right)
+        static void Node(string connStr, string guid, string parent, int type, string name, int left, int right)
         {
-            Exec(c, "INSERT INTO tb_TreeNode (Guid, ParentGuid, Type, Name) VALUES (@p0, @p1, @p2, @p3)", guid, (object)parent ?? DBNull.Value, type, name);
-            Exec(c, "INSERT INTO tb_Tree (Guid, LeftIndex, RightIndex) VALUES (@p0, @p1, @p2)", guid, left, right);
-        }
-
-        static void Exec(SqlConnection c, string sql, params object[] values)
-        {
-            SqlCommand cmd = new SqlCommand(sql, c);
-            for (int i = 0; i < values.Length; i++) cmd.Parameters.AddWithValue("@p" + i, values[i]);
-            cmd.ExecuteNonQuery();
+            ExampleDb.Exec(connStr, "INSERT INTO tb_TreeNode (Guid, ParentGuid, Type, Name) VALUES (@p0, @p1, @p2, @p3)", guid, (object)parent ?? DBNull.Value, type, name);
+            ExampleDb.Exec(connStr, "INSERT INTO tb_Tree (Guid, LeftIndex, RightIndex) VALUES (@p0, @p1, @p2)", guid, left, right);
         }
     }
 }

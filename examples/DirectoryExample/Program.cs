@@ -4,12 +4,8 @@
 // $DIRECTORY_ADMIN_PASSWORD (Adm1n_2026), the SQL Server stand-in on $SQLSTANDIN_PORT.
 using System;
 using System.Collections.Generic;
-using System.Data;
-using System.Data.SqlClient;
 using System.DirectoryServices;
 using System.Linq;
-using AlmeZo.CALLEDOR.Utilities;
-using AlmeZo.CALLEDOR.Utilities.Configuration;
 using AlmeZo.CALLEDOR.Utilities.DB;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities.ADServices;
 using Examples;

@@ -4,13 +4,11 @@
 // Defaults: 127.0.0.1:$ENDPOINTSERVER_PORT (25500), the SQL Server stand-in on $SQLSTANDIN_PORT.
 using System;
 using System.Data;
-using System.Data.SqlClient;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
 using ADServices;
 using AlmeZo.CALLEDOR.Utilities;
-using AlmeZo.CALLEDOR.Utilities.Configuration;
 using AlmeZo.CALLEDOR.Utilities.DB;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities.ADServices;
 using ICSharpCode.SharpZipLib.Zip;
@@ -40,13 +38,13 @@ namespace InventoryExample
             foreach (string domain in osce.DomainEntities) osce.GetClients(domain);
             Console.WriteLine("server version {0}, {1} clients", osce.Version, osce.ClientRecords.Count);
             using (IAutoConn c = pool.GetConnection()) OSCEServerDataWrapper.UpdateDatabase(c, 1, osce);
-            ExampleDb.Print("tb_ADComputerOfOSCE", ExampleDb.Query(connStr, "SELECT GUID, ENGINE, PATTERN, PATTERNLUT, PROGRAMVERSION, VDI FROM tb_ADComputerOfOSCE WHERE SETTINGID = 1"));
+            ExampleDb.Print("tb_ADComputerOfOSCE", ExampleDb.Query(connStr, "SELECT GUID, ENGINE, PATTERN, PATTERNLUT, PROGRAMVERSION, VDI FROM tb_ADComputerOfOSCE WHERE SETTINGID = @p0", 1));
 
             // 003: post-install status after a manual AD sync that succeeded.
             ExampleDb.Exec(connStr, "DELETE FROM tb_ADServiceSetting");
-            ExampleDb.Exec(connStr, "INSERT INTO tb_ADServiceSetting (ServerType, IsEnable, FailType, LastUpdateTime) VALUES (1, 1, 0, GETDATE()), (4, 1, 0, GETDATE())");
-            ExampleDb.Exec(connStr, "DELETE FROM tb_SystemConfiguration WHERE Name = 'm_AdUserSyncState'");
-            ExampleDb.Exec(connStr, "INSERT INTO tb_SystemConfiguration (Name, Value) VALUES ('m_AdUserSyncState', '8')");
+            ExampleDb.Exec(connStr, "INSERT INTO tb_ADServiceSetting (ServerType, IsEnable, FailType, LastUpdateTime) VALUES (@p0, @p1, @p2, GETDATE()), (@p3, @p1, @p2, GETDATE())", 1, 1, 0, 4);
+            ExampleDb.Exec(connStr, "DELETE FROM tb_SystemConfiguration WHERE Name = @p0", "m_AdUserSyncState");
+            ExampleDb.Exec(connStr, "INSERT INTO tb_SystemConfiguration (Name, Value) VALUES (@p0, @p1)", "m_AdUserSyncState", "8");
             Console.WriteLine("post-install status -2 becomes {0}\n", new PostInstallADUtility(connStr).ChangeStatusIfADSyncDone("-2"));
 
             // 004: scan a zipped file with the engine and get its SHA-1 back.
@@ -74,14 +72,15 @@ namespace InventoryExample
             Console.WriteLine("after delete: '{0}'", StoreProcedures.sp_getSelectTreeNodeGuidListByReferenceKey(key, conn));
             Console.WriteLine("UI language of JPN: {0}", StoreProcedures.sp_getUILangCodeBySrvCode("JPN", conn));
 
-            ExampleDb.Exec(connStr, "DELETE FROM tb_ProcessInfo WHERE PI_Name = 'ExampleService'");
-            ExampleDb.Exec(connStr, "INSERT INTO tb_ProcessInfo (PI_Name, PI_State, PI_FileName, PI_ListenPort, PI_HostName) VALUES ('ExampleService', 1, 'ExampleService.exe', 20001, 'localhost')");
+            ExampleDb.Exec(connStr, "DELETE FROM tb_ProcessInfo WHERE PI_Name = @p0", "ExampleService");
+            ExampleDb.Exec(connStr, "INSERT INTO tb_ProcessInfo (PI_Name, PI_State, PI_FileName, PI_ListenPort, PI_HostName) VALUES (@p0, @p1, @p2, @p3, @p4)",
+                "ExampleService", 1, "ExampleService.exe", 20001, "localhost");
             ProcessInfoTable processes = ProcessInfoTable.GetProcessInfoTable(conn);
             Console.WriteLine("ExampleService listens on {0}", processes.ProcessesInfo["ExampleService"].Port);
             foreach (DataRow row in processes.ProcessesInfoTable.Rows)
                 if ((string)row["PI_Name"] == "ExampleService") row["PI_ListenPort"] = 20002;
             processes.Update();
-            Console.WriteLine("written back: port {0}\n", ExampleDb.Query(connStr, "SELECT PI_ListenPort FROM tb_ProcessInfo WHERE PI_Name = 'ExampleService'").Rows[0][0]);
+            Console.WriteLine("written back: port {0}\n", ExampleDb.Query(connStr, "SELECT PI_ListenPort FROM tb_ProcessInfo WHERE PI_Name = @p0", "ExampleService").Rows[0][0]);
 
             // 005: rebuild the menu list from MenuList.xml and a plug-in file; favourite links.
             using (IAutoConn c = pool.GetConnection()) MenuListBuilder.SyncMenuList(c, "PlugInMenu.xml");
