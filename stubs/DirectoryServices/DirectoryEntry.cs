@@ -161,7 +161,6 @@ namespace System.DirectoryServices
                 return new PropertyValueCollection(m_values.TryGetValue(propertyName, out values) ? values : new List<object>());
             }
         }
-
     }
 
     public class PropertyValueCollection : ReadOnlyCollectionBase
