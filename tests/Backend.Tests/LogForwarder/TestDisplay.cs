@@ -1,15 +1,13 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net.Sockets;
-using System.Threading;
-using Mono.Unix;
+using System.Runtime.InteropServices;
 
 namespace Backend.Tests.Part008
 {
     /// <summary>
-    /// An X display for the tests that build LogForwarder's window: DISPLAY when it is set and up,
-    /// else an Xvfb (package xvfb) on the first free display from :95, ended with this test run.
+    /// An X display for the tests that build LogForwarder's window: DISPLAY when an X server answers
+    /// there, else an Xvfb (package xvfb) on a display it finds free itself, ended with this test run.
     /// </summary>
     public static class TestDisplay
     {
@@ -19,38 +17,36 @@ namespace Backend.Tests.Part008
         {
             lock (s_lock)
             {
-                string display = Environment.GetEnvironmentVariable("DISPLAY");
-                if (!string.IsNullOrEmpty(display) && File.Exists("/tmp/.X11-unix/X" + display.TrimStart(':').Split('.')[0]))
+                if (Opens())
                     return;
-                int n = 95;
-                while (File.Exists("/tmp/.X11-unix/X" + n) || File.Exists("/tmp/.X" + n + "-lock"))
-                    n++;
-                // A watcher shell ends the Xvfb when this process has ended.
+                // Xvfb writes its display number on stdout once it is ready; a watcher shell ends it when this process has ended.
+                string log = Path.Combine(Path.GetTempPath(), "backend-tests-xvfb-" + Process.GetCurrentProcess().Id + ".log");
                 ProcessStartInfo psi = new ProcessStartInfo("/bin/sh", string.Format(
-                    "-c \"exec >/dev/null 2>&1 </dev/null; Xvfb :{0} -screen 0 1024x768x24 -nolisten tcp & x=$!; while kill -0 {1} && kill -0 $x; do sleep 1; done; kill $x\"",
-                    n, Process.GetCurrentProcess().Id));
+                    "-c \"Xvfb -displayfd 1 -noreset -screen 0 1024x768x24 -nolisten tcp </dev/null 2>'{0}' & x=$!; exec >/dev/null 2>&1 </dev/null; while kill -0 {1} && kill -0 $x; do sleep 1; done; kill $x\"",
+                    log, Process.GetCurrentProcess().Id));
                 psi.UseShellExecute = false;
-                Process.Start(psi);
-                for (int i = 0; i < 100 && !Accepts("/tmp/.X11-unix/X" + n); i++)
-                    Thread.Sleep(100);
-                Environment.SetEnvironmentVariable("DISPLAY", ":" + n);
+                psi.RedirectStandardOutput = true;
+                string number = Process.Start(psi).StandardOutput.ReadLine();
+                Environment.SetEnvironmentVariable("DISPLAY", ":" + number);
+                if (number == null || !Opens())
+                    throw new InvalidOperationException("Xvfb gave no display: " + File.ReadAllText(log));
+                File.Delete(log);
             }
         }
 
-        private static bool Accepts(string socketPath)
+        private static bool Opens()
         {
-            using (Socket socket = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified))
-            {
-                try
-                {
-                    socket.Connect(new UnixEndPoint(socketPath));
-                    return true;
-                }
-                catch (SocketException)
-                {
-                    return false;
-                }
-            }
+            IntPtr display = XOpenDisplay(null);
+            if (display == IntPtr.Zero)
+                return false;
+            XCloseDisplay(display);
+            return true;
         }
+
+        [DllImport("libX11")]
+        private static extern IntPtr XOpenDisplay(string name);
+
+        [DllImport("libX11")]
+        private static extern int XCloseDisplay(IntPtr display);
     }
 }
