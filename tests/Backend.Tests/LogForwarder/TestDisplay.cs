@@ -7,7 +7,7 @@ namespace Backend.Tests.Part008
 {
     /// <summary>
     /// An X display for the tests that build LogForwarder's window: DISPLAY when an X server answers
-    /// there, else an Xvfb (package xvfb) on a display it finds free itself, ended with this test run.
+    /// there, else an Xvfb on a display it finds free, ended with this test run.
     /// </summary>
     public static class TestDisplay
     {
@@ -19,7 +19,7 @@ namespace Backend.Tests.Part008
             {
                 if (Opens())
                     return;
-                // Xvfb writes its display number on stdout once it is ready; a watcher shell ends it when this process has ended.
+                // Xvfb prints its display number once ready; a watcher shell ends it with this process.
                 string log = Path.Combine(Path.GetTempPath(), "backend-tests-xvfb-" + Process.GetCurrentProcess().Id + ".log");
                 ProcessStartInfo psi = new ProcessStartInfo("/bin/sh", string.Format(
                     "-c \"Xvfb -displayfd 1 -noreset -screen 0 1024x768x24 -nolisten tcp </dev/null 2>'{0}' & x=$!; exec >/dev/null 2>&1 </dev/null; while kill -0 {1} && kill -0 $x; do sleep 1; done; kill $x\"",
