@@ -428,7 +428,8 @@ namespace SqlServerStandIn
                     types[i] = new TdsType(Kind.Int, 4);
                     for (int r = 0; r < rows.Count; r++) if (rows[r][i] != null) rows[r][i] = Convert.ToInt32(rows[r][i]);
                 }
-                flags[i] = (ushort)(1 | (2 << 2) | (schema[i].IsAutoIncrement == true ? 0x10 : 0));
+                types[i].NotNull = schema[i].AllowDBNull == false;
+                flags[i] = (ushort)((types[i].NotNull ? 0 : 1) | (2 << 2) | (schema[i].IsAutoIncrement == true ? 0x10 : 0));
                 if (types[i].Kind == Kind.NVarChar && !(reader.GetFieldType(i) == typeof(string)))
                     for (int r = 0; r < rows.Count; r++) if (rows[r][i] != null) rows[r][i] = TdsWriter.ToText(rows[r][i]);
             }

@@ -17,6 +17,7 @@ namespace SqlServerStandIn
         public int Size;        // Int: 1/2/4/8; Float: 4/8; NVarChar/VarBinary: max bytes, -1 = (max)
         public byte Precision;  // Decimal
         public byte Scale;      // Decimal
+        public bool NotNull;    // sent without the nullable flag: Int, Bit, Float and DateTime then go as their fixed-length types
 
         public TdsType(Kind kind, int size = 0, byte precision = 0, byte scale = 0)
         {
@@ -148,10 +149,10 @@ namespace SqlServerStandIn
         {
             switch (t.Kind)
             {
-                case Kind.Int: Byte(0x26); Byte((byte)t.Size); break;
-                case Kind.Bit: Byte(0x68); Byte(1); break;
-                case Kind.Float: Byte(0x6D); Byte((byte)t.Size); break;
-                case Kind.DateTime: Byte(0x6F); Byte(8); break;
+                case Kind.Int: if (t.NotNull) Byte((byte)(t.Size == 1 ? 0x30 : t.Size == 2 ? 0x34 : t.Size == 4 ? 0x38 : 0x7F)); else { Byte(0x26); Byte((byte)t.Size); } break;
+                case Kind.Bit: if (t.NotNull) Byte(0x32); else { Byte(0x68); Byte(1); } break;
+                case Kind.Float: if (t.NotNull) Byte((byte)(t.Size == 4 ? 0x3B : 0x3E)); else { Byte(0x6D); Byte((byte)t.Size); } break;
+                case Kind.DateTime: if (t.NotNull) Byte(0x3D); else { Byte(0x6F); Byte(8); } break;
                 case Kind.Guid: Byte(0x24); Byte(16); break;
                 case Kind.Decimal: Byte(0x6A); Byte(17); Byte(t.Precision); Byte(t.Scale); break;
                 case Kind.NVarChar: Byte(0xE7); UShort(t.Size < 0 ? 0xFFFF : t.Size); Bytes(Collation); break;
@@ -166,7 +167,7 @@ namespace SqlServerStandIn
             {
                 case Kind.Int:
                     if (isNull) { Byte(0); break; }
-                    Byte((byte)t.Size);
+                    if (!t.NotNull) Byte((byte)t.Size);
                     long l = Convert.ToInt64(v);
                     if (t.Size == 1) Byte((byte)l);
                     else if (t.Size == 2) _w.Write((short)l);
@@ -175,16 +176,18 @@ namespace SqlServerStandIn
                     break;
                 case Kind.Bit:
                     if (isNull) { Byte(0); break; }
-                    Byte(1); Byte((byte)(ToBool(v) ? 1 : 0));
+                    if (!t.NotNull) Byte(1);
+                    Byte((byte)(ToBool(v) ? 1 : 0));
                     break;
                 case Kind.Float:
                     if (isNull) { Byte(0); break; }
-                    Byte((byte)t.Size);
+                    if (!t.NotNull) Byte((byte)t.Size);
                     if (t.Size == 4) _w.Write(Convert.ToSingle(v)); else _w.Write(Convert.ToDouble(v));
                     break;
                 case Kind.DateTime:
                     if (isNull) { Byte(0); break; }
-                    Byte(8); WriteDateTime(ToDateTime(v));
+                    if (!t.NotNull) Byte(8);
+                    WriteDateTime(ToDateTime(v));
                     break;
                 case Kind.Guid:
                     if (isNull) { Byte(0); break; }
