@@ -19,6 +19,7 @@ namespace Backend.Tests.AdHocQuery
             table.Columns.Add("Entity_Managed", typeof(bool));
             table.Rows.Add("say \"hi\" & <bye>", 2, new DateTime(2026, 3, 7, 14, 5, 9), true);
             table.Rows.Add("PC-2", 1, DBNull.Value, false);
+            table.Rows.Add("PC-3", 1, DBNull.Value, DBNull.Value);
             return table;
         }
 
@@ -58,6 +59,7 @@ namespace Backend.Tests.AdHocQuery
             Assert.Equal("#\tHost Name\tStatus\tLast Seen\tEntity_Managed", lines[0]);
             Assert.Equal("1\t\"say \"\"hi\"\" & <bye>\"\tUnknown & unreachable\t\"03/07/2026 14:05:09\"\t\"1\"", lines[1]);
             Assert.Equal("2\t\"PC-2\"\tOnline\t\"\"\t\"0\"", lines[2]);
+            Assert.Equal("3\t\"PC-3\"\tOnline\t\"\"\t\"\"", lines[3]);
             Assert.Contains("\"03/07/2026 14:05:09\"", File.ReadAllText(blacklist, Encoding.Unicode));
         }
 

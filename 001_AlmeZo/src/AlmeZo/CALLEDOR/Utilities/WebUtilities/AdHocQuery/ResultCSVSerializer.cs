@@ -92,7 +92,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.AdHocQuery
                             else
                             {
                                 // treat any things as string
-                                if( Type.GetType( "System.Boolean" ) == type )
+                                if( Type.GetType( "System.Boolean" ) == type && !dbReader.IsDBNull( i ) )
                                 {
                                     // The boolean is converted to 1 or 0 before translation, and
                                     // the translated text is not passed through RefineContent.
