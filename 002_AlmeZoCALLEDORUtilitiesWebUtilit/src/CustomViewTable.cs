@@ -204,6 +204,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.AdHocQuery
                 catch (SqlException e)
                 {
                     m_logger.ErrorFormat("SQL Exception : {0} ", e.Message);
+                    throw;
                 }
                 finally
                 {
@@ -883,7 +884,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.AdHocQuery
                             nodeTable.Rows.Add(nodeRow);
                         }
 
-                        using (SqlBulkCopy bulkCopy = new SqlBulkCopy(conn.ConnectionString, SqlBulkCopyOptions.KeepIdentity | SqlBulkCopyOptions.UseInternalTransaction))
+                        using (SqlBulkCopy bulkCopy = new SqlBulkCopy((SqlConnection)conn, SqlBulkCopyOptions.KeepIdentity, (SqlTransaction)cmd.Transaction))
                         {
                             bulkCopy.BatchSize = 5000;
                             bulkCopy.BulkCopyTimeout = 60;

@@ -24,7 +24,7 @@ namespace AdHocQueryExample
         {
             string port = Environment.GetEnvironmentVariable("SQLSTANDIN_PORT") ?? "14330";
             string connStr = args.Length > 0 ? args[0] : string.Format(
-                "Server=127.0.0.1,{0};Database=db_ControlManager;User ID=sa;Password={1};Persist Security Info=True", port,
+                "Server=127.0.0.1,{0};Database=db_ControlManager;User ID=sa;Password={1}", port,
                 Environment.GetEnvironmentVariable("SQLSTANDIN_PASSWORD") ?? "CmSa_2026");
             HostConnectionString conn = new HostConnectionString(connStr);
             string dir = AppDomain.CurrentDomain.BaseDirectory;

@@ -59,8 +59,7 @@ namespace Backend.Tests.AdHocQuery
     }
 
     /// <summary>
-    /// The host's connection string, as the web application hands it to CustomViewTable; it keeps
-    /// the password after opening, since the selected nodes are bulk-copied with it.
+    /// The host's connection string, as the web application hands it to CustomViewTable.
     /// </summary>
     class TestConnectionString : IConnectionString
     {
@@ -69,7 +68,7 @@ namespace Backend.Tests.AdHocQuery
         public string GetConnectionString(string key, out string providerName)
         {
             providerName = "System.Data.SqlClient";
-            return TestDb.ConnectionString + ";Persist Security Info=True";
+            return TestDb.ConnectionString;
         }
 
         public string GetConnectionString(out string providerName)
