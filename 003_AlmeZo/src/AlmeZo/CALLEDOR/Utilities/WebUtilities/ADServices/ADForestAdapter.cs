@@ -94,6 +94,10 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ADServices
                         // loop.
                         m_path = trust.TargetName;
                         DomainCollection allDomainsFromTrust = GetAllDomainsGenerically(false);
+                        if (allDomainsFromTrust == null)
+                        {
+                            continue;
+                        }
                         foreach (Domain eachDomain in allDomainsFromTrust)
                         {
                             if (!allDomainNames.Contains(eachDomain.Name))
