@@ -86,6 +86,11 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ADServices
                 m_log.Error(ex.Message);
                 throw;
             }
+            finally
+            {
+                // disposing an uncommitted transaction rolls it back
+                tran.Dispose();
+            }
         }
 
         /// <summary>
