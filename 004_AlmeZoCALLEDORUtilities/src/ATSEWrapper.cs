@@ -53,10 +53,10 @@ namespace AlmeZo.CALLEDOR.Utilities
         #region "Const Variables"
         private const string unZipPath = ".\\ATSE\\UnzipFiles";
         /// <summary>
-        /// Every scan extracts to this one fixed path, so concurrent ScanFile calls overwrite and
-        /// delete each other's temporary file.
+        /// Every scan extracts to this one fixed path, so ScanFile serializes its use with scanLock.
         /// </summary>
         private const string unZipFile = ".\\ATSE\\UnzipFiles\\tempSO";
+        private static readonly object scanLock = new object();
         /// <summary>
         /// Holds the last delegate passed to SetAFIConfig for the life of the process; replacing it
         /// lets the previous delegate be collected even if an older session still points at it.
@@ -341,25 +341,29 @@ namespace AlmeZo.CALLEDOR.Utilities
             m_log.DebugFormat("ATSEWrapper enter ScanFile");
             // Starts as -1 so a failed extraction reports a negative result, matching the engine's
             // convention that values below VS_RC_NO_ERROR are errors.
-            m_Result = -1;
-            // The input is always treated as a zip archive; a file that is not one makes
-            // UnZipFiles return false, and -1 is returned without calling the engine.
-            if (UnZipFiles(strFilePath, null))
+            int result = -1;
+            lock (scanLock)
             {
-                // The path now names the extracted copy, so the engine scans that file and the
-                // caller's file is never scanned directly.
-                strFilePath = unZipFile;
-                m_Result = VSVirusScanFile(iVSC, strFilePath, IntPtr.Zero);
-                if (m_Result < VS_RC_NO_ERROR)
+                // The input is always treated as a zip archive; a file that is not one makes
+                // UnZipFiles return false, and -1 is returned without calling the engine.
+                if (UnZipFiles(strFilePath, null))
                 {
-                    m_log.ErrorFormat("Scan file error, error code={0}", m_Result);
+                    // The path now names the extracted copy, so the engine scans that file and the
+                    // caller's file is never scanned directly.
+                    strFilePath = unZipFile;
+                    result = VSVirusScanFile(iVSC, strFilePath, IntPtr.Zero);
+                    if (result < VS_RC_NO_ERROR)
+                    {
+                        m_log.ErrorFormat("Scan file error, error code={0}", result);
+                    }
+                    m_log.DebugFormat("ATSEWrapper leave ScanFile retcode={0}", result);
+                    // Deletion runs only on this branch after the scan returns; if VSVirusScanFile
+                    // throws, the temporary file stays until the next extraction overwrites it.
+                    File.Delete(strFilePath);//Remove the unzip file for free disk space
                 }
-                m_log.DebugFormat("ATSEWrapper leave ScanFile retcode={0}", m_Result);
-                // Deletion runs only on this branch after the scan returns; if VSVirusScanFile
-                // throws, the temporary file stays until the next extraction overwrites it.
-                File.Delete(strFilePath);//Remove the unzip file for free disk space
             }
-            return m_Result;
+            m_Result = result;
+            return result;
         }
 
         /// <summary>
