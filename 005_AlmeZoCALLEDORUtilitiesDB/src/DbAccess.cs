@@ -119,6 +119,7 @@ namespace AlmeZo.CALLEDOR.Utilities.DB
             // Fill merges into the existing table and never clears it, so a reload keeps rows
             // already loaded; rows with a matching primary key are refreshed rather than added
             // twice.
+            m_adapter.MissingSchemaAction = MissingSchemaAction.AddWithKey;
             m_adapter.Fill(m_processInfoTable);
 
             // A new dictionary is assigned rather than the old one cleared, so callers holding the

@@ -113,8 +113,10 @@ namespace Backend.Tests.Inventory
             int port = table.ProcessesInfo[name].Port;
             table.ProcessesInfoTable.Rows.Cast<DataRow>().Single(r => (string)r["PI_Name"] == name)["PI_ListenPort"] = 20002;
             table.Update();
+            table.Reload(conn);
 
             Assert.Equal(20001, port);
+            Assert.Single(table.ProcessesInfoTable.Rows.Cast<DataRow>(), r => (string)r["PI_Name"] == name);
             Assert.Equal(20002, Convert.ToInt32(TestDb.Scalar("SELECT PI_ListenPort FROM tb_ProcessInfo WHERE PI_Name = @n", "@n", name)));
             Assert.Same(table, ProcessInfoTable.GetProcessInfoTable(conn));
         }
