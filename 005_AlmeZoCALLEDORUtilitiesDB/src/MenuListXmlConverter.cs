@@ -103,7 +103,10 @@ namespace AlmeZo.CALLEDOR.Utilities.DB
                 {
                     parentMenuId = AddXmlNode(node, strPrarentId, ref menuSeqIndex);
                 }
-                RecursiveXmlNode(node, parentMenuId, ref menuSeqIndex);
+                if (parentMenuId.Length != 0)
+                {
+                    RecursiveXmlNode(node, parentMenuId, ref menuSeqIndex);
+                }
             }
 
             // For PlugIn, resolve issue that left seq causes conflict
@@ -119,7 +122,6 @@ namespace AlmeZo.CALLEDOR.Utilities.DB
         /// </summary>
         private string RecursiveXmlNode(XmlNode node, string parentMenuId, ref int menuSeqIndex)
         {
-            // Throws when nothing has been added yet, for example a root node with no attributes.
             Dictionary<string, string> dictionary = (Dictionary<string, string>)m_arrayMenu[m_arrayMenu.Count - 1];
             
             if (node.HasChildNodes == false)
@@ -133,7 +135,10 @@ namespace AlmeZo.CALLEDOR.Utilities.DB
                 {
                     string newParentMenuId = string.Empty;
                     newParentMenuId = AddXmlNode(list[i], parentMenuId, ref menuSeqIndex);
-                    RecursiveXmlNode(list[i], newParentMenuId, ref menuSeqIndex);
+                    if (newParentMenuId.Length != 0)
+                    {
+                        RecursiveXmlNode(list[i], newParentMenuId, ref menuSeqIndex);
+                    }
 
                 }
             }
@@ -154,7 +159,7 @@ namespace AlmeZo.CALLEDOR.Utilities.DB
             
             
             bool macthFound = false;
-            for (int i = 0; i < node.Attributes.Count; i++)
+            for (int i = 0; node.Attributes != null && i < node.Attributes.Count; i++)
             {
                 // Once the id matches an ignored item the loop stops, so later attributes are not
                 // read.

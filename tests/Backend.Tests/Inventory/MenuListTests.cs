@@ -41,6 +41,16 @@ namespace Backend.Tests.Inventory
         }
 
         [Fact]
+        public void TheLeftOutMenuTakesItsItemsWithItAndCommentsAreSkipped()
+        {
+            ArrayList menu = new MenuListXmlConverter(Write(
+                "<Root id='1' name='A' url='a'><!-- note --><M id='8000' name='X' url='x'><M id='81' name='X1' url='x1'/></M><M id='12' name='A2' url='a2'/></Root>" +
+                "<Root id='8000' name='Y' url='y'><M id='82' name='Y1' url='y1'/></Root><Root id='2' name='B' url='b'/>")).XmlToDictionary();
+
+            Assert.Equal("1::1-4 12:1:2-3 2::5-6", Numbering(menu));
+        }
+
+        [Fact]
         public void MenuListIsRebuiltFromMenuListXmlAndPlugInsAndLinksAreKeptPerUser()
         {
             string plugIn = Write("<Root id='6000' name='Plug-in' url='p.aspx'><M id='6100' name='Plug-in page' url='p1.aspx?a=1&amp;b=2'/></Root>");
