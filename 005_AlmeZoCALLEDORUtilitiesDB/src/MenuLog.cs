@@ -68,31 +68,32 @@ namespace AlmeZo.CALLEDOR.Utilities.DB
         {
             // March 30, 2007 - To clear menu list table.
             string query = string.Empty;
-            // The truncate runs outside the transaction, so a failed insert leaves the table
-            // empty.
+            // The truncate runs inside the transaction, so a failed insert rolls it back.
             query = string.Format("TRUNCATE TABLE {0}", tableName_);
-            SqlCommand cmd = new SqlCommand(query, m_sqlConn);
-            cmd.ExecuteNonQuery();
-
-            // March 30, 2007 - To insert menu list to Db.
-            SqlTransaction trans = m_sqlConn.BeginTransaction();
-            SqlCommand selectCommand = new SqlCommand(string.Format("SELECT top 0 * FROM {0} WITH(NOLOCK)", tableName_), m_sqlConn, trans);
-            selectCommand.CommandTimeout = 30; // seconds
-            SqlDataAdapter adapter = new SqlDataAdapter(selectCommand);
-            // The builder attaches itself to the adapter and generates the insert command from the
-            // select's schema.
-            new SqlCommandBuilder(adapter);
-
-            try
+            using (SqlTransaction trans = m_sqlConn.BeginTransaction())
             {
-                adapter.Update(ds_.Tables[tableName_]);
-                trans.Commit();
-            }
-            catch (System.Exception ex)
-            {
-                // Errors are only logged at debug level and not rethrown, so callers cannot tell
-                // the insert failed.
-                m_log.Debug(ex.Message);
+                try
+                {
+                    SqlCommand cmd = new SqlCommand(query, m_sqlConn, trans);
+                    cmd.ExecuteNonQuery();
+
+                    // March 30, 2007 - To insert menu list to Db.
+                    SqlCommand selectCommand = new SqlCommand(string.Format("SELECT top 0 * FROM {0} WITH(NOLOCK)", tableName_), m_sqlConn, trans);
+                    selectCommand.CommandTimeout = 30; // seconds
+                    SqlDataAdapter adapter = new SqlDataAdapter(selectCommand);
+                    // The builder attaches itself to the adapter and generates the insert command from the
+                    // select's schema.
+                    new SqlCommandBuilder(adapter);
+
+                    adapter.Update(ds_.Tables[tableName_]);
+                    trans.Commit();
+                }
+                catch (System.Exception ex)
+                {
+                    // Errors are logged and rethrown; disposing the uncommitted transaction rolls it back.
+                    m_log.Debug(ex.Message);
+                    throw;
+                }
             }
         }
         #endregion
@@ -441,9 +442,6 @@ namespace AlmeZo.CALLEDOR.Utilities.DB
             MenuListDatabaseWrapper dbAccess = new MenuListDatabaseWrapper(conn, "tb_MenuList");
             dbAccess.RetrieveSchemaFromDatabase();
             dbAccess.ClearTable();
-            // This first call truncates the table while no rows are pending, so the table is empty
-            // even if later inserts fail.
-            dbAccess.UpdateToDatabase();
 
             m_log.DebugFormat("__MENU__: Start to update MenuList to database. Menu count = {0}", menuData.Count);
             for (int i = 0; i < menuData.Count; ++i)
