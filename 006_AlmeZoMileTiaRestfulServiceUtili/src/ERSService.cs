@@ -72,7 +72,7 @@ namespace AlmeZo.MileTia.RestfulServiceUtility
 
         /// <summary>
         /// Runs on the thread pool and only starts the async DNS lookup. The context array is
-        /// passed on as the callback state, so its layout must stay [counter, ip].
+        /// passed on as the callback state, so its layout must stay [counter, ip, store].
         /// </summary>
         private void ERSThreadPoolCallback(Object context)
         {
@@ -92,8 +92,8 @@ namespace AlmeZo.MileTia.RestfulServiceUtility
 
         public virtual void query(List<T> logs, ServiceCallback<T> callback)
         {
-            // Each call replaces the store, so results from the previous batch that are still in
-            // flight update the new store.
+            // Each call replaces the store; results from the previous batch that are still in
+            // flight keep updating the store of their own batch.
             m_queryStore = new QueryStore<T>();
             ERSUpdater<T> updater = new ERSUpdater<T>();
             m_queryStore.UpdateResult += updater.UpdateERS;
@@ -137,7 +137,7 @@ namespace AlmeZo.MileTia.RestfulServiceUtility
                 m_log.DebugFormat("{0}: query ERS: IP({1})", MethodBase.GetCurrentMethod().Name, queryKey);
 
                 System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(ERSThreadPoolCallback),
-                            new Object[] { counter, queryKey });
+                            new Object[] { counter, queryKey, m_queryStore });
             }
         }
 
@@ -147,10 +147,15 @@ namespace AlmeZo.MileTia.RestfulServiceUtility
         /// </summary>
         private void UpdateQueryStore(Counter<T> counter, string ip, Object result)
         {
-            // Update query store
-            m_queryStore.Update(ip, result);
+            UpdateQueryStore(m_queryStore, counter, ip, result);
+        }
 
-            int logCount = m_queryStore.CountByKey(ip);
+        private void UpdateQueryStore(QueryStore<T> queryStore, Counter<T> counter, string ip, Object result)
+        {
+            // Update query store
+            queryStore.Update(ip, result);
+
+            int logCount = queryStore.CountByKey(ip);
             m_log.DebugFormat("{0}: IncrementSuccess for ERS: ip({1}), logCount({2})", MethodBase.GetCurrentMethod().Name, ip, logCount.ToString());
 
             // Update the result of the query to counter
@@ -168,6 +173,7 @@ namespace AlmeZo.MileTia.RestfulServiceUtility
             Object[] state = (Object[])ar.AsyncState;
             Counter<T> counter = (Counter<T>)state[0];
             string ip = (string)state[1];
+            QueryStore<T> queryStore = (QueryStore<T>)state[2];
 
             try
             {
@@ -180,14 +186,14 @@ namespace AlmeZo.MileTia.RestfulServiceUtility
                 m_ersCache.Set(ip, ipRating, m_ttl);
 
                 m_log.DebugFormat("{0}: IncrementSuccess for ERS DirectQuery: IP({1})", MethodBase.GetCurrentMethod().Name, ip);
-                UpdateQueryStore(counter, ip, ipRating);
+                UpdateQueryStore(queryStore, counter, ip, ipRating);
             }
             catch (Exception ex)
             {
                 m_log.ErrorFormat("{0}: Failed to Dns.EndGetHostEntry: ({1})", MethodBase.GetCurrentMethod().Name, ex.Message);
                 // A failed lookup adds one failure per log under that IP, and nothing is cached,
                 // so the next batch tries again.
-                int logCount = m_queryStore.CountByKey(ip);
+                int logCount = queryStore.CountByKey(ip);
                 m_log.DebugFormat("{0}: IncrementFailure for ERS: IP({1}), logCount({2})", MethodBase.GetCurrentMethod().Name, ip, logCount.ToString());
 
                 // Update the exception of the query to counter

@@ -64,6 +64,29 @@ namespace Backend.Tests.LogTagging
             Assert.Equal(3, logs[0].OverallScore);
         }
 
+        private class Batches : ServiceManager<DDEILog>
+        {
+            public Batches() : base(1) { }
+            public override void rating(List<DDEILog> logs) { }
+            public int Reported { get { return ServiceResult.Count; } }
+        }
+
+        /// <summary>The next batch is queried while the lookup of the first is still running.</summary>
+        [Fact]
+        public void ErsLookupStillRunningRatesItsOwnBatch()
+        {
+            ERSService<DDEILog> ers = new ERSService<DDEILog>(10, 5);
+            Batches manager = new Batches();
+            DDEILog first = new DDEILog { SID = 1, QueryExternalIP = "203.0.113.66" }, second = new DDEILog { SID = 2, QueryExternalIP = "203.0.113.25" };
+
+            ers.query(new List<DDEILog> { first }, new ServiceCallback<DDEILog>(0, manager, ers));
+            ers.query(new List<DDEILog> { second }, new ServiceCallback<DDEILog>(1, manager, ers));
+            Stopwatch watch = Stopwatch.StartNew();
+            while (manager.Reported < 2 && watch.Elapsed < TimeSpan.FromSeconds(10)) System.Threading.Thread.Sleep(50);
+
+            Assert.Equal(new[] { 2, 1 }, new[] { first.IPRating, second.IPRating });
+        }
+
         [Fact]
         public void UnlistedMailRelayCountsAsErsFailure()
         {
