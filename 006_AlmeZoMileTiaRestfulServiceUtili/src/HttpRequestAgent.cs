@@ -199,8 +199,11 @@ namespace AlmeZo.MileTia.RestfulServiceUtility
                     }
                     else
                     {
-                        SetMessageBody(errorResponse);
-                        SetReturnCode(errorResponse);
+                        using (errorResponse)
+                        {
+                            SetMessageBody(errorResponse);
+                            SetReturnCode(errorResponse);
+                        }
                     }
                 }
             }
@@ -244,8 +247,8 @@ namespace AlmeZo.MileTia.RestfulServiceUtility
                 {
                     case HttpMethod.Get:
                         paramStr = generateParamString(param);
-                        // Keys and values are not URL-encoded, so values containing & or = change
-                        // the query. With no parameters, the URL still ends with "?".
+                        // Keys and values are URL-encoded. With no parameters, the URL still ends
+                        // with "?".
                         URL = URL + "?" + paramStr;
                         request = (HttpWebRequest)HttpWebRequest.Create(URL);
                         request.Method = "GET";
@@ -254,9 +257,10 @@ namespace AlmeZo.MileTia.RestfulServiceUtility
                         paramStr = generateParamString(param);
                         request = (HttpWebRequest)HttpWebRequest.Create(URL);
                         request.Method = "POST";
+                        request.ContentType = "application/x-www-form-urlencoded";
 
-                        // ASCII encoding turns any non-ASCII character in the parameters into "?".
-                        byte[] byte1 = System.Text.Encoding.ASCII.GetBytes(paramStr);
+                        // The parameters are sent as UTF-8 bytes.
+                        byte[] byte1 = System.Text.Encoding.UTF8.GetBytes(paramStr);
                         Stream stream = request.GetRequestStream();
 
                         try
@@ -287,7 +291,7 @@ namespace AlmeZo.MileTia.RestfulServiceUtility
                         {
                             sb.Append("&");
                         }
-                        sb.Append(String.Format("{0}={1}", item.Key, item.Value));
+                        sb.Append(String.Format("{0}={1}", Uri.EscapeDataString(item.Key), Uri.EscapeDataString(item.Value ?? String.Empty)));
                     }
                 }
                 return sb.ToString();
