@@ -22,6 +22,7 @@ namespace AlmeZo.MileTia.RestfulServiceUtility
 		internal static readonly string Orange="orange";
 		private Dictionary<int,IService<T>> serviceDictionary = new Dictionary<int, IService<T>>();
 		private Dictionary<int,QueryResult> serviceResult = new Dictionary<int, QueryResult>();
+		private readonly object serviceResultLock = new object();
 		private static readonly ILog m_log = LogManager.GetLogger(typeof(ServiceManager<T>));
 		protected ServiceManager (int maxTaggingPeriodInMins)
 		{
@@ -42,12 +43,16 @@ namespace AlmeZo.MileTia.RestfulServiceUtility
 		/// </summary>
 		public void serviceDone (int serviceID, QueryResult result)
 		{
-			serviceResult.Add (serviceID, result);
+			lock (serviceResultLock) {
+				serviceResult.Add (serviceID, result);
+			}
 		}
 
 		private void reset()
 		{
-			serviceResult.Clear ();
+			lock (serviceResultLock) {
+				serviceResult.Clear ();
+			}
 		}
 
 		public QueryResult query (List<T> logs)
@@ -107,9 +112,11 @@ namespace AlmeZo.MileTia.RestfulServiceUtility
 		private QueryResult generateResult()
 		{
 			QueryResult final_result = new QueryResult();
-			foreach (KeyValuePair<int, QueryResult> kp in this.serviceResult) {
-				QueryResult result = kp.Value;
-				final_result.merge(result);
+			lock (serviceResultLock) {
+				foreach (KeyValuePair<int, QueryResult> kp in this.serviceResult) {
+					QueryResult result = kp.Value;
+					final_result.merge(result);
+				}
 			}
 			return final_result;
 		}
