@@ -87,21 +87,22 @@ namespace AlmeZo.MileTia.RestfulServiceUtility
             int processedCount = 0;
             int processedSuccess = 0;
             int processedFail = 0;
+            int outputIndex = output != null ? output.Count : 0;
+            List<int> nullIndexes = new List<int>();
 
             //Execute VT query in batch(MAX -> VT's limit is 4.)
             foreach (T log in list)
             {
                 string sha1 = log.QueryFileSha1;
+                int logIndex = outputIndex++;
                 if (sha1 == null || sha1.Equals("")) //no SHA1
                 {
                     m_log.DebugFormat("[DDM]SHA1 is empty, stop to query VirusTotal. Log ID:{0}", log.SID);
                     if (output != null)
                     {
-                        // A null placeholder is added at once for a log with no hash. Hash logs,
-                        // however, are only added when their batch is flushed, so the order of
-                        // output entries can differ from the input order whenever hashless logs
-                        // sit between hashed ones.
-                        output.Add(null);
+                        // A null placeholder for a log with no hash is inserted at its input
+                        // position once all batches are flushed, so the output keeps input order.
+                        nullIndexes.Add(logIndex);
                     }
                 }
                 else
@@ -138,6 +139,10 @@ namespace AlmeZo.MileTia.RestfulServiceUtility
                 {
                     processedFail++;
                 }
+            }
+            foreach (int index in nullIndexes)
+            {
+                output.Insert(Math.Min(index, output.Count), null);
             }
             qr.ProcessedCount = processedCount;
             qr.ProcessedSuccess = processedSuccess;
