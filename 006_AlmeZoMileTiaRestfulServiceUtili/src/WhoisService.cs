@@ -55,8 +55,8 @@ namespace AlmeZo.MileTia.RestfulServiceUtility
 
             public virtual void query(List<T> logs, ServiceCallback<T> callback)
         {
-            // A new store is made on each call and the field is replaced, so callbacks still
-            // pending from an earlier call update the newest store rather than their own.
+            // A new store is made on each call and the field is replaced; callbacks still
+            // pending from an earlier call update their own store, carried in the context.
             m_domainQueryStore = new QueryStore<T>();
             var whoIsUpdater = new WhoIsDomainUpdater<T>();
             m_domainQueryStore.UpdateResult += whoIsUpdater.UpdateWhoIs;
@@ -83,7 +83,7 @@ namespace AlmeZo.MileTia.RestfulServiceUtility
             foreach (var key in m_domainQueryStore.Keys)
             {
                 var cacheObj = m_domainCache.Get(key);
-                var context = new object[] { counter, key };
+                var context = new object[] { counter, key, m_domainQueryStore };
                 // Only one lookup or cache hit happens per distinct domain, so the counter must
                 // still be advanced once per log sharing that key, which UpdateQueryStore does.
                 if (cacheObj != null)
@@ -165,6 +165,7 @@ namespace AlmeZo.MileTia.RestfulServiceUtility
 
             Counter<T> counter = (Counter<T>)context[0];
             domainName = (string)context[1];
+            QueryStore<T> queryStore = (QueryStore<T>)context[2];
             if (e.Success)
             {
                 // Only successful results are cached; failures are retried on the next query call.
@@ -172,11 +173,11 @@ namespace AlmeZo.MileTia.RestfulServiceUtility
                 m_domainCache.Set(domainName, e.WhoIsResp, m_ttl);
                 m_log.DebugFormat("{0}: IncrementSuccess for WhoIs Domain DirectQuery: domain({1})", MethodBase.GetCurrentMethod().Name, domainName);
 
-                UpdateQueryStore(m_domainQueryStore, counter, domainName, e.WhoIsResp);
+                UpdateQueryStore(queryStore, counter, domainName, e.WhoIsResp);
             }
             else
             {
-                var logCount = m_domainQueryStore.CountByKey(domainName);
+                var logCount = queryStore.CountByKey(domainName);
                 m_log.DebugFormat("{0}: IncrementFailure: domain({1}), logCount({2})", MethodBase.GetCurrentMethod().Name, domainName, logCount.ToString());
 
                 // A failed lookup counts as failure for every log that shared this domain, keeping
