@@ -17,7 +17,13 @@ namespace LogForwarder.DataProvider
         
         ~NullDbProvider()
         {
-            Dispose();
+            try
+            {
+                Dispose();
+            }
+            catch (Exception)
+            {
+            }
         }
         
         public void QueryData(string strScript, ref QueryDataResult result)
