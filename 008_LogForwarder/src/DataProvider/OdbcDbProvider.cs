@@ -356,7 +356,7 @@ namespace LogForwarder.DataProvider
                         QueryDataRow row = new QueryDataRow();
                         for (int colCount = 0; colCount < reader.FieldCount; colCount++)
                         {
-                            if (result.Fields[colCount] == cursor._strField)
+                            if (colCount < result.Fields.Count && result.Fields[colCount] == cursor._strField)
                             {
                                 row.Add(reader.GetValue(colCount).ToString());
                             }
