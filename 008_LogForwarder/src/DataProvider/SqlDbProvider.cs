@@ -147,9 +147,9 @@ namespace LogForwarder.DataProvider
                         QueryDataRow row = new QueryDataRow();
                         for (int i = 0; i < reader.FieldCount; ++i)
                         {
-                            // Fields holds only the first set's names, so a later row wider than
-                            // that, or any row after an empty first set, throws here.
-                            if (result.Fields[i] == cursor._strField)
+                            // Fields holds only the first set's names, so columns beyond it are
+                            // not compared.
+                            if (i < result.Fields.Count && result.Fields[i] == cursor._strField)
                             {
                                 row.Add(reader.GetValue(i).ToString());
                             }
@@ -353,9 +353,9 @@ namespace LogForwarder.DataProvider
                         QueryDataRow row = new QueryDataRow();
                         for (int i = 0; i < reader.FieldCount; ++i)
                         {
-                            // Compares against the mapped name. As at 987, a later row wider than
-                            // Fields, or any row after an empty first set, throws.
-                            if (result.Fields[i] == cursor._strField)
+                            // Compares against the mapped name. Columns beyond Fields are not
+                            // compared.
+                            if (i < result.Fields.Count && result.Fields[i] == cursor._strField)
                             {
                                 row.Add(reader.GetValue(i).ToString());
                             }
