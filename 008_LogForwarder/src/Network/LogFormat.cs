@@ -3,8 +3,8 @@ namespace LogForwarder.Network
     #region Syslog Template
 
     /// <summary>
-    /// Members keep default numbering, so the values follow the standard syslog facility codes 0 to
-    /// 11 and 16 to 23, with a gap the enum does not leave.
+    /// Values follow the standard syslog facility codes: 0 to 9 by default numbering, then Local0 to
+    /// Local7 set to 16 to 23.
     /// </summary>
     public enum Facility : int
     {
@@ -18,7 +18,7 @@ namespace LogForwarder.Network
         News,
         UUCP,
         Cron,
-        Local0,
+        Local0 = 16,
         Local1,
         Local2,
         Local3,
