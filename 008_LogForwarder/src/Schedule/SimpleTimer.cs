@@ -100,6 +100,7 @@ namespace LogForwarder.Schedule
         public void Disable()
         {
             _log.Info("timer action = disabled.");
+            _startEvent.Reset();
             // Stop-job is set before stop-timer so a run in Triggering is told to stop before the
             // scheduling loop sees the stop request.
             _stopJobEvent.Set();
@@ -114,6 +115,7 @@ namespace LogForwarder.Schedule
         public void Terminal()
         {
             _log.Debug("timer action = terminal.");
+            _startEvent.Reset();
             _stopJobEvent.Set();
             _stopTimerEvent.Set();
             // Shutdown is set last; Pending only sees it after Scheduling has left on stop-timer.
