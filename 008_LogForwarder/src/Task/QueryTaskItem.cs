@@ -199,13 +199,14 @@ namespace LogForwarder.Task
                 {
                     bResult = false;
                     bSendClose = true;
+                    _log.ErrorFormat("[ERR] Close sending log action by connection ended : {0}", ex.ToString());
 
                     // Steps back to the last row that was sent so the cursor is not moved past the
-                    // failed row. With i = 0 and no row sent, nothing is committed.
+                    // failed row. With no row sent since the last commit, nothing is committed.
                     if (iSendLogCount > 0)
                         i--;
-
-                    _log.ErrorFormat("[ERR] Close sending log action by connection ended : {0}", ex.ToString());
+                    else
+                        return bResult;
                 }
                 finally
                 {
@@ -282,8 +283,8 @@ namespace LogForwarder.Task
         }
 
         /// <summary>
-        /// Single-cursor version: a failed row is logged and skipped, and the loop carries on, so
-        /// the cursor can move past rows that were not delivered.
+        /// Single-cursor version: a failed row is logged and ends the loop, so the cursor never
+        /// moves past rows that were not delivered.
         /// </summary>
         private bool SendLog(QueryDataResult result, CursorData cursor, WorkerFunc stopFunc)
         {
@@ -295,6 +296,7 @@ namespace LogForwarder.Task
             client.Port = LogServInfo.Port;
 
             int iSendLogCount = 0;
+            int iLastSent = -1;
 
             _watchMe.Reset();
 
@@ -317,12 +319,14 @@ namespace LogForwarder.Task
                     // send
                     syslogResultMsg resultMsg = client.Send(new LogForwarder.Network.Message(Facility, Severity, strSend), 3);
                     iSendLogCount++;
+                    iLastSent = i;
                 }
                 catch (Exception ex)
                 {
                     bResult = false;
 
                     _log.ErrorFormat("[ERR]: {0}", ex.Message);
+                    break;
                 }
                 finally
                 {
@@ -360,11 +364,11 @@ namespace LogForwarder.Task
             _watchMe.Stop();
             _log.DebugFormat("[Performance] = {0} millisec.", _watchMe.ElapsedMilliseconds);
 
-            // Commits the remaining partial batch using the last row of the result, even when the
-            // loop stopped early, so rows not yet sent after a stop count as forwarded.
+            // Commits the remaining partial batch using the last row that was sent, so rows not
+            // yet sent after a stop or failure are sent again next run.
             if ((EventInfo.InfoType == 4 || EventInfo.InfoType == 3 || EventInfo.InfoType == 1) && iSendLogCount > 0)
             {
-                cursor._strValue = result[result.Count - 1][cursor._idxField];
+                cursor._strValue = result[iLastSent][cursor._idxField];
                 _log.DebugFormat("End Sending action  : Field = {0}, new value = {1}", cursor._strField, cursor._strValue);
 
                 UpdateCursor(cursor);

@@ -37,7 +37,7 @@ namespace Backend.Tests.Part008
             int[] ids = InsertAuditRows(user);
             using (LogForwarderHome home = new LogForwarderHome())
             {
-                string[] result = (string[])home.Run("ForwardAuditLog", true, ids[0] - 1);
+                string[] result = (string[])home.Run("ForwardAuditLog", true, ids[0] - 1, 100, false);
 
                 Assert.Equal(new[]
                 {
@@ -61,7 +61,7 @@ namespace Backend.Tests.Part008
             int[] ids = InsertAuditRows(user);
             using (LogForwarderHome home = new LogForwarderHome())
             {
-                string[] result = (string[])home.Run("ForwardAuditLog", false, ids[0]);
+                string[] result = (string[])home.Run("ForwardAuditLog", false, ids[0], 100, false);
 
                 Assert.Equal(new[]
                 {
@@ -71,13 +71,28 @@ namespace Backend.Tests.Part008
             }
         }
 
+        /// <summary>
+        /// With nothing listening, the second send fails on the port-unreachable answer to the
+        /// first; the cursor stays on the last row sent, so the failed row goes again next round.
+        /// </summary>
+        [Fact]
+        public void Forwarding_StopsAtAFailedSendAndKeepsTheCursorBeforeIt()
+        {
+            int[] ids = InsertAuditRows(Guid.NewGuid().ToString("N"));
+            InsertAuditRows(Guid.NewGuid().ToString("N"));
+            using (LogForwarderHome home = new LogForwarderHome())
+            {
+                Assert.Equal(new[] { ids[0].ToString() }, (string[])home.Run("ForwardAuditLog", true, ids[0] - 1, 1, true));
+            }
+        }
+
         [Fact]
         public void Forwarding_WithNoNewRowsSendsNothingAndKeepsTheCursor()
         {
             int last = Convert.ToInt32(TestDb.Scalar("SELECT MAX(LogID) FROM tb_AuditLog"));
             using (LogForwarderHome home = new LogForwarderHome())
             {
-                Assert.Equal(new[] { (last + 1000).ToString() }, (string[])home.Run("ForwardAuditLog", true, last + 1000));
+                Assert.Equal(new[] { (last + 1000).ToString() }, (string[])home.Run("ForwardAuditLog", true, last + 1000, 100, false));
             }
         }
 
@@ -204,9 +219,10 @@ namespace Backend.Tests.Part008
 
         /// <summary>
         /// One round of the AuditLog task as the worker runs it, from cursor LogID = afterLogId, to a
-        /// UDP receiver; returns the datagrams and then the LogID cursor the profile holds.
+        /// UDP receiver (or to its port once closed); returns the datagrams and then the LogID
+        /// cursor the profile holds.
         /// </summary>
-        internal static string[] ForwardAuditLog(bool cef, int afterLogId)
+        internal static string[] ForwardAuditLog(bool cef, int afterLogId, int commitCount, bool receiverGone)
         {
             Form1.IsCEFFormatSupportted = cef;
             Form1.IsPassingPingAction = true;
@@ -229,15 +245,16 @@ namespace Backend.Tests.Part008
                 task.LogServInfo = server;
                 task.Facility = 16;
                 task.Severity = 6;
-                task.LogCommitCount = 100;
+                task.LogCommitCount = commitCount;
+                if (receiverGone) receiver.Client.Close();
 
                 task.Do(NotStopped);
 
-                receiver.Client.ReceiveTimeout = 1000;
                 try
                 {
-                    while (true)
+                    while (!receiverGone)
                     {
+                        receiver.Client.ReceiveTimeout = 1000;
                         IPEndPoint from = null;
                         sent.Add(Encoding.UTF8.GetString(receiver.Receive(ref from)));
                     }
