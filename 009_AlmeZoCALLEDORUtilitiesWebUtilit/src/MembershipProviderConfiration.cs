@@ -135,6 +135,8 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.Confirguration.Membership
         public void Save()
         {
             uint setting = MakeRestrictionSetting();
+            if (sysConfig == null)
+                sysConfig = new SystemConfigurationXmlWrapper(true);
             sysConfig.SetValueByName(LOGON_RESTRICTION_SETTING_KEY, setting.ToString());
         }
 
@@ -179,7 +181,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.Confirguration.Membership
         public LogonRestrictionManager()
         {
             // The setting created here has no configuration, so calling
-            // SaveLogonRestrictionSetting on it will not have a configuration to write to.
+            // SaveLogonRestrictionSetting writes to the configuration at the default install path.
             restrictionSetting = new LogonRestrictionSetting();
         }
 
