@@ -57,7 +57,7 @@ namespace AlmeZo.CALLEDOR.sCloudProcessor
                 return;
             }
 
-            if (null == oriParentPolicyList_)
+            if (null == oriParentPolicyList_ || null == oriParentID_)
             {
                 // On the first pass the table is read a second time and every row is marked
                 // Modified, so every parent is merged once at startup. The log reads IDs from the
