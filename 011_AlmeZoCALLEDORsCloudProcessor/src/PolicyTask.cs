@@ -132,7 +132,7 @@ namespace AlmeZo.CALLEDOR.sCloudProcessor
                             string sSupportProductBuild = supportLocallyManagedProducts[policyTask["ProductID"].ToString()]["productBuildNumber"].ToString();
 
                             // The server version is smaller than the version support LocallyManaged versions
-                            if ((Convert.ToDouble(sSupportProductVerion) > Convert.ToDouble(sProductVersion)) ||
+                            if (string.IsNullOrEmpty(sProductVersion) || (Convert.ToDouble(sSupportProductVerion) > Convert.ToDouble(sProductVersion)) ||
                             ((sSupportProductVerion == sProductVersion) && Convert.ToInt32(sSupportProductBuild) > Convert.ToInt32(sProductBuild)))
                             {
                                 Logger.WarnFormat("Can't send the policy which contain LocallyManaged settings to un-support server{0}, server version ({1}.{2}). SupportVersion({3}.{4})",
