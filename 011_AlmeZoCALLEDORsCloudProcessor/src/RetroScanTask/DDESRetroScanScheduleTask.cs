@@ -229,7 +229,7 @@ namespace AlmeZo.CALLEDOR.sCloudProcessor.RetroScanTask
 					// The length check runs before the row is added. For example, with a limit of
 					// 10 and lengths 4, 4 and 4, the third row brings the total to 12, so the loop
 					// stops with only rows 0 and 1 included.
-					if (nCnt > m_max_scancriteria)
+					if (nCnt > m_max_scancriteria && el > 0)
 						break;
 
 					// Single quotes are doubled so that criteria containing apostrophes do not
