@@ -63,7 +63,7 @@ namespace AlmeZo.MileTia.RestfulServiceUtility
         }
 
         /// <summary>
-        /// Starts one asynchronous request. The context is { Counter&lt;T&gt;, ip } and comes back
+        /// Starts one asynchronous request. The context is { Counter&lt;T&gt;, ip, store } and comes back
         /// as UserState in QueryOrangeCompleted. If starting throws, one failure per log of the ip is recorded on
         /// context[0] and null is returned, so the caller keeps no client.
         /// </summary>
@@ -106,10 +106,10 @@ namespace AlmeZo.MileTia.RestfulServiceUtility
         /// Counter threshold is the number of logs, not the number of addresses. Example: three
         /// logs share one address, giving one update and three successes.
         /// </summary>
-        private void UpdateQueryStore(Counter<T> counter, string ip, object result)
+        private void UpdateQueryStore(QueryStore<T> queryStore, Counter<T> counter, string ip, object result)
         {
-            m_queryStore.Update(ip, result);
-            int logCount = m_queryStore.CountByKey(ip);
+            queryStore.Update(ip, result);
+            int logCount = queryStore.CountByKey(ip);
             m_log.DebugFormat("{0}: IncrementSuccess for Orange: ip({1}), logCount({2})", MethodBase.GetCurrentMethod().Name, ip, logCount.ToString());
             for (int cnt = 0; cnt < logCount; ++cnt)
             {
@@ -118,7 +118,7 @@ namespace AlmeZo.MileTia.RestfulServiceUtility
             }
         }
         /// <summary>
-        /// Raised once per request. UserState is the { counter, ip } array built in query.
+        /// Raised once per request. UserState is the { counter, ip, store } array built in query.
         /// </summary>
         private void QueryOrangeCompleted(object sender, DownloadStringCompletedEventArgs e)
         {
@@ -132,8 +132,9 @@ namespace AlmeZo.MileTia.RestfulServiceUtility
                     object[] objs = (object[])e.UserState;
                     fail_counter = (Counter<T>)(objs[0]);
                     string ip = (string)objs[1];
+                    QueryStore<T> queryStore = (QueryStore<T>)objs[2];
                     // One failure per waiting log, so the total can still reach the log count.
-                    int logCount = m_queryStore.CountByKey(ip);
+                    int logCount = queryStore.CountByKey(ip);
                     for (int cnt = 0; cnt < logCount; ++cnt)
                     {
                         fail_counter.IncrementFailure();
@@ -151,6 +152,7 @@ namespace AlmeZo.MileTia.RestfulServiceUtility
                 object[] objs = (object[])e.UserState;
                 Counter<T> counter = (Counter<T>)(objs[0]);
                 string ip = (string)objs[1];
+                QueryStore<T> queryStore = (QueryStore<T>)objs[2];
                 try
                 {
                     string result = e.Result;
@@ -163,13 +165,13 @@ namespace AlmeZo.MileTia.RestfulServiceUtility
                     // Cached under the bare ip string, the same key query() looks up.
                     m_orangeCache.Set(ip, j, m_ttl);
                     m_log.DebugFormat("{0}: IncrementSuccess for Orange DirectQuery: IP({1})", MethodBase.GetCurrentMethod().Name, ip);
-                    UpdateQueryStore(counter, ip, j);
+                    UpdateQueryStore(queryStore, counter, ip, j);
                     return;
                 }
                 catch (Exception ex)
                 {
                     m_log.ErrorFormat("{0}: failed to parse query result. Error: ({1})", MethodBase.GetCurrentMethod().Name, ex.Message);
-                    for (int cnt = m_queryStore.CountByKey(ip); cnt > 0; --cnt)
+                    for (int cnt = queryStore.CountByKey(ip); cnt > 0; --cnt)
                         counter.IncrementFailure();
                     return;
                 }
@@ -220,12 +222,12 @@ namespace AlmeZo.MileTia.RestfulServiceUtility
                 if (cacheObj != null)
                 {
                     m_log.DebugFormat("{0}: IncrementSuccess for Orange from Cache: IP({1})", MethodBase.GetCurrentMethod().Name, ip);
-                    UpdateQueryStore(counter, ip, cacheObj);
+                    UpdateQueryStore(m_queryStore, counter, ip, cacheObj);
                 }
                 else
                 {
                     m_log.DebugFormat("{0}: query Orange: IP({1})", MethodBase.GetCurrentMethod().Name, ip);
-                    OrangeWebClient conn = InternalQuery(ip, new object[] { counter, ip });
+                    OrangeWebClient conn = InternalQuery(ip, new object[] { counter, ip, m_queryStore });
                     // Only clients that started are kept, so that dispose can cancel them.
                     if (conn != null)
                         m_conns.Add(conn);

@@ -55,10 +55,11 @@ namespace AlmeZo.MileTia.RestfulServiceUtility
         /// <param name="context"></param>
         private void rDNSThreadPoolCallback(Object context)
         {
-            // The context is the { counter, ip } array queued by query.
+            // The context is the { counter, ip, store } array queued by query.
             object[] parameters = (object[])context;
             Counter<T> counter = (Counter<T>)parameters[0];
             string ip = (string)parameters[1];
+            QueryStore<T> queryStore = (QueryStore<T>)parameters[2];
             try
             {
                 string reverseDNS = string.Empty;
@@ -96,14 +97,14 @@ namespace AlmeZo.MileTia.RestfulServiceUtility
                     m_rDNSCache.Set(ip, reverseDNS, m_ttl);
                 }
                 m_log.DebugFormat("{0}: IncrementSuccess for rDNS DirectQuery: IP({1})", MethodBase.GetCurrentMethod().Name, ip);
-                UpdateQueryStore(counter, ip, reverseDNS);
+                UpdateQueryStore(queryStore, counter, ip, reverseDNS);
             }
             catch (Exception e)
             {
                 m_log.ErrorFormat("{0}: Ex({1})", MethodBase.GetCurrentMethod().Name, e.Message);
                 // Any exception counts one failure per log under this ip, so the Counter still
                 // reaches its threshold.
-                int logCount = m_queryStore.CountByKey(ip);
+                int logCount = queryStore.CountByKey(ip);
                 m_log.DebugFormat("{0}: IncrementFailure: logCount({1})", MethodBase.GetCurrentMethod().Name, logCount.ToString());
                 for (int cnt = 0; cnt < logCount; ++cnt)
                 {
@@ -165,13 +166,13 @@ namespace AlmeZo.MileTia.RestfulServiceUtility
                 if (cacheObj != null)
                 {
                     m_log.DebugFormat("{0}: IncrementSuccess for rDNS from Cache: IP({1})", MethodBase.GetCurrentMethod().Name, ip);
-                    UpdateQueryStore(counter, ip, cacheObj);
+                    UpdateQueryStore(m_queryStore, counter, ip, cacheObj);
                 }
                 else
                 {
                     m_log.DebugFormat("{0}: query rDNS: IP({1})", MethodBase.GetCurrentMethod().Name, ip);
                     // Each uncached address gets its own thread-pool work item.
-                    ThreadPool.QueueUserWorkItem(new WaitCallback(this.rDNSThreadPoolCallback), new Object[] { counter, ip });
+                    ThreadPool.QueueUserWorkItem(new WaitCallback(this.rDNSThreadPoolCallback), new Object[] { counter, ip, m_queryStore });
                 }
             }
         }
@@ -180,10 +181,10 @@ namespace AlmeZo.MileTia.RestfulServiceUtility
         /// <summary>
         /// Counts one success per log under the ip, matching the per-log threshold.
         /// </summary>
-        private void UpdateQueryStore(Counter<T> counter, string ip, object result)
+        private void UpdateQueryStore(QueryStore<T> queryStore, Counter<T> counter, string ip, object result)
         {
-            m_queryStore.Update(ip, result);
-            int logCount = m_queryStore.CountByKey(ip);
+            queryStore.Update(ip, result);
+            int logCount = queryStore.CountByKey(ip);
             m_log.DebugFormat("{0}: IncrementSuccess for rDNS: ip({1}), logCount({2})", MethodBase.GetCurrentMethod().Name, ip, logCount.ToString());
             for (int cnt = 0; cnt < logCount; ++cnt)
             {
