@@ -3,7 +3,7 @@ using AlmeZo.CALLEDOR.Utilities.Configuration;
 using AlmeZo.CALLEDOR.Utilities.DB;
 using Xunit;
 
-namespace Backend.Tests.Part005
+namespace Backend.Tests.Inventory
 {
     /// <summary>
     /// 005 StoreProcedures' selected-tree-node calls through the web app's connection string, SqlClient
