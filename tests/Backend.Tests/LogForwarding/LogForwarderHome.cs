@@ -8,7 +8,7 @@ using LogForwarder.Config;
 using log4net;
 using Microsoft.Win32;
 
-namespace Backend.Tests.Part008
+namespace Backend.Tests.LogForwarding
 {
     /// <summary>
     /// A LogForwarder home folder laid out as the start script lays it (the shipped data of

@@ -3,7 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
 
-namespace Backend.Tests.Part008
+namespace Backend.Tests.LogForwarding
 {
     /// <summary>
     /// An X display for the tests that build LogForwarder's window: DISPLAY when an X server answers

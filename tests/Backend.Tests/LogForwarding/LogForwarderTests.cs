@@ -18,7 +18,7 @@ using LogForwarder.Task;
 using LogForwarder.Utilities;
 using Xunit;
 
-namespace Backend.Tests.Part008
+namespace Backend.Tests.LogForwarding
 {
     /// <summary>
     /// LogForwarder's jobs through its own classes, each in a home folder and domain of its own
