@@ -133,8 +133,7 @@ namespace AlmeZo.CALLEDOR.Utilities.DB
                 XmlNodeList list = node.ChildNodes;
                 for (int i = 0; i < list.Count; i++)
                 {
-                    string newParentMenuId = string.Empty;
-                    newParentMenuId = AddXmlNode(list[i], parentMenuId, ref menuSeqIndex);
+                    string newParentMenuId = AddXmlNode(list[i], parentMenuId, ref menuSeqIndex);
                     if (newParentMenuId.Length != 0)
                     {
                         RecursiveXmlNode(list[i], newParentMenuId, ref menuSeqIndex);

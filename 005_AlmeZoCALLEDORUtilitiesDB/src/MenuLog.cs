@@ -67,9 +67,8 @@ namespace AlmeZo.CALLEDOR.Utilities.DB
         public void UpdateToDatabase()
         {
             // March 30, 2007 - To clear menu list table.
-            string query = string.Empty;
             // The truncate runs inside the transaction, so a failed insert rolls it back.
-            query = string.Format("TRUNCATE TABLE {0}", tableName_);
+            string query = string.Format("TRUNCATE TABLE {0}", tableName_);
             using (SqlTransaction trans = m_sqlConn.BeginTransaction())
             {
                 try
