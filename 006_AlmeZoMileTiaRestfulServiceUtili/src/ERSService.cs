@@ -129,7 +129,7 @@ namespace AlmeZo.MileTia.RestfulServiceUtility
                 {
                     m_log.DebugFormat("{0}: IncrementSuccess for ERS from Cache: IP({1})", MethodBase.GetCurrentMethod().Name, queryKey);
                     // A cache hit is applied at once and skips the DNS lookup.
-                    UpdateQueryStore(counter, queryKey, result);
+                    UpdateQueryStore(m_queryStore, counter, queryKey, result);
                     continue;
                 }
 
@@ -145,11 +145,6 @@ namespace AlmeZo.MileTia.RestfulServiceUtility
         /// Adds one success per log stored under the IP, for example 3 logs sharing an IP give 3
         /// successes. This keeps the counter aligned with logs.Count.
         /// </summary>
-        private void UpdateQueryStore(Counter<T> counter, string ip, Object result)
-        {
-            UpdateQueryStore(m_queryStore, counter, ip, result);
-        }
-
         private void UpdateQueryStore(QueryStore<T> queryStore, Counter<T> counter, string ip, Object result)
         {
             // Update query store
