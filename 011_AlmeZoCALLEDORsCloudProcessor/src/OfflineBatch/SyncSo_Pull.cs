@@ -940,6 +940,10 @@ namespace AlmeZo.CALLEDOR.sCloudProcessor.OfflineBatch
                 else
                     return false;
             }
+            // An interrupted pull left its pages in the temp table; they are cleared before the
+            // pull starts again from the first page.
+            else if ((strSyncState == "syncing") && false == CleanTable())
+                return false;
             
             if (false == HasNewWhitelistInHub(ref strWLVersionInHub))
                 return true;

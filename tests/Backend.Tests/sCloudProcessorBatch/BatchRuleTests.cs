@@ -109,6 +109,8 @@ namespace Backend.Tests.sCloudProcessorBatch
             Assert.Equal(false, s_.RunJob("SyncSo_Pull"));
             Assert.Equal("syncing", BatchStandIns.SyncState);
             Assert.Equal("0", BatchStandIns.Config("m_iCalledorSoDist_edgeWhitelistLastReceivedVersion"));
+            // A page the interrupted pull had already stored is not kept beside the new pull.
+            Stage("ok.example.test");
 
             s_.SetHub(new XElement[0], new[] { BatchStandIns.Report(1, 3, "ok.example.test", 0) }, "7", 100);
             Assert.Equal(true, s_.RunJob("SyncSo_Pull"));
