@@ -203,9 +203,11 @@ namespace AlmeZo.CALLEDOR.sCloudProcessor
                             }
                             else
                             {
-                                // On failure the child stays as it was, and the parent is accepted
-                                // anyway, so it is not retried until it changes again.
+                                // On failure the child stays as it was, and the parent's cached
+                                // update time is cleared, so the next pass finds it changed and
+                                // merges it again.
                                 Logger.ErrorFormat("{0}, Failed to merge Settings by MergeFromProductProxy", MethodBase.GetCurrentMethod().Name);
+                                oriParentPolicyList_.Select(string.Format("ID={0}", row["ID"]))[0]["LastUpdateTime"] = DateTime.MinValue;
                             }
                         }
                     }

@@ -144,7 +144,12 @@ namespace Backend.Tests.sCloudProcessor
             TestDb.Execute("INSERT INTO tb_PolicyProfile (PolicyID, ProfileID, ParentPolicyID, ManagedSettings) VALUES ('CHILD-1', 'PRF-1', 'PARENT-1', @M)",
                 "@M", "{\"rtscan\":{\"Value\":\"off\",\"Mode\":\"LocallyManaged\"}}");
 
-            new PolicyMergeHandler(f_.Pool).MergeChildPolicy();
+            PolicyMergeHandler handler = new PolicyMergeHandler(f_.Pool);
+            // The product proxy cannot be reached on the first pass; the next pass merges again.
+            TestDb.Execute("UPDATE tb_sCloudConnectionInfo SET sCloudPort = @P", "@P", SCloudFixture.FreePort().ToString());
+            handler.MergeChildPolicy();
+            TestDb.Execute("UPDATE tb_sCloudConnectionInfo SET sCloudPort = @P", "@P", f_.WebPort.ToString());
+            handler.MergeChildPolicy();
 
             Assert.Single(f_.Posts("commandtype", "cmd_merge_policy"));
             DataRow profile = TestDb.Table("SELECT CurSetting, SettingDeviations, SubVersion FROM tb_PolicyProfile WHERE PolicyID = 'CHILD-1'").Rows[0];
