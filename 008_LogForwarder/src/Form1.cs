@@ -2255,8 +2255,7 @@ namespace LogForwarder
     {
       try
       {
-        // Stays false until the restart finishes. If WaitForStatus times out it throws, and the
-        // flag stays false.
+        // Stays false until the restart finishes or fails.
         this.m_hasCMServiceRestarted = false;
         _log.DebugFormat("RestartCM() m_hasCMServiceRestarted = {0} >>>",this.m_hasCMServiceRestarted);
 
@@ -2301,8 +2300,9 @@ namespace LogForwarder
       }
       catch(Exception ex)
       {
+        // This runs on its own thread, where a rethrow would end the whole tool.
         _log.ErrorFormat(ex.Message, ex);
-        throw ex;
+        this.m_hasCMServiceRestarted = true;
       }
     }
 

@@ -199,6 +199,16 @@ namespace Backend.Tests.LogForwarding
             }
         }
 
+        [Fact]
+        public void ServiceRestart_FailingEndsQuietlyAndFreesStartAndStop()
+        {
+            TestDisplay.Ensure();
+            using (LogForwarderHome home = new LogForwarderHome())
+            {
+                Assert.Equal("True", (string)home.Run("RestartWithoutTheService"));
+            }
+        }
+
         private static void AssertUtcNow(string value)
         {
             DateTime t = DateTime.ParseExact(value, "yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture,
@@ -360,6 +370,19 @@ namespace Backend.Tests.LogForwarding
             replies.Add(((SystemInternalMessage)Ask(client, SystemInternalMessage.CMD_SHUTDOWN).PopInt16()).ToString());
             replies.Add(exit.WaitOne(0).ToString());
             return replies.ToArray();
+        }
+
+        /// <summary>
+        /// Form1's service restart (its own thread's body, run here) with no CALLEDOR service
+        /// installed; returns whether Start and Stop are allowed again.
+        /// </summary>
+        internal static string RestartWithoutTheService()
+        {
+            using (Form1 form = new Form1())
+            {
+                typeof(Form1).GetMethod("RestartCM", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null);
+                return typeof(Form1).GetField("m_hasCMServiceRestarted", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form).ToString();
+            }
         }
 
         /// <summary>
