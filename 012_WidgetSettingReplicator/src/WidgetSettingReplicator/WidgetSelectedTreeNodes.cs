@@ -122,11 +122,12 @@ namespace WidgetSettingReplicator
                                             strValue = strValue.Remove(strValue.Length - 2, 2).Remove(0, 2);
                                             strValue = strValue.Replace("\\", "");
 
-                                            // If "scope\":{" is missing, IndexOf returns -1 and
-                                            // Substring throws. That exception is caught below and
-                                            // handled as a failed query. Cutting at the first "}"
-                                            // keeps only the scope object's text.
+                                            // Data without "scope\":{" leaves the widget's scope
+                                            // empty, as it was set. Cutting at the first "}" keeps
+                                            // only the scope object's text.
                                             int index = strValue.IndexOf("scope\":{");
+                                            if (index < 0)
+                                                continue;
                                             strValue = strValue.Substring(index);
                                             index = strValue.IndexOf("}");
                                             strValue = strValue.Substring(0, index);

@@ -18,15 +18,17 @@ namespace Backend.Tests.WidgetSettingReplicator
             TestDb.InRole(TestDb.Account(src, 1), role);
             string tgtGuid = TestDb.Account(tgt, 1);
             TestDb.InRole(tgtGuid, role);
-            TestDb.Execute("INSERT INTO tb_SelectedTreeNodes (STN_ReferenceKey, STN_AccountGuid, STN_SelectedNodes) VALUES (@Key, '', '')", "@Key", src + "!!w1");
+            TestDb.Execute("INSERT INTO tb_SelectedTreeNodes (STN_ReferenceKey, STN_AccountGuid, STN_SelectedNodes) VALUES (@Key, '', ''), (@Key2, '', '')", "@Key", src + "!!w1", "@Key2", src + "!!w2");
             site.CreateWidgetDb(site.BackupDb);
             // The widget data as the widget framework stores it: a quoted JSON text whose scope holds
             // escaped node ids (written here with ' for " and ~ for \).
             string data = ("'{~'lang~':~'en~',~'scope~':{~'scopes~':~'[~~~'" + Node1 + "~~~',~~~'" + Node2 + "~~~']~'}}'").Replace("~", "\\").Replace("'", "\"");
+            // A second widget whose data holds no scope keeps an empty one.
+            string noScope = "\"{\\\"lang\\\":\\\"en\\\"}\"";
             ReplicatorSite.Sqlite(site.BackupDb,
                 "INSERT INTO users (id, email) VALUES (@SrcId, @Src), (@TgtId, @Tgt);" +
-                "INSERT INTO userdata (uid, wid, modname, data) VALUES (@SrcId, @Wid, @Mod, @Data);",
-                "@SrcId", 1, "@Src", src, "@TgtId", 2, "@Tgt", tgt, "@Wid", "w1", "@Mod", "summary", "@Data", data);
+                "INSERT INTO userdata (uid, wid, modname, data) VALUES (@SrcId, @Wid, @Mod, @Data), (@SrcId, 'w2', @Mod, @NoScope);",
+                "@SrcId", 1, "@Src", src, "@TgtId", 2, "@Tgt", tgt, "@Wid", "w1", "@Mod", "summary", "@Data", data, "@NoScope", noScope);
 
             string output;
             int exit = site.Run(out output, "GetDataSourceInfo", "GetUserAccountDict", "GetSqliteUserAccountDict", "ReplicateToUsers|" + src + "|" + tgt, "UpdateTbSelectedTreeNodes");
@@ -36,7 +38,8 @@ namespace Backend.Tests.WidgetSettingReplicator
             Assert.Equal(1, rows.Rows.Count);
             Assert.Equal(tgtGuid, rows.Rows[0]["STN_AccountGuid"]);
             Assert.Equal(Node1 + "," + Node2, rows.Rows[0]["STN_SelectedNodes"]);
-            Assert.Equal(new[] { "w1" }, ReplicatorSite.Sqlite(site.BackupDb, "SELECT wid FROM userdata WHERE uid = (SELECT id FROM users WHERE email = @Tgt)", "@Tgt", tgt));
+            Assert.Equal("", TestDb.Scalar("SELECT STN_SelectedNodes FROM tb_SelectedTreeNodes WHERE STN_ReferenceKey = @Key", "@Key", tgt + "!!w2"));
+            Assert.Equal(new[] { "w1", "w2" }, ReplicatorSite.Sqlite(site.BackupDb, "SELECT wid FROM userdata WHERE uid = (SELECT id FROM users WHERE email = @Tgt) ORDER BY wid", "@Tgt", tgt));
         }
     }
 }
