@@ -139,14 +139,15 @@ namespace AlmeZo.MileTia.RestfulServiceUtility {
 
                     sqlCmd.CommandType = CommandType.StoredProcedure;
                     sqlCmd.CommandTimeout = SQL_LONG_TIMEOUT;
+                    sqlCmd.Parameters.Add("@category", SqlDbType.Int).Value = category;
+                    sqlCmd.Parameters.Add("@userGuid", SqlDbType.VarChar, -1).Value = userGuid;
                     sqlConn.Open();
 
                     DataTable dt = new DataTable();
                     SqlDataAdapter da = new SqlDataAdapter(sqlCmd);
                     da.Fill(dt);
 
-                    // Helper.generateData writes the rows into jsonResult; the category and
-                    // userGuid arguments are not sent to the procedure.
+                    // Helper.generateData writes the rows into jsonResult.
                     Helper.generateData(dt, ref jsonResult);
                 }
                 catch (SqlException sqlEx)

@@ -494,11 +494,11 @@ BEGIN
   UPDATE tb_DDM_IgnoreRule r SET r.Enabled = 0 WHERE r.Category = category AND r.Failed = 1;
 END //
 
-CREATE PROCEDURE sp_DDM_QueryIgnoreRule()
+CREATE PROCEDURE sp_DDM_QueryIgnoreRule(IN category INT, IN userGuid LONGTEXT)
 BEGIN
   SELECT r.ID, r.Category, r.Enabled, r.Criteria, r.Status, r.Creator, r.Comment, r.ApplyMode, r.Failed,
          DATE_FORMAT(r.CreateTime, '%Y-%m-%d %H:%i:%s') AS CreateTime
-  FROM tb_DDM_IgnoreRule r ORDER BY r.ID;
+  FROM tb_DDM_IgnoreRule r WHERE r.Category = category AND r.Creator = userGuid ORDER BY r.ID;
 END //
 
 CREATE PROCEDURE sp_DDM_CreateIgnoreRule(IN category INT, IN enabled TINYINT(1), IN criteria LONGTEXT, IN status INT,

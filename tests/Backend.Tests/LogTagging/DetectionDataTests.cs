@@ -180,15 +180,18 @@ namespace Backend.Tests.LogTagging
             string created;
             int id = rules.Create(Conn, 0, true, "rule-" + mark, 2, User, "comment " + mark, 1, out created);
             Assert.True(DateTime.Parse(created) > DateTime.Now.AddHours(-1));
+            int other = rules.Create(Conn, 0, false, "other-" + mark, 2, "6fa459ea-ee8a-3ca4-894e-db77e160355e", "", 0, out created);
 
             JObject json = new JObject();
             rules.ReadAll(Conn, 0, User, ref json);
             JToken rule = json["data"].Single(r => (string)r["ID"] == id.ToString());
             Assert.Equal(new[] { "rule-" + mark, "comment " + mark, "1" }, new[] { (string)rule["Criteria"], (string)rule["Comment"], (string)rule["ApplyMode"] });
+            // Only the rules of the category and the user are read.
+            Assert.DoesNotContain(json["data"], r => (string)r["ID"] == other.ToString());
 
             rules.Update(Conn, id.ToString(), false, 1, 0);
             json = new JObject();
-            rules.ReadAll(Conn, 0, User, ref json);
+            rules.ReadAll(Conn, 1, User, ref json);
             rule = json["data"].Single(r => (string)r["ID"] == id.ToString());
             Assert.Equal(new[] { "1", "0" }, new[] { (string)rule["Category"], (string)rule["ApplyMode"] });
             Assert.Contains((string)rule["Enabled"], new[] { "0", "False" });
@@ -196,7 +199,7 @@ namespace Backend.Tests.LogTagging
             // A rule without criteria would ignore every log: applying it reports a failure.
             int empty = rules.Create(Conn, 0, true, "", 2, User, "", 0, out created);
             Assert.Equal(-1, web.ApplyIgnoreRule(Conn, 0, 0, User));
-            rules.Delete(Conn, id + "," + empty);
+            rules.Delete(Conn, id + "," + empty + "," + other);
             Assert.Equal(0, web.ApplyIgnoreRule(Conn, 0, 0, User));
             json = new JObject();
             rules.ReadAll(Conn, 0, User, ref json);
